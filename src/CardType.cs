@@ -1,0 +1,17 @@
+/// <summary>
+/// The printed type of a card.
+/// </summary>
+public enum CardType
+{
+	None,
+	Identity,
+	Operation,
+	Agenda,
+	ICE,
+	Upgrade,
+	Asset,
+	Hardware,
+	Resource,
+	Program,
+	Event
+}

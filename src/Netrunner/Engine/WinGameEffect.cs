@@ -1,0 +1,19 @@
+namespace Netrunner.Engine
+{
+  /// <summary>
+  /// Ends the match through the timing engine with a card-effect win reason.
+  /// </summary>
+  public class WinGameEffect : RulesEffect
+  {
+    private PlayerSide mPlayer;
+    public WinGameEffect( PlayerSide player)
+    {
+      mPlayer = player;
+    }
+
+    public override void OnActivate()
+    {
+      mGameSession.TimingEngine.EndGame(PlayerSide.Corporation, MatchEndReason.CorpWinViaCardEffect);
+    }
+  }
+}

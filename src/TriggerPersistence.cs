@@ -1,0 +1,8 @@
+/// <summary>
+/// Whether a trigger fires once or can fire repeatedly.
+/// </summary>
+public enum TriggerPersistence
+{
+	FireOnce,
+	FireMultipleTimes
+}
