@@ -197,7 +197,7 @@ public class CapriceStrategy : IStrategy
                 List<int> chosenValues = new List<int>();
                 while (breakAmount > 0 && (mayBreak.Any() || maySet > 0))
                 {
-                    int adder = allowed.RandomEntry();
+                    int adder = (maySet > 0 ? allowed : mayBreak).RandomEntry();
                     allowed.Remove(adder);
                     if (mustBreak.Contains(adder))
                     {
@@ -223,7 +223,7 @@ public class CapriceStrategy : IStrategy
         if (req is SelectCardNameRequest scnr)
         {
             List<string> cardNames = mCardDatabase.GetSupportedCards()
-                .Where(ci => scnr.CardTypeRestriction == CardType.Unknown || scnr.CardTypeRestriction == ci.Type)
+                .Where(ci => scnr.CardTypeRestriction == CardType.None || scnr.CardTypeRestriction == ci.Type)
                 .Where(ci => scnr.ProhibitedCardNames == null || !scnr.ProhibitedCardNames.Contains(ci.Title))
                 .Select(ci => ci.Title)
                 .Distinct()

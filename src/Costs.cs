@@ -67,7 +67,7 @@ public struct Costs
                 SelectionFunc = data => GetRezzedIce(data).ToList(),
                 EffectsFunc = (data, cards) => new List<RulesEffect>()
                 {
-                    new TrashEffect(cards, byEffect: false, TrashReason.Cost, player: PlayerSide.None),
+                    new TrashEffect(cards, isPreventable: false, TrashReason.Cost, instigatorOverride: PlayerSide.None),
                 }
             };
         }
@@ -154,7 +154,7 @@ public struct Costs
             Min = count,
             Max = count,
             SelectionFunc = selectorFunc,
-            EffectsFunc = (data, cards) => new List<RulesEffect> { new TrashEffect(cards, byEffect: false) }
+            EffectsFunc = (data, cards) => new List<RulesEffect> { new TrashEffect(cards, isPreventable: false) }
         };
 
         return new Costs { EffectCosts = new List<EffectCost> { effectCost } };

@@ -248,7 +248,7 @@ public class DeckGenerator
             }
 
             bool isInFaction = ci.Faction == destinationDeck.Identity.Faction;
-            bool isNeutral = ci.Faction == Faction.Neutral;
+            bool isNeutral = ci.Faction == Faction.NeutralCorp;
             
             // Agendas that are neither in faction nor neutral are never added; drawing one only
             // uses up an attempt.

@@ -101,7 +101,7 @@ public class DeckManager : MonoBehaviour
 
         mCreateButton.onClick.AddListener(() =>
         {
-            
+            DeckEdited?.Invoke(new Deck());
         });
 
         mGenerateCorpDeckButton.onClick.AddListener(GenerateCorpDeck);

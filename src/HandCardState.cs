@@ -4,6 +4,8 @@
 public enum HandCardState
 {
 	Borrowed,
+	// A borrowed card shrinks from card to tile size, so the two names are one state.
+	CardToTile = Borrowed,
 	TileToCard,
 	Returning,
 	InHand

@@ -31,6 +31,10 @@ public class ImportDeckDialog : MonoBehaviour
     private TMPro.TextMeshProUGUI mDeckList;
     [SerializeField]
     private GameObject mDeckListScrollView;
+    // Where decklists are fetched, with {0} for the deck's GUID; the local stand-in in
+    // stubs/DeckApi answers here.
+    [SerializeField]
+    private string mDecklistUrlFormat = "http://127.0.0.1:5380/api/2.0/public/decklist/{0}";
 
     private UnityWebRequest mRequest;
     private Deck mImportedDeck;
@@ -167,7 +171,7 @@ public class ImportDeckDialog : MonoBehaviour
 
     private void StartImport(Guid deckGuid)
     {
-        mRequest = UnityWebRequest.Get(string.Format("https://netrunnerdb.com/api/2.0/public/decklist/{0}", deckGuid));
+        mRequest = UnityWebRequest.Get(string.Format(mDecklistUrlFormat, deckGuid));
         mRequest.SendWebRequest();
         mImportedDeck = null;
         HideError();

@@ -622,7 +622,7 @@ public class LayoutRoot : MonoBehaviour {
             }
         } else if (mDecisionRequest is JackOutOrContinueDecisionRequest jojoDecisionReq) {
             actionPanel.ShowJackOutContinue(
-                isRun: true,
+                continueEnabled: true,
                 jojoDecisionReq.CanJackOut,
                 () => {
                     PublishResponse(new JackOutOrContinueDecisionResponse {
@@ -1323,7 +1323,7 @@ public class LayoutRoot : MonoBehaviour {
             mCardPreview.transform.localPosition = new Vector3(x, y, z: 1);
         }
 
-        if (mDisplayedGameState.RunState == RunState.Inactive || mDisplayedGameState.RunServer == null) {
+        if (mDisplayedGameState.RunState == RunState.None || mDisplayedGameState.RunServer == null) {
             mRunLocationObj.SetActive(value: false);
             mBreachFrame.SetActive(value: false);
             SetCardWithEncounterFrame(null, isSafe: false);

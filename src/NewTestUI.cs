@@ -268,9 +268,9 @@ public class NewTestUI : MonoBehaviour
                 var textPieces = mText.ToLower().Split().Where(t => t.Length > 0).ToArray();
                 if (textPieces.Any())
                 {
-                    // CardType.DontCare turns off the type filter. Titles are de-duplicated so
+                    // CardType.None turns off the type filter. Titles are de-duplicated so
                     // each name gets one button.
-                    foreach (var name in mCardDatabase.GetSupportedCards().Where(ci => cardNameReq.CardTypeRestriction == CardType.DontCare ||
+                    foreach (var name in mCardDatabase.GetSupportedCards().Where(ci => cardNameReq.CardTypeRestriction == CardType.None ||
                                 cardNameReq.CardTypeRestriction == ci.Type).Select(ci => ci.Title).Distinct().ToList())
                     {
                         if (textPieces.All(t => name.ToLower().Contains(t)))

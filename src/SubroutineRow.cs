@@ -57,6 +57,11 @@ public class SubroutineRow : MonoBehaviour
         return mSelectionToggle.isOn;
     }
 
+    public void SetIsSelected(bool selected)
+    {
+        mSelectionToggle.isOn = selected;
+    }
+
     public void SetText(string text)
     {
         mSubroutineText.text = text;

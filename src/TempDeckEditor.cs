@@ -85,6 +85,7 @@ class TempDeckEditor
                 GUI.enabled = mEditedDeck.NonIdCards.Count >= 15 && nameIsValid && mEditedDeck.Identity != null && validSide && mDeckEditorName.Length > 0;
                 if (GUILayout.Button("Save"))
                 {
+                    mEditedDeck.Filename = mDeckEditorName;
                     savedDeck = mEditedDeck;
                     close = true;
                 }

@@ -47,7 +47,7 @@ public class TempMainUI : MonoBehaviour
         var corpCredits = mGameState.CorpCredits;
         var corpClicks = mGameState.CorpRemainingClicks;
         var runnerClicks = mGameState.RunnerRemainingClicks;
-        var publicTrash = mGameState.PublicTrash;
+        var publicTrash = mGameState.Heap;
         var badPublicity = mGameState.BadPublicity;
         var encounterState = mGameState.EncounterState;
         var hqHandSize = mGameState.HQHand.Count;

@@ -152,7 +152,7 @@ public class TestGeneratorSettings
                 UnityEngine.Debug.LogError("Ignoring invalid card " + name);
                 continue;
             }
-            if (info.Type == Netrunner.Cards.CardType.Identity)
+            if (info.Type == CardType.Identity)
             {
                 identity = info;
                 continue;

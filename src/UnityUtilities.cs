@@ -45,7 +45,7 @@ public static class UnityUtilities
 	}
 
 	/// <param name="offset">The value to offset the rectangle sides. Positive value increases the side lengths by the offset amount</param>
-	public static Rect OffsetRectSides(Rect rect, float offset)
+	public static Rect OffsetRectSides(this Rect rect, float offset)
 	{
 		// A negative offset shrinks the rect. Shrinking past zero size makes min exceed max.
 		rect.xMin -= offset;

@@ -22,5 +22,6 @@ public enum WaitReason
 	PayCosts,
 	RTA_OLD,
 	RTA_NEW,
-	Search
+	Search,
+	WaitForAction
 }

@@ -60,8 +60,10 @@ public static class WeightAlgorithms
 			
 			bool passesMinSum = sum >= minSum;
 			// Once the minimum is reached the branch stops, so no superset of a passing set is
-			// recorded. maxSum is never checked.
+			// recorded. A passing set over maxSum is not recorded either.
 			if (passesMinSum) {
+				if (sum > maxSum) continue;
+
 				// Add the current set to our saved list of combinations
 				List<int> addedCombination = new List<int>(workingSetSize + 1);
 
@@ -109,8 +111,8 @@ public static class WeightAlgorithms
 		for (int i = startIndex; i < ids.Count; ++i) { 
 			workingSet[workingSetSize] = i;
 
-			// Save workingSet if workingSetSize is above minimum
-			if (workingSetSize + 1 >= min) {
+			// Save workingSet if workingSetSize is within the minimum and maximum
+			if (workingSetSize + 1 >= min && workingSetSize + 1 <= max) {
 				
 				// Add the current set to our saved list of combinations
 				List<int> addedCombination = new List<int>(workingSetSize + 1);	

@@ -29,12 +29,12 @@ namespace LayoutNodes
       /// </summary>
       protected float CardWidth(Netrunner.Client.ClientCardInstance instance)
       {
-         return Netrunner.Cards.DisplayState.sCardObjectCache.GetCardObject(instance).GetRect().width;
+         return DisplayState.sCardObjectCache.GetCardObject(instance).GetRect().width;
       }
 
       protected float CardHeight(Netrunner.Client.ClientCardInstance instance)
       {
-         return Netrunner.Cards.DisplayState.sCardObjectCache.GetCardObject(instance).GetRect().height;
+         return DisplayState.sCardObjectCache.GetCardObject(instance).GetRect().height;
       }
    }
 }

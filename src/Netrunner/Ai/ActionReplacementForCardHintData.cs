@@ -9,6 +9,7 @@ namespace Netrunner.Ai {
         public CardInstance OldCard { get; }
         public (AvailableActionModel, AvailableAction) NewActionTuple { get; }
         public AvailableAction NewAction => NewActionTuple.Item2;
+        public HintCard ActionCardHint => new HintCard(GameState, NewAction.Card1);
 
         public ActionReplacementForCardHintData(CGameState gameState,
             AvailableActionModel newAvailableActionModel, CardInstance oldCard) :

@@ -8,6 +8,7 @@ namespace Netrunner.Ai {
     public class ActionReplacementForServerHintData : ServerHintData, IActionReplacementHintData {
         public (AvailableActionModel, AvailableAction) NewActionTuple { get; }
         public AvailableAction NewAction => NewActionTuple.Item2;
+        public HintCard ActionCardHint => new HintCard(GameState, NewAction.Card1);
 
         public ActionReplacementForServerHintData(CGameState gameState,
             AvailableActionModel newAvailableActionModel, Server server) : base(gameState,

@@ -169,11 +169,10 @@ namespace Netrunner.Ai
                 throw new Exception($"AI card tracking data has somehow gotten out of sync! A card move somewhere was probably untracked.");
             }
             float before = moving.Probabilities(sourceCard.Info.Title)[0];
-            // Insert runs before RemoveAt, so when source and destination are the same zone and
-            // the destination index is not above the source index, the source shifts by one and
-            // RemoveAt hits a different slot.
-            destinationZone.Data.Insert(destinationZoneIndex, moving);
+            // The slot leaves its source before it is inserted, so a move inside one zone removes
+            // the right slot and lands at the destination index the card now has.
             sourceZone.Data.RemoveAt(sourceZoneIndex);
+            destinationZone.Data.Insert(destinationZoneIndex, moving);
             // If we can't be sure an HQ card is the same as the top of R&D or most any card in the archives, shuffle those instead!
             if (destinationZoneType == CardInstanceZoneType.HQ)
             {
@@ -265,7 +264,7 @@ namespace Netrunner.Ai
         public void DeckShuffled(CardInstanceZoneType shuffledZone, List<CardInstance> shuffledDeck)
         {
             Utilities.Log($"DeckShuffled {shuffledZone} {shuffledDeck} ({shuffledDeck.Count} cards)");
-            if (shuffledDeck.Count > 0 && shuffledDeck[0].GameState.HACK_GetTimingEngine().GetTurnState() == TurnState.PreStart)
+            if (shuffledDeck.Count > 0 && shuffledDeck[0].GameState.HACK_GetTimingEngine().GetTurnState() == TurnState.None)
             {
                 return;
             }
@@ -452,8 +451,7 @@ namespace Netrunner.Ai
         }
 
         /// <summary>
-        /// Sums each title's per-copy values per slot; titles sharing a type overwrite one another
-        /// rather than add.
+        /// Sums each title's per-copy values per slot, and the titles sharing a type into that type.
         /// </summary>
         public Dictionary<CardType, float> GetCardTypeProbabilities(CardInstance card)
         {
@@ -475,7 +473,7 @@ namespace Netrunner.Ai
                     tot += perCopy;
                 }
                 CardType cardType = mCardTypesByTitle[title];
-                result[cardType] = tot;
+                result[cardType] = result.TryGetValue(cardType, out float sameType) ? sameType + tot : tot;
             }
             return result;
         }

@@ -21,6 +21,32 @@ namespace Netrunner.Ai {
             AvailableActionTuples.Select(pair => pair.Item1).ToList();
 
         /// <summary>
+        /// The side whose resources AvailableCards reports. When unset, it is the side of the
+        /// single action's card, or of the first action with a card, or the active player.
+        /// </summary>
+        public PlayerSide? Player { get; set; }
+
+        public HintAvailableCards AvailableCards => new HintAvailableCards(GameState,
+            Player ?? (this as IAvailableActionHintData)?.AvailableAction?.Card1?.Info.Side ??
+            AvailableActions.Select(action => action?.Card1).FirstOrDefault(card => card != null)?.Info.Side ??
+            GameState.GetActivePlayer());
+
+        public AvailableActionModel RandomActionOfType(ActionType type)
+        {
+            var models = AvailableActionTuples.Where(pair => HintFacts.IsOfType(pair.Item1, pair.Item2, type))
+                .Select(pair => pair.Item1).ToList();
+            return models.Count == 0 ? null : models.RandomEntry();
+        }
+
+        /// <summary>
+        /// The first action of the kind that still resolves to an action in this state.
+        /// </summary>
+        public AvailableActionModel FirstEnabledActionOfType(ActionType type)
+        {
+            return AvailableActionTuples.FirstOrDefault(pair => pair.Item2 != null && HintFacts.IsOfType(pair.Item1, pair.Item2, type)).Item1;
+        }
+
+        /// <summary>
         /// Pairs each model with an action resolved against this game state.
         /// </summary>
         public AvailableActionsHintData(CGameState gameState,

@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using Netrunner.Engine;
+using Netrunner.Protocol;
 
 namespace Netrunner.Ai {
     /// <summary>
@@ -13,5 +15,12 @@ namespace Netrunner.Ai {
             gameState, server) {
             ThisCard = thisCard;
         }
+
+        public HintProbabilities Probabilities => new HintProbabilities(GameState, Server);
+
+        public HintServerCache ServerCacheOrNull => Server == null ? null : new HintServerCache(GameState, Server, ThisCard.Info.Side);
+
+        public AvailableActionsHintData AvailableActionsHintData =>
+            new AvailableActionsHintData(GameState, new List<(AvailableActionModel, AvailableAction)>()) { Player = ThisCard.Info.Side };
     }
 }

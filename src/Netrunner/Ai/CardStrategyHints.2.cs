@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using static Netrunner.Ai.ICEStrategy;
 
 namespace Netrunner.Ai
 {
@@ -151,7 +150,7 @@ namespace Netrunner.Ai
         {
             // Predicted-action data is allowed to end with no choice; for other data, returning
             // null trips the asserts below.
-            Null notNull = data is PredictedActionsHintData ? Null.Exact : Null.Exclude;
+            Null notNull = data is PredictedActionsHintData ? Null.Include : Null.Exclude;
             bool haveIgnoreCost = false;
             List<CardInstance> icesAllowedToRez = new List<CardInstance>();
             foreach (AvailableAction action in data.AvailableActions)

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Netrunner.Protocol;
-using Netrunner.Costs;
+using static Costs;
 using Netrunner.Engine;
 using Server = Netrunner.Engine.Server;
 
@@ -718,7 +718,7 @@ namespace Netrunner.Ai
             return GetCountHighValueTargetsInServer(gameState, gameState.HQ, ignoreCards);
         }
 
-        public double GetServerProtectionValue(CGameState gameState, Server server, CorpStrategy.ServerProtectionFlags serverProtectionFlags)
+        public double GetServerProtectionValue(CGameState gameState, Server server, CorpStrategy.ServerProtectionFlags serverProtectionFlags = default)
         {
             if (server == null)
             {

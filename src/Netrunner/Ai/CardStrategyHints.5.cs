@@ -473,7 +473,7 @@ namespace Netrunner.Ai {
 
         private bool IsStackIcebreakerWorthFetching(CardSpecificHintData data)
         {
-            return !this.IsMemoryExceededByInstall(data.GameState, data.ThisCard) && this.GetAnyIcebreakerFromListNotInGripOrInstalled(data.GameState, data.GameState.Stack) != null && (data.GameState.TurnHistory.SuccessfulRun() && data.GameState.CanPayCosts(data.ThisCard, data.GameState.GetInstallRunnerCardCost(data.ThisCard), SpendingType.Install, PlayerSide.Runner) || !this.GetEssentialBreakerSubtypesNotInList(data.GameState.GetInstalledRunnerCards()).Any(st => data.GameState.Grip.Any(c => c.GetFinalSubtypes().Contains(st))));
+            return !this.IsMemoryExceededByInstall(data.GameState, data.ThisCard) && this.GetAnyIcebreakerFromListNotInGripOrInstalled(data.GameState, data.GameState.Stack) != null && (data.GameState.TurnHistory.SuccessfulRun() && data.GameState.CanPayCosts(data.ThisCard, data.GameState.GetInstallRunnerCardCost(data.ThisCard), SpendingType.Install, PlayerSide.Runner) || !GetEssentialBreakerSubtypesNotInList(data.GameState.GetInstalledRunnerCards()).Any(st => data.GameState.Grip.Any(c => c.GetFinalSubtypes().Contains(st))));
         }
 
         private double GetUnrezzedIceRunBonus(CardSpecificServerHintData data)
@@ -482,7 +482,7 @@ namespace Netrunner.Ai {
             // ice, and the corp's pool is under 5 + 5 × unrezzed count + the runner's pool.
             // Example: 2 unrezzed ice, runner 4 credits, corp 12 credits: 12 < 19, so the bonus is
             // 0.2.
-            return (this.RunPlanning.Potential > 1.5 || this.GetUnrezzedIce(data.Server).Count > 1) && data.GameState.GetBaseCreditPoolForPlayer(PlayerSide.Corporation) < (5 + (5 * this.GetUnrezzedIce(data.Server).Count)) + data.GameState.GetBaseCreditPoolForPlayer(PlayerSide.Runner) ? 0.1 * this.GetUnrezzedIce(data.Server).Count : 0;
+            return (this.RunPlanning.Potential > 1.5 || GetUnrezzedIce(data.Server).Count > 1) && data.GameState.GetBaseCreditPoolForPlayer(PlayerSide.Corporation) < (5 + (5 * GetUnrezzedIce(data.Server).Count)) + data.GameState.GetBaseCreditPoolForPlayer(PlayerSide.Runner) ? 0.1 * GetUnrezzedIce(data.Server).Count : 0;
         }
 
         private bool IsTargetTopDisablerIceWithThreshold(AvailableActionsActionSpecificForPurposeHintData data)

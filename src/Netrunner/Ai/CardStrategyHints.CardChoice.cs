@@ -71,7 +71,7 @@ namespace Netrunner.Ai
 
             // Takes the returned cards in order up to MaxToChoose. If that still falls short of
             // MinToChoose, it asks again with the chosen cards removed. If the chooser gives up
-            // (null), the whole response becomes null.
+            // (null) or runs out of cards before MinToChoose, the whole response becomes null.
             while (returnCards.Count > 0 && chosenCardIds.Count < ccr.MaxToChoose)
             {
                 while (chosenCardIds.Count < ccr.MaxToChoose && returnCards.Count > 0)
@@ -93,6 +93,11 @@ namespace Netrunner.Ai
                 {
                     return null;
                 }
+            }
+
+            if (chosenCardIds.Count < ccr.MinToChoose)
+            {
+                return null;
             }
 
             return new ChooseCardsResponse { ChosenCards = chosenCardIds };

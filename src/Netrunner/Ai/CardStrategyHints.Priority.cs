@@ -135,7 +135,7 @@ namespace Netrunner.Ai
         /// checks matters: the hard rejections come first, then early accepts that skip the
         /// exclusion check at the end.
         /// </summary>
-        public bool IsBasicWastefulInstallCheckPassed(CGameState gameState, CardInstance cardToInstall, List<AvailableActionModel> installActions, AvailableActionModel availableActionModel)
+        public bool IsBasicWastefulInstallCheckPassed(CGameState gameState, CardInstance cardToInstall, List<AvailableActionModel> installActions, AvailableActionModel availableActionModel = null)
         {
             if (IsUniqueCopyAlreadyInstalled(gameState, cardToInstall))
             {

@@ -761,7 +761,7 @@ namespace Netrunner.Ai
 			}
 			else if (req is JackOutOrContinueDecisionRequest)
 			{
-				return new JackOutOrContinueDecisionResponse() { Choice = ((CapriceRandomExtensions.mRng.Next(2) == 0) ? JackOutDecision.JackOutNow : JackOutDecision.KeepRunning) };
+				return new JackOutOrContinueDecisionResponse() { Choice = ((CapriceRandomExtensions.mRng.Next(2) == 0) ? JackOutDecision.JackOut : JackOutDecision.Continue) };
 			}
 			else if (req is NumericDecisionRequest)
 			{
@@ -838,7 +838,7 @@ namespace Netrunner.Ai
 					List<int> listToBreak = new List<int>();
 					while (selectToBreak > 0 && (otherSubs.Any() || safeSubsLeft > 0))
 					{
-						int option = optionsLeft.RandomEntry();
+						int option = (safeSubsLeft > 0 ? optionsLeft : otherSubs).RandomEntry();
 						optionsLeft.Remove(option);
 						if (maxBreakCopy.Contains(option)) { safeSubsLeft--; }
 						maxBreakCopy.Remove(option);

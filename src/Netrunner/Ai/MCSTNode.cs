@@ -27,7 +27,7 @@ namespace Netrunner.Ai
         public String Address;
         public bool Succeeded;
 
-        public MCSTNode(int idIterator, GameSession gameSession, DecisionResponse response, PlayerSide decidingPlayer, MCSTNode parent)
+        public MCSTNode(int idIterator, GameSession gameSession, DecisionResponse response, PlayerSide decidingPlayer, MCSTNode parent = null)
         {
             this.Visits = 0;
             this.TotalValue = 0;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Netrunner.Engine;
 using Netrunner.Protocol;
-using Utilities = Netrunner.Engine.Utilities;
 
 namespace Netrunner.Ai
 {

@@ -267,11 +267,11 @@ namespace Netrunner.Ai
 				{
 					AvailableActionModel trashChoice = options.First(aam => aam.Type == PlayerActionType.BasicAccessTrash);
 					AvailableActionModel notTrashChoice = options.First(aam => aam.Type == PlayerActionType.ReturnAccessedCard);
-					// The accessed card's id is written onto the trash option before the exclusion
-					// check, so the hint can judge which card it is.
-					trashChoice.Card1Id = mGameState.AccessedCard.InstanceID;
+					// The exclusion check judges a copy of the trash option that names the accessed
+					// card, so the hint can judge which card it is while the request's option is kept.
+					AvailableActionModel trashChoiceForCard = new AvailableActionModel() { Type = trashChoice.Type, Card1Id = mGameState.AccessedCard.InstanceID };
 
-					if (mCardStrategyHints.IsActionExcluded(mGameState, options, trashChoice))
+					if (mCardStrategyHints.IsActionExcluded(mGameState, options.Select(aam => aam == trashChoice ? trashChoiceForCard : aam).ToList(), trashChoiceForCard))
 					{
 						Log("Deciding based on card strategy hint");
 						return new AvailableActionsResponse() { ChosenAction = notTrashChoice };
@@ -295,7 +295,7 @@ namespace Netrunner.Ai
 				}
 
 				// AI - Run strategy for Action Request:
-				if (mGameState.HACK_GetTimingEngine().GetRunState() != RunState.Inactive)
+				if (mGameState.HACK_GetTimingEngine().GetRunState() != RunState.None)
 				{
 					// Mid run decision time:
 					DecisionResponse choice = GetBestMidRunResponse();
@@ -518,7 +518,7 @@ namespace Netrunner.Ai
 								CardInstance additionalAccessCard = mGameState.GetInstanceFromId(bestAdditionalAccessAction.Card1Id);
 								if (additionalAccessCard != null)
 								{
-									double additionalAccessValue = mCardStrategyHints.GetAdditionalAccessValue(mGameState, additionalAccessCard, serverToCheck);
+									int additionalAccessValue = mCardStrategyHints.GetAdditionalAccessValue(mGameState, additionalAccessCard, serverToCheck);
 									double extraCardsWouldAccessCount = mCardStrategyHints.GetCountExtraCardsThatWouldBeAccessed(mGameState, serverToCheck, additionalAccessValue);
 									// Each extra card this access action would add is worth 0.5.
 									double additionalRunActionPotential = 0.5 * extraCardsWouldAccessCount;
@@ -890,7 +890,7 @@ namespace Netrunner.Ai
 				}
 				// During a run, the mid-run search overrides any index chosen above whenever it
 				// returns a response.
-				if (mGameState.HACK_GetTimingEngine().GetRunState() != RunState.Inactive)
+				if (mGameState.HACK_GetTimingEngine().GetRunState() != RunState.None)
 				{
 					// Mid run decision time:
 					DecisionResponse choice = GetBestMidRunResponse();
@@ -1030,9 +1030,9 @@ namespace Netrunner.Ai
 
 				if (serverSelection == null && mCardStrategyHints.ServerList.Count > 0)
 				{
-					// With no card hint, the server that scored highest in the last scan is
+					// With no card hint, the offered server that scored highest in the last scan is
 					// chosen.
-					serverSelection = mCardStrategyHints.ServerList.OrderByDescending(s => s.Value.Potential).Select(s => s.Key).ToList()[0];
+					serverSelection = mCardStrategyHints.ServerList.Where(s => selectServerReq.OptionIds.Contains(s.Key.InstanceID)).OrderByDescending(s => s.Value.Potential).Select(s => s.Key).FirstOrDefault();
 				}
 
 				// Fallback: choose at random:
@@ -1260,7 +1260,8 @@ namespace Netrunner.Ai
 			{
 				choiceDescription = nextAccessResponse.ChoiceType.ToString();
 			}
-			else
+			// Numeric, credit source and card name answers keep the default description.
+			else if (!(choice is NumericDecisionResponse || choice is SelectCreditSourcesResponse || choice is SelectCardNameResponse))
 			{
 				throw new NotImplementedException($"Need to handle output for response type: {choice}");
 			}
@@ -1312,7 +1313,7 @@ namespace Netrunner.Ai
 		// Calculates the best sequence of choices for the current run, reusing a cached path when it still applies:
 		private static List<MCSTNode> CalculateRun(GameSession session, CardDatabase cardDatabase, CardStrategyHints cardStrategyHints, Action<int, float> progressFunc, RunCalculatorFlags runCalculatorFlags, PlayerActionType requiredFinalActionType = PlayerActionType.None, Action<string> logFunc = null)
 		{
-			if (session.TimingEngine.GetRunState() == RunState.Inactive)
+			if (session.TimingEngine.GetRunState() == RunState.None)
 			{
 				throw new Exception("CalculateRun was called for a session that is not in a run state");
 			}
@@ -1388,7 +1389,7 @@ namespace Netrunner.Ai
 			// The search takes the success, failure and potential callbacks below; the two numbers
 			// are passed straight to MonteCarloSearchTree as its search settings.
 			MonteCarloSearchTree mcstRun = new MonteCarloSearchTree(PlayerSide.Runner, cardDatabase, cardStrategyHints, 400, 100,
-				success: (t, decision) =>
+				checkSuccess: (t, decision) =>
 				{
 					CardInstance resolveCard = null;
 
@@ -1421,9 +1422,9 @@ namespace Netrunner.Ai
 					// success.
 					return (t.TimingEngine.GetRunState() == RunState.Success_Breach || t.TimingEngine.GetRunState() == RunState.Success_BreachReplacement);
 				},
-				failure: (y, decision) =>
+				checkTerminal: (y, decision) =>
 				{
-					if (y.TimingEngine.GetRunState() == RunState.Inactive)
+					if (y.TimingEngine.GetRunState() == RunState.None)
 					{
 						return true;
 					}
@@ -1455,7 +1456,7 @@ namespace Netrunner.Ai
 
 					return false;
 				},
-				potential: (z, decision, succeeded) =>
+				calculateValue: (z, decision, succeeded) =>
 				{
 					Server inAttackedServerOrRoot = z.GameState.GetServerByID(attackedServerID);
 					int resultantCardsInAttackedServerOrRoot = 0;
@@ -1500,7 +1501,7 @@ namespace Netrunner.Ai
 						// In jack-out mode, success states and states where the run has ended are
 						// both scored on absolute totals rather than changes. This makes a safe
 						// exit comparable to a full run.
-						if (countRunAsSuccessIfAction || z.TimingEngine.GetRunState() == RunState.Inactive)
+						if (countRunAsSuccessIfAction || z.TimingEngine.GetRunState() == RunState.None)
 						{
 							// Full run success or jack out, valued by the resulting game state:
 							value -= 0.001 * z.GameState.CorpCredits;
@@ -1739,7 +1740,7 @@ namespace Netrunner.Ai
 					break;
 				}
 
-				if (sessionCopy.TimingEngine.GetRunState() != RunState.Inactive)
+				if (sessionCopy.TimingEngine.GetRunState() != RunState.None)
 				{
 					break;
 				}
@@ -1773,7 +1774,7 @@ namespace Netrunner.Ai
 			// Reaching here with the run still inactive and clicks left means the prediction could
 			// not reach a run. That is treated as an unsupported starting action, and the throw
 			// carries the full response log.
-			if (sessionCopy.TimingEngine.GetRunState() == RunState.Inactive && sessionCopy.GameState.GetRemainingClicks(PlayerSide.Runner) > 0)
+			if (sessionCopy.TimingEngine.GetRunState() == RunState.None && sessionCopy.GameState.GetRemainingClicks(PlayerSide.Runner) > 0)
 			{
 				// The run did not start; report the situation:
 				string debugCallback = "";
@@ -1789,7 +1790,7 @@ namespace Netrunner.Ai
 
 			// With no clicks left the run may never start; an empty list is then returned, which
 			// callers treat as a value of 0.
-			if (sessionCopy.TimingEngine.GetRunState() != RunState.Inactive)
+			if (sessionCopy.TimingEngine.GetRunState() != RunState.None)
 			{
 				majestic = CalculateRun(sessionCopy, mCardDatabase, mCardStrategyHints,
 					ProgressFunc, runCalculatorFlags, requiredFinalActionType, Log);

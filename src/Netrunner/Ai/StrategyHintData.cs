@@ -2,6 +2,7 @@ using System;
 using Netrunner.Engine;
 using Netrunner.Protocol;
 using System.Collections.Generic;
+using System.Linq;
 using static System.String;
 
 namespace Netrunner.Ai
@@ -62,7 +63,16 @@ namespace Netrunner.Ai
             AvailableActionTuple = CardStrategyHints.GenerateAvailableActionTupleForState(gameState, availableActionModel);
         }
 
+        /// <summary>
+        /// The available actions of cards with this card's title.
+        /// </summary>
+        public List<AvailableActionModel> MyFilteredAvailableActionModels =>
+            AvailableActionModels.Where(model => GameState.GetInstanceFromId(model.Card1Id)?.Info.Title == ThisCard.Info.Title).ToList();
 
+        public static bool HasActionOfType(List<AvailableActionModel> availableActionModels, ActionType type)
+        {
+            return availableActionModels.Any(model => HintFacts.IsOfType(model, null, type));
+        }
     }
 
     public class AvailableActionsServerHintData : AvailableActionsHintData, IServerHintData
@@ -98,6 +108,11 @@ namespace Netrunner.Ai
         {
             ThisCard = cardInstance;
         }
+
+        public HintCorpSummary CorpHints => new HintCorpSummary(GameState, ThisCard.Info.Side);
+
+        public AvailableActionsHintData AvailableActionsHintData =>
+            new AvailableActionsHintData(GameState, AvailableActionTuples) { Player = ThisCard.Info.Side };
         
     }
 
@@ -128,6 +143,65 @@ namespace Netrunner.Ai
         {
             CardInstances = cardInstances;
         }
+
+        /// <summary>
+        /// The options on the side of the card whose ability asks for the choice.
+        /// </summary>
+        public List<CardInstance> FriendlyOptions =>
+            CardInstances.Where(card => card.Info.Side == AbilityInvocationData.SourceCard.Info.Side).ToList();
+
+        public HintCommon CommonHints => new HintCommon(this);
+
+        public HintResolutionTimeAction ResolutionTimeAction => new HintResolutionTimeAction(GameState, AbilityInvocationData);
+
+        private List<CardInstance> CorpCardsWorthTalkingAbout =>
+            CardInstances.Where(card => card.Info.Side == PlayerSide.Corporation && card.AdvancementTokens == 0 && HintFacts.IsWorthTalkingAbout(card))
+                .OrderByDescending(card => card.Info.Cost).ToList();
+
+        public CardInstance FirstFriendlyIcebreakerHint() => FriendlyOptions.FirstOrDefault(HintFacts.IsIcebreaker);
+
+        /// <summary>
+        /// The Corp cards worth naming first, then the other options, so a minimum can be met.
+        /// </summary>
+        public List<CardInstance> ChooseEnoughCorpCardsWorthTalkingAbout() =>
+            CorpCardsWorthTalkingAbout.Concat(CardInstances.Except(CorpCardsWorthTalkingAbout)).ToList();
+
+        public List<CardInstance> ChooseUpToEnoughCorpCardsWorthTalkingAbout() => CorpCardsWorthTalkingAbout;
+
+        public CardInstance FirstEnemyAgendaOrAssetWorthTalkingAbout() =>
+            CardInstances.FirstOrDefault(card => card.Info.Side != AbilityInvocationData.SourceCard.Info.Side &&
+                                                 (card.Info.Type == CardType.Agenda || card.Info.Type == CardType.Asset));
+
+        public CardInstance FirstSentryToTriggerOnThisRun() => FirstIceOnThisRun(Subtype.Sentry);
+
+        public CardInstance FirstBarrierToTriggerOnThisRun() => FirstIceOnThisRun(Subtype.Barrier);
+
+        /// <summary>
+        /// The first option that is ice of the subtype on the server being run, or anywhere when
+        /// there is no run.
+        /// </summary>
+        private CardInstance FirstIceOnThisRun(Subtype subtype) =>
+            CardInstances.FirstOrDefault(card => HintFacts.IsIce(card) && card.GetFinalSubtypes().Contains(subtype) &&
+                                                 (GameState.CurrentServer == null || GameState.CurrentServer.Ice.Contains(card)));
+
+        public List<CardInstance> FirstFriendlyCardsToDiscardOrTrash(int count) =>
+            FriendlyOptions.OrderBy(card => card.Info.Cost).Take(count).ToList();
+
+        public CardInstance FirstFriendlyCardToDiscardOnlyWorkaroundAdditionalCostsExist() =>
+            FriendlyOptions.Where(card => card != AbilityInvocationData.SourceCard).OrderBy(card => card.Info.Cost).FirstOrDefault();
+
+        public List<CardInstance> FirstFriendlyCardsNotEqualToId(string imageCode) =>
+            FriendlyOptions.Where(card => card.Info.IdString != imageCode).ToList();
+
+        public CardInstance FirstFriendlyCardToRemoveTagsFor() => FriendlyOptions.FirstOrDefault();
+
+        public CardInstance FirstIcebreakerToPumpOrBreak() => CardInstances.FirstOrDefault(HintFacts.IsIcebreaker);
+
+        public CardInstance FirstFriendlyCardToCauseTagLoss() => FriendlyOptions.FirstOrDefault();
+
+        public CardInstance FirstFriendlyCardToTheServerToScoreToAdvance() =>
+            FriendlyOptions.Where(card => card.IsInstalled() && card.GetFinalCanBeAdvanced())
+                .OrderByDescending(card => card.AdvancementTokens).FirstOrDefault();
         
     }
     
@@ -172,6 +246,17 @@ namespace Netrunner.Ai
             IcebreakerCard = icebreakerCard;
             IceCard = iceCard;
         }
+
+        public List<Ability> Subroutines => IceCard.GetFinalSubroutines();
+
+        /// <summary>
+        /// The strength the breaker has to match: the ice's current strength.
+        /// </summary>
+        public HintStrength Strength => new HintStrength { MinimumPossible = IceCard.GetFinalStrength() };
+
+        public HintCard ThisCard => new HintCard(GameState, IcebreakerCard);
+
+        public HintCard CorpCard => new HintCard(GameState, IceCard);
 
     }
 }

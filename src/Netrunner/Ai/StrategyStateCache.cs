@@ -58,7 +58,7 @@ namespace Netrunner.Ai
 
             // Only successful runs are counted, so GetRuns reports zero for every other outcome. A
             // run that succeeds on the same server twice in one turn adds two.
-            foreach (var run in history.Where(r => r.SuccessState == RunSuccessState.Successful).ToList())
+            foreach (var run in history.Where<RunEndRecord>(r => r.SuccessState == RunSuccessState.Successful).ToList())
             {
                 // The count is keyed by the run's final target, not by the server where the run
                 // started.

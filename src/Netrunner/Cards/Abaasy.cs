@@ -32,7 +32,7 @@ namespace Netrunner.Cards
               .IfPaid()
               .Instruction()
               .Effects(data
-                => new DrawCardsEffect(PlayerSide.Runner));
+                => new DrawCardsEffect(PlayerSide.Runner, 1));
 
 
             // Breaks code gate subroutines; pump gives +2 strength per 2 credits for the

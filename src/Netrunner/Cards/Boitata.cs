@@ -15,7 +15,7 @@ namespace Netrunner.Cards
             // cost 1 less.
             AddStaticAbility(card => new ModifyAbilityCostState(pd =>
                     pd.CardSource == pd.CardWithAbilityToModify
-                    && pd.GameState.TurnHistory.Any(tr => tr.IsAttributedToPlayer(PlayerSide.Runner) && tr.TrashedCard.LastZone == CardInstanceZoneType.Rig)
+                    && pd.GameState.TurnHistory.Any<TrashRecord>(tr => tr.IsAttributedToPlayer(PlayerSide.Runner) && tr.TrashedCard.LastZone == CardInstanceZoneType.Rig)
                         ? -1
                         : 0));
 

@@ -13,7 +13,7 @@ namespace Netrunner.Cards
             
             // Each Corp turn one counter comes off, so one "End the run" subroutine is lost per
             // turn.
-            AddTriggeredAbility(EventTrigger.OnCorpTurnBegin).AutoTrigger(AutoTriggerStep.RemoveCounters).Instruction().Effects(data => new MoveCounterEffect(1, CounterType.Power, data.SourceCard));
+            AddTriggeredAbility(EventTrigger.OnCorpTurnBegin).AutoTrigger(AutoTriggerStep.RemoveCounters).Instruction().Effects(data => new MoveCounterEffect(1, CounterType.Power, data.SourceCard, (CardInstance)null));
         }
         
         //this is a hacky, but not crazy way to implement this

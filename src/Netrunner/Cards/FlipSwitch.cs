@@ -13,7 +13,7 @@ namespace Netrunner.Cards
             AddPaidAbility(Costs.TRASH)
                 .Description("Jack out.")
                 .AbilityCondition(data => data.GameState.GetActivePlayer() != PlayerSide.Corporation)
-                .AbilityCondition(data => data.GameState.RunState != RunState.NotRunning)
+                .AbilityCondition(data => data.GameState.RunState != RunState.None)
                 .Instruction()
                 .Effects(data => new JackoutEffect());
             

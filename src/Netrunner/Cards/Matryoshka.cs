@@ -22,7 +22,7 @@ namespace Netrunner.Cards
             // Hosts a copy of this card from the grip on it, found by title; costs one click.
             Targets_RunnerPicksOneOf(AddPaidAbility(Costs.ONE_CLICK)
                 .Instruction(), data => data.GameState.Grip.Where(c => c.Info.Title == "Matryoshka"))
-              .Effects(data => new HostCardEffect(data.GetTarget(), data.SourceCard));
+              .Effects(data => new HostCardEffect(data.GetTarget(), data.SourceCard, false, CardState.FaceUp));
 
             // Each use of the break ability turns exactly one face-up hosted card face down, so it
             // can't be paid with none face up.

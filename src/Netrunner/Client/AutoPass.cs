@@ -277,10 +277,10 @@ public static class AutoPass {
                 // first. Any other pair throws, so new source types need a rule here.
                 sources.Sort(delegate(CreditSource a, CreditSource b) {
                     // If either is of this type, it goes last
-                    if (a.Type == CreditSourceType.Temporary) {
+                    if (a.Type == CreditSourceType.Temp) {
                         return 1;
                     }
-                    if (b.Type == CreditSourceType.Temporary) {
+                    if (b.Type == CreditSourceType.Temp) {
                         return -1;
                     }
 

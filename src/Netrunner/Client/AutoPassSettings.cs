@@ -13,12 +13,6 @@ Corp Rez anything when approaching a server (before access): If you rez an unrez
 */
 
 namespace Netrunner.Client {
-public enum StopType {
-    Always,
-    IfPossible,
-    Bluff
-}
-
 /// <summary>
 /// Full control makes the Calculate methods return Bluff, and GetAutoResponse itself returns null
 /// in that mode.
@@ -31,7 +25,7 @@ public class AutoPassSettings {
     }
 
     public StopType StopToRezIceWhenApproaching = StopType.Bluff;
-    public StopType StopToRezServerCardWhenApproaching;
+    public StopType StopToRezServerCardWhenApproaching = StopType.Always;
     public StopType CalculateStopToRezIceWhenApproaching() {
         return IsInFullControlMode() ? StopType.Bluff : StopToRezIceWhenApproaching;
     }
@@ -47,7 +41,7 @@ public class AutoPassSettings {
 
     /// <summary>
     /// Unlike the other stops, access defaults to IfPossible; the server-card stop defaults to
-    /// Always, the first enum member.
+    /// Always.
     /// </summary>
     public StopType StopToRezBeforeAccess = StopType.IfPossible;
     public StopType CalculateStopToRezBeforeAccess() {

@@ -2,13 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-public enum MatchState {
-    StartOfTheGame,
-    ContinuingFromSavedTokens,
-    InMiddleOfGame,
-    GameOver
-}
-
 namespace Netrunner.Client {
 
 /// <summary>

@@ -120,6 +120,12 @@ namespace Netrunner.Client
         [SerializeField]
         private string mCorpDeckName = "";
 
+        [SerializeField]
+        private string mServerAddress = "127.0.0.1";
+
+        [SerializeField]
+        private int mServerPort = 7777;
+
         public AutoPassSettings AutoPassSettings = new AutoPassSettings();
 
         private DecisionRequest mCurrentRequest;
@@ -203,6 +209,32 @@ namespace Netrunner.Client
             }
             
             InitializeGame(cardFileText);
+            // One frame later every object of the scene has run Start, which the board needs.
+            yield return null;
+            StartFromStartupMode();
+        }
+
+        /// <summary>
+        /// Starts what StartupMode names without any clicks, with the decks named in the inspector
+        /// (by name or file name), or the front end's choice where no deck has that name.
+        /// </summary>
+        private void StartFromStartupMode()
+        {
+            mCorpDeck = mDeckRepository.CorpDecks.FirstOrDefault(d => d.Name == mCorpDeckName || d.Filename == mCorpDeckName) ?? mFrontEndUI.CorpDeck;
+            mRunnerDeck = mDeckRepository.RunnerDecks.FirstOrDefault(d => d.Name == mRunnerDeckName || d.Filename == mRunnerDeckName) ?? mFrontEndUI.RunnerDeck;
+            switch (StartupMode)
+            {
+                case StartupMode.HostServerInProcess: StartGameWithInProcessEngine(); break;
+                case StartupMode.HostServerWithCorpAI: StartGameAgainstAi(PlayerSide.Runner); break;
+                case StartupMode.HostServerWithRunnerAI: StartGameAgainstAi(PlayerSide.Corporation); break;
+                case StartupMode.HeadToHeadAis: StartGameAgainstAi(PlayerSide.Both); break;
+                case StartupMode.ObserverOnlyAis:
+                    StartGameAgainstAi(PlayerSide.Both);
+                    mCorpAI.ObserveOnly = mRunnerAI.ObserveOnly = true;
+                    break;
+                case StartupMode.ConnectToLocalServer: ConnectAndFindMatch("127.0.0.1", mServerPort); break;
+                case StartupMode.ConnectToConfiguredServer: ConnectAndFindMatch(mServerAddress, mServerPort); break;
+            }
         }
 
         private void InitializeGame(string cardFileText)
@@ -254,10 +286,15 @@ namespace Netrunner.Client
 
         private void OnPlayAgainstAiClicked(PlayerSide side)
         {
-            // With both sides under AI control, the view starts from the Corporation side.
-            mViewSide = side == PlayerSide.Both ? PlayerSide.Corporation : side;
             mCorpDeck = mFrontEndUI.CorpDeck;
             mRunnerDeck = mFrontEndUI.RunnerDeck;
+            StartGameAgainstAi(side);
+        }
+
+        private void StartGameAgainstAi(PlayerSide side)
+        {
+            // With both sides under AI control, the view starts from the Corporation side.
+            mViewSide = side == PlayerSide.Both ? PlayerSide.Corporation : side;
 
             StartGameWithInProcessEngine();
             
@@ -1002,7 +1039,7 @@ namespace Netrunner.Client
             mOpponentStatPanel.Populate(gameState, mViewSide.GetOpponent());
 
             // The run ladder is visible during an encounter or a run, whichever is active.
-            var isInRun = gameState.EncounterState != EncounterState.NoEncounter || gameState.RunState != RunState.NotRunning;
+            var isInRun = gameState.EncounterState != EncounterState.None || gameState.RunState != RunState.None;
             mRunLadder.gameObject.SetActive(isInRun);
 
             if (gameState.EncounterState == EncounterState.EncounteredIcePaidAbility)

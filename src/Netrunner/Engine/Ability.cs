@@ -459,6 +459,52 @@ namespace Netrunner.Engine
 
         #endregion
 
+        #region Constructing - Card definition helpers
+
+        // Member forms of the CardDefinitionUtilities helpers that cards chain onto an ability.
+
+        public Ability Targets_CorpPicksOneOf(Func<AbilityInvocationData, IEnumerable<CardInstance>> candidates)
+        {
+            return CardDefinitionUtilities.Targets_CorpPicksOneOf(this, candidates);
+        }
+
+        public Ability OncePerTurn()
+        {
+            return CardDefinitionUtilities.OncePerTurn(this);
+        }
+
+        public Ability Instruction_Damage(int amount, DamageType damageType)
+        {
+            return CardDefinitionUtilities.Instruction_Damage(this, amount, damageType);
+        }
+
+        public Ability Instruction_PlaceCountersOnThis(CounterType counterType, int amount)
+        {
+            return CardDefinitionUtilities.Instruction_PlaceCountersOnThis(this, counterType, amount);
+        }
+
+        public Ability Choice_Sabotage(int amount)
+        {
+            return CardDefinitionUtilities.Choice_Sabotage(this, amount);
+        }
+
+        public Ability Instruction_Sabotage(int amount)
+        {
+            return CardDefinitionUtilities.Instruction_Sabotage(this, amount);
+        }
+
+        public Ability IcebreakingConditions(params Subtype[] iceSubtypes)
+        {
+            return CardDefinitionUtilities.IcebreakingConditions(this, iceSubtypes);
+        }
+
+        public Ability IcebreakingInstruction(int subsBroken)
+        {
+            return CardDefinitionUtilities.IcebreakingInstruction(this, subsBroken);
+        }
+
+        #endregion
+
         #region Constructing - Instructions
 
         /// <summary>

@@ -248,8 +248,7 @@ namespace Netrunner.Engine {
 		}
 
 		public List<List<CardInstance>> GetChosenGroups(string choiceName = null) {
-			// choiceName is not passed on, so this always looks for the single GroupCardsResponse.
-			var response = GetTypedDecision<GroupCardsResponse>();
+			var response = GetTypedDecision<GroupCardsResponse>(choiceName);
 			return response.OrderedGroups.Select(group => group.Select(id => GameState.GetInstanceFromId(id)).ToList()).ToList();
 		}
 	}

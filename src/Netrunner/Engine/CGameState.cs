@@ -332,7 +332,7 @@ namespace Netrunner.Engine
                                 // Agendas must match the identity's faction or be neutral.
                                 // Out-of-faction agendas are rejected outright rather than charged
                                 // influence.
-                                if (ci.Info.Faction != CorpId.Info.Faction && ci.Info.Faction != CardFaction.Neutral)
+                                if (ci.Info.Faction != CorpId.Info.Faction && ci.Info.Faction != Faction.NeutralCorp)
                                     return DeckLegalityResult.OutOfFactionAgenda;
                                 agendaPoints += ci.Info.AgendaPoints;
                             }
@@ -610,7 +610,7 @@ namespace Netrunner.Engine
         #region Credit Management
 
         // Calculates the total available credits in the player's pool due to card abilities and so on
-        public int GetTotalCreditsForExpenditure(PlayerSide side, SpendingType type, CardInstance target, Ability ability = null)
+        public int GetTotalCreditsForExpenditure(PlayerSide side, SpendingType type, CardInstance target = null, Ability ability = null)
         {
             var sources = GetLegalCreditSources(side, type, target, ability);
             int totalCreditsAvailable = 0;
@@ -619,7 +619,7 @@ namespace Netrunner.Engine
             return totalCreditsAvailable;
         }
 
-        public List<CreditSource> GetLegalCreditSources(PlayerSide side, SpendingType type, CardInstance target, Ability ability = null)
+        public List<CreditSource> GetLegalCreditSources(PlayerSide side, SpendingType type, CardInstance target = null, Ability ability = null)
         {
             List<CreditSource> retval = new List<CreditSource>();
 

@@ -255,7 +255,7 @@ namespace Netrunner.Engine
         /// equal originalCard for an in-place move. inwardOfIndex shifts the outermost-index check
         /// by one when an install is counted against an index one step further in.
         /// </summary>
-        public void MoveCardWithSideEffects(CardInstance originalCard, CardInstance newCard, CardInstanceZoneType zone, CardMoveType moveType, Server server, int position, CardInstance host, bool moveToFront, RulesEffect sourceEffect, bool inwardOfIndex = false)
+        public void MoveCardWithSideEffects(CardInstance originalCard, CardInstance newCard, CardInstanceZoneType zone, CardMoveType moveType, Server server, int position, CardInstance host = null, bool moveToFront = false, RulesEffect sourceEffect = null, bool inwardOfIndex = false)
         {
             //Before moving, store these states in case this move would re-point them to new locations
             //It's expected that Move effect will either move to 
@@ -286,7 +286,7 @@ namespace Netrunner.Engine
 
             // Run identity and the ice index must be captured before the move; afterwards the
             // card's old position is gone.
-            if (mGameSession.TimingEngine.GetRunState() != RunState.NotRunning)
+            if (mGameSession.TimingEngine.GetRunState() != RunState.None)
             {
 
                 Server runServer = mGameSession.TimingEngine.GetRunServer();
@@ -538,7 +538,7 @@ namespace Netrunner.Engine
 
                 //Update run ice remaining if the runner is currently running
                 //This should only ever involve corp card installs!
-                if (newCard.IsIce && mGameSession.TimingEngine.GetRunState() != RunState.NotRunning && mGameSession.GameState.CurrentServer == server)
+                if (newCard.IsIce && mGameSession.TimingEngine.GetRunState() != RunState.None && mGameSession.GameState.CurrentServer == server)
                 {
                     // Installing ice inward of the current outermost remaining ice adds one to the
                     // ice left to pass. For example, with IceRemainingInRun = 2 the outermost

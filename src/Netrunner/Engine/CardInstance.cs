@@ -73,13 +73,6 @@ namespace Netrunner.Engine
             // This adds the source instance, not the copy, to the target state's card list.
             context.GameState.AllCardInstances.Add(this);
 
-            //If this is a dual faceted card.
-            if (mFlipped)
-            {
-                //Reverse the rules classes. - to reverse this clone back into the previous.
-                convert.CardRules = FlipSideRules;
-                convert.FlipSideRules = CardRules;
-            }
             context.AddCardInstance(convert);
 
             // InstanceID is set a second time here after AddCardInstance. The value is the same as
@@ -102,6 +95,13 @@ namespace Netrunner.Engine
             // not change the other's. The Ability objects inside are still shared.
             convert.VariableSubroutines = VariableSubroutines.ToList();
             convert.AddedSubroutines = AddedSubroutines.ToList();
+
+            // Stored cards are remapped to the copies; other data is kept as it is.
+            convert.mLocalStorage = mLocalStorage.ToDictionary(kvp => kvp.Key, kvp => new LocalStorageEntry
+            {
+                Data = kvp.Value.Data is CardInstance storedCard ? context.GetCardInstance(storedCard) : kvp.Value.Data,
+                Duration = kvp.Value.Duration
+            });
 
             //Convert following related references.
             convert.HostParent = context.GetCardInstance(HostParent);
@@ -131,8 +131,7 @@ namespace Netrunner.Engine
 
         /// <summary>
         /// Adds itself to gameState.AllCardInstances before anything else. If info has no rules
-        /// class it logs an error and returns early, leaving CardRules null. Every later call that
-        /// touches CardRules then fails.
+        /// class it logs an error and uses the plain CardRules, the rules of a card with no text.
         /// </summary>
         public CardInstance(CardInfo info, TimingEngine rules, CGameState gameState, int instanceID, ushort index)
         {
@@ -148,14 +147,13 @@ namespace Netrunner.Engine
             if (info.RulesClass == null)
             {
                 Debug.LogError("No custom class for " + info.Title);
-                return;
             }
 
             //Instantiate this card rules:
             CardRules instantiated = null;
             // The "as" cast gives null if the class does not derive from CardRules, and the next
             // line would then throw.
-            instantiated = Activator.CreateInstance(info.RulesClass) as CardRules;
+            instantiated = Activator.CreateInstance(info.RulesClass ?? typeof(CardRules)) as CardRules;
 
             //Setup the rules:
             instantiated.IdGenerator = mGameState.IdGenerator;
@@ -800,7 +798,7 @@ namespace Netrunner.Engine
         /// Only effects owned by this card are checked. Any one match counts: on the target card,
         /// on the ability, or on the spending type alone.
         /// </summary>
-        public bool CanPayForExpenditure(SpendingType type, CardInstance target, Ability ability_new)
+        public bool CanPayForExpenditure(SpendingType type, CardInstance target, Ability ability_new = null)
         {
             foreach (StateEffect effect in mGameState.GetStateEffects())
             {
@@ -825,7 +823,7 @@ namespace Netrunner.Engine
 
         /// <summary>
         /// Names an installed corp card by its server and 1-based position, for example "… 2 ice
-        /// 1". Remote servers are numbered by counting from 1 over all servers.
+        /// 1". Remote servers are numbered from 1 in their order.
         /// </summary>
         public string GetAnonymizedName()
         {
@@ -834,7 +832,7 @@ namespace Netrunner.Engine
                 int serverIndex = 1;
                 foreach (Server server in mGameState.Servers)
                 {
-                    string serverName = (server is RemoteServer) ? (server.ToString() + " " + serverIndex) : server.ToString();
+                    string serverName = (server is RemoteServer) ? (server.ToString() + " " + serverIndex++) : server.ToString();
                     for (int i = 0; i < server.Root.Count; i++)
                     {
                         if (this == server.Root[i])

@@ -396,9 +396,9 @@ namespace Netrunner.Engine
             if (ws.Reason == WaitReason.TimingWindow)
             {
                 var turnPhasePart = mGameSession.GameState.TurnState.GetPlayerFacingName();
-                if (mGameSession.GameState.RunState != RunState.NONE)
+                if (mGameSession.GameState.RunState != RunState.None)
                     turnPhasePart = mGameSession.GameState.RunState.GetPlayerFacingName();
-                if (mGameSession.GameState.EncounterState != EncounterState.NONE)
+                if (mGameSession.GameState.EncounterState != EncounterState.None)
                     turnPhasePart = mGameSession.GameState.EncounterState.GetPlayerFacingName();
 
                 mGameSession.GameState.Prompt = "Activate paid abilities\n(" + turnPhasePart + ")";

@@ -77,7 +77,7 @@ namespace Netrunner.Engine
             if (wait.Reason == WaitReason.JackOut) {
                 HandleJackOutOrContinueResponse(response);
             }
-            else if (wait.Reason == WaitReason.MulliganChoice) { 
+            else if (wait.Reason == WaitReason.Mulligan) { 
                 HandleMulliganResponse(response);
             }
             else if (wait.Reason == WaitReason.ChooseAccess) {
@@ -199,11 +199,9 @@ namespace Netrunner.Engine
 
         private void HandlePsiGameResponse(DecisionResponse response) {
             // A psi game runs CorpDeclare, RunnerDeclare, CorpPay, RunnerPay and then EndPsi, with
-            // each response moving the state one step. Responses in NotStarted or Reconcile are
-            // ignored.
+            // each response moving the state one step. Responses in None are ignored.
             switch (mGameSession.GameState.PsiState) {
-                case PsiState.NotStarted:
-                case PsiState.Reconcile:
+                case PsiState.None:
                     break;
                 case PsiState.CorpDeclare: {
                     var castResponse = response as NumericDecisionResponse;
@@ -375,7 +373,7 @@ namespace Netrunner.Engine
                 if (castResponse.ChoiceType == NextAccessChoiceType.KnownCard) {
                     chosenCard = mGameSession.GameState.GetInstanceFromId(castResponse.KnownCardId);
                     mGameSession.EnqueueGameLogEvent($"Runner accesses {chosenCard.Info.Title}");
-                } else if (castResponse.ChoiceType == NextAccessChoiceType.RandomCardHQ) {
+                } else if (castResponse.ChoiceType == NextAccessChoiceType.NextHQ) {
                     // Random HQ access draws only from cards not yet accessed in this access
                     // sequence.
                     var candidateCards = mGameSession.GameState.HQ.Hand.Where(card => { return !(mGameSession.GameState.AccessedCards.Contains(card)); }).ToList();
@@ -615,7 +613,7 @@ namespace Netrunner.Engine
                         pendingAction.DestinationIndex -= numBefore;
                     }
                     
-                    mGameSession.RulesInterface.TrashCardsDirect(trashedCards, reason: TrashReason.CorpInstall);
+                    mGameSession.RulesInterface.TrashCardsDirect(trashedCards, null, reason: TrashReason.CorpInstall);
                     actionProcedure.PendingInstallTrashes.AddRange(trashedCards);
                 }
 
@@ -636,7 +634,7 @@ namespace Netrunner.Engine
                 // This trashes the whole PendingInstallTrashes list, including any entries it held
                 // before this response. Unlike the ice branch, this one does not call
                 // PayUntilInput.
-                mGameSession.RulesInterface.TrashCardsDirect(actionProcedure.PendingInstallTrashes, reason: TrashReason.CorpInstall);
+                mGameSession.RulesInterface.TrashCardsDirect(actionProcedure.PendingInstallTrashes, null, reason: TrashReason.CorpInstall);
                 actionProcedure.ActionProcedureState = ActionProcedureState.AwaitingCosts;
             }
             else if (pendingAction.Card1.IsProgram) {
@@ -646,7 +644,7 @@ namespace Netrunner.Engine
                 // For a program install the pending list is replaced, not appended to, so only
                 // this response's choices are trashed.
                 actionProcedure.PendingInstallTrashes.SetElements(trashedCards);
-                mGameSession.RulesInterface.TrashCardsDirect(actionProcedure.PendingInstallTrashes, reason: TrashReason.RunnerInstall);
+                mGameSession.RulesInterface.TrashCardsDirect(actionProcedure.PendingInstallTrashes, null, reason: TrashReason.RunnerInstall);
                 actionProcedure.ActionProcedureState = ActionProcedureState.AwaitingCosts;
                 mGameSession.TimingEngine.PayUntilInput();
             }

@@ -41,13 +41,13 @@ namespace Netrunner.Engine
         /// <summary>
         /// Prediction setup skips OnInitialize, so no card instances are made for predicted moves.
         /// </summary>
-        public void Initialize(GameSession session, CardInstance cardSource, AbilityActivation abilitySource)
+        public void Initialize(GameSession session, CardInstance cardSource, AbilityActivation abilitySource = null)
         {
             InitializePrediction(session, cardSource, abilitySource);
             OnInitialize();
         }
 
-        public void InitializePrediction(GameSession session, CardInstance cardSource, AbilityActivation abilitySource)
+        public void InitializePrediction(GameSession session, CardInstance cardSource, AbilityActivation abilitySource = null)
         {
             mGameSession = session;
             Source = cardSource;

@@ -23,7 +23,7 @@ namespace Netrunner.Engine
         // A pending override takes the place of the random pick and is used only once.
         if( mGameSession.OverridenNextRandomMark == null)
         {
-          var marks = new [] { mGameSession.GameState.Archives, mGameSession.GameState.RnD, mGameSession.GameState.HQ };
+          var marks = new Server[] { mGameSession.GameState.Archives, mGameSession.GameState.RnD, mGameSession.GameState.HQ };
           // Next(3) gives 0 to 2, picking Archives, R&D or HQ with equal chance.
           var which = mGameSession.GameState.RNG.Next(3);
           mGameSession.GameState.MarkedServer = marks[which];

@@ -587,7 +587,7 @@ namespace Netrunner.Engine
         {
             // The one granted ability goes through only the query matching its type; the other
             // query returns null.
-            if (Ability.AbilityType == Netrunner.AbilityType.Paid)
+            if (Ability.AbilityType == AbilityType.Paid)
             {
                 return GetGrantedAbilities(candidate);
             }
@@ -596,7 +596,7 @@ namespace Netrunner.Engine
 
         public override List<Ability> GetGrantedTriggeredAbilities(CardInstance candidate)
         {
-            if (Ability.AbilityType == Netrunner.AbilityType.Trigger)
+            if (Ability.AbilityType == AbilityType.Triggered)
             {
                 return this.GetGrantedAbilities(candidate);
             }

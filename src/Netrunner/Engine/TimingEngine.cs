@@ -502,10 +502,10 @@ namespace Netrunner.Engine
 
             switch (mGameState.TraceState)
             {
-                case TraceState.CorpBoost:
+                case TraceState.CorpDeclare:
                 case TraceState.CorpPay:
                     return new WaitState(WaitReason.Trace, PlayerSide.Corporation);
-                case TraceState.RunnerBoost:
+                case TraceState.RunnerDeclare:
                 case TraceState.RunnerPay:
                     return new WaitState(WaitReason.Trace, PlayerSide.Runner);
             }
@@ -671,7 +671,7 @@ namespace Netrunner.Engine
             
             ExecutionContext ec = GetCurrentStateMachine<ExecutionContext>();
             InstructionContext ic = ec.ContextStack.LastOrDefault() as InstructionContext;
-            if (ic.CurrentInstructionState != InstructionState.AwaitingTargets && ic.TargetGroupIndex != 0)
+            if (ic.CurrentInstructionState != InstructionState.AwaitingTargets || ic.TargetGroupIndex != 0)
                 return null;
             if (ic.TargetIndex != 0)
                 return null;
@@ -2383,7 +2383,7 @@ namespace Netrunner.Engine
 
                 if (FireAbilityTrigger(dta, triggerParams))
                 {
-                    if (dta.DelayedTriggerPersistence == DelayedTriggerPersistence.OneTime)
+                    if (dta.DelayedTriggerPersistence == TriggerPersistence.FireOnce)
                     {
                         mGameState.DelayedTriggers.RemoveAt(i);
                     }
@@ -2935,8 +2935,8 @@ namespace Netrunner.Engine
                     {
                         if (mGameState.GetRemainingClicks(PlayerSide.Corporation) > 0)
                         {
-                            ActionWindow actionWindow = new ActionWindow();
-                            PushStateMachine(actionWindow);
+                            ActionWindow newActionWindow = new ActionWindow();
+                            PushStateMachine(newActionWindow);
                             turn.State = TurnState.CorpAction;
                         }
                         else
@@ -3040,8 +3040,8 @@ namespace Netrunner.Engine
                     {
                         if (mGameState.GetRemainingClicks(PlayerSide.Runner) > 0)
                         {
-                            ActionWindow actionWindow = new ActionWindow();
-                            PushStateMachine(actionWindow);
+                            ActionWindow newActionWindow = new ActionWindow();
+                            PushStateMachine(newActionWindow);
                             turn.State = TurnState.RunnerAction;
                         }
                         else
@@ -3486,10 +3486,10 @@ namespace Netrunner.Engine
             //It seems like this is only necessary if a NEW reaction window appears. Which should eventually checkpoint, and do this.
             foreach (var sm in mStateStack)
             {
-                var maybeReactionWindow = sm as ReactionWindow;
-                if (maybeReactionWindow != null)
+                var stackedReactionWindow = sm as ReactionWindow;
+                if (stackedReactionWindow != null)
                 {
-                    maybeReactionWindow.DestroyTriggersFromInactiveAbilities();
+                    stackedReactionWindow.DestroyTriggersFromInactiveAbilities();
                 }
             }
         }

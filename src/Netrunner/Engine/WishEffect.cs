@@ -26,7 +26,7 @@ namespace Netrunner.Engine
 
       // Runner cards go to the runner's hand. Every other side goes to the corporation's hand.
       mGameSession.RulesInterface.MOVE_CARD_INTERNAL(card, 
-        card.Info.Side == PlayerSide.Runner ? CardInstanceZoneType.RunnerHand : CardInstanceZoneType.CorpHand);
+        card.Info.Side == PlayerSide.Runner ? CardInstanceZoneType.Grip : CardInstanceZoneType.HQ);
     }
   }
 }

@@ -1,0 +1,152 @@
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Netrunner.Engine
+{
+    /// <summary>
+    /// The memo of a deep copy of a game session (GameSession.CreateCopy). Each GetX returns null
+    /// for null, the copy already made for that object, or else converts the object, whose Convert
+    /// registers the copy here before remapping its own references. Cards are keyed by InstanceID,
+    /// everything else by reference.
+    /// </summary>
+    public class ConversionContext
+    {
+        public GameSession GameSession;
+        public CRulesInterface RulesInterface;
+        public CGameState GameState;
+        public TimingEngine TimingEngine;
+
+        private Dictionary<int, CardInstance> mCardInstances = new Dictionary<int, CardInstance>();
+        private Dictionary<object, object> mConverted = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
+
+        public void InitCardInstanceConversion(int count)
+        {
+            mCardInstances = new Dictionary<int, CardInstance>(count);
+        }
+
+        public void AddCardInstance(CardInstance converted)
+        {
+            mCardInstances[converted.InstanceID] = converted;
+        }
+
+        public CardInstance GetCardInstance(CardInstance source)
+        {
+            if (source == null)
+                return null;
+            CardInstance converted;
+            if (mCardInstances.TryGetValue(source.InstanceID, out converted))
+                return converted;
+            return source.Convert(this);
+        }
+
+        public List<CardInstance> GetCardInstanceList(List<CardInstance> source)
+        {
+            return source?.Select(GetCardInstance).ToList();
+        }
+
+        public void AddServer(Server source, Server converted)
+        {
+            mConverted[source] = converted;
+        }
+
+        public T GetServer<T>(T source) where T : Server
+        {
+            if (source == null)
+                return null;
+            object converted;
+            if (mConverted.TryGetValue(source, out converted))
+                return (T)converted;
+            return (T)source.Convert(this);
+        }
+
+        public List<T> GetServerList<T>(List<T> source) where T : Server
+        {
+            return source?.Select(GetServer).ToList();
+        }
+
+        public void AddStateEffect(StateEffect source, StateEffect converted)
+        {
+            mConverted[source] = converted;
+        }
+
+        public StateEffect GetStateEffect(StateEffect source)
+        {
+            if (source == null)
+                return null;
+            object converted;
+            if (mConverted.TryGetValue(source, out converted))
+                return (StateEffect)converted;
+            return source.Convert(this);
+        }
+
+        public List<StateEffect> GetStateEffectList(List<StateEffect> source)
+        {
+            return source?.Select(GetStateEffect).ToList();
+        }
+
+        public void AddRulesEffect(RulesEffect source, RulesEffect converted)
+        {
+            mConverted[source] = converted;
+        }
+
+        public RulesEffect GetRulesEffect(RulesEffect source)
+        {
+            if (source == null)
+                return null;
+            object converted;
+            if (mConverted.TryGetValue(source, out converted))
+                return (RulesEffect)converted;
+            return source.Convert(this);
+        }
+
+        public void AddAbilityActivation(AbilityActivation source, AbilityActivation converted)
+        {
+            mConverted[source] = converted;
+        }
+
+        public AbilityActivation GetAbilityActivation(AbilityActivation source)
+        {
+            if (source == null)
+                return null;
+            object converted;
+            if (mConverted.TryGetValue(source, out converted))
+                return (AbilityActivation)converted;
+            return source.Convert(this);
+        }
+
+        public List<AbilityActivation> GetAbilityActivationList(List<AbilityActivation> source)
+        {
+            return source?.Select(GetAbilityActivation).ToList();
+        }
+
+        public void AddAbilityInvocationData(AbilityInvocationData source, AbilityInvocationData converted)
+        {
+            mConverted[source] = converted;
+        }
+
+        public AbilityInvocationData GetAbilityInvocationData(AbilityInvocationData source)
+        {
+            if (source == null)
+                return null;
+            object converted;
+            if (mConverted.TryGetValue(source, out converted))
+                return (AbilityInvocationData)converted;
+            return source.Convert(this);
+        }
+
+        public void AddRulesStateMachine(RulesStateMachine source, RulesStateMachine converted)
+        {
+            mConverted[source] = converted;
+        }
+
+        public T GetRulesStateMachine<T>(T source) where T : RulesStateMachine
+        {
+            if (source == null)
+                return null;
+            object converted;
+            if (mConverted.TryGetValue(source, out converted))
+                return (T)converted;
+            return (T)source.Convert(this);
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace QuickJSON
+{
+   public class JSONNull : JSONValue
+   {
+   }
+}

@@ -1,0 +1,45 @@
+// Stand-in for the Unity engine (no rendering): UnityEvent and its listeners.
+using System.Collections.Generic;
+
+namespace UnityEngine.Events
+{
+	public delegate void UnityAction();
+
+	public delegate void UnityAction<T0>(T0 arg0);
+
+	public abstract class UnityEventBase
+	{
+		internal abstract int ListenerCount { get; }
+		public abstract void RemoveAllListeners();
+	}
+
+	public class UnityEvent : UnityEventBase
+	{
+		readonly List<UnityAction> mCalls = new List<UnityAction>();
+
+		internal override int ListenerCount => mCalls.Count;
+		public void AddListener(UnityAction call) => mCalls.Add(call);
+		public void RemoveListener(UnityAction call) => mCalls.Remove(call);
+		public override void RemoveAllListeners() => mCalls.Clear();
+
+		public void Invoke()
+		{
+			foreach (var call in mCalls.ToArray()) call();
+		}
+	}
+
+	public class UnityEvent<T0> : UnityEventBase
+	{
+		readonly List<UnityAction<T0>> mCalls = new List<UnityAction<T0>>();
+
+		internal override int ListenerCount => mCalls.Count;
+		public void AddListener(UnityAction<T0> call) => mCalls.Add(call);
+		public void RemoveListener(UnityAction<T0> call) => mCalls.Remove(call);
+		public override void RemoveAllListeners() => mCalls.Clear();
+
+		public void Invoke(T0 arg0)
+		{
+			foreach (var call in mCalls.ToArray()) call(arg0);
+		}
+	}
+}

@@ -1,0 +1,416 @@
+// Stand-in for the Unity engine (no rendering): the player that runs the scene's MonoBehaviours
+// frame by frame, and the text console that stands in for the screen, keyboard and mouse.
+// Each frame it prints the visible controls when they changed, and takes one typed action:
+//   click <name or label>   key <KeyCode>   type <field> <text>   select <dropdown> <index>
+//   toggle <name>           wait <text>     quit
+using System;
+using System.Collections;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using TMPro;
+using UnityEngine.UI;
+
+namespace UnityEngine
+{
+	public static class Player
+	{
+		/// <summary>Frames a "wait" runs at most before giving up.</summary>
+		public const int WaitFrameLimit = 3000;
+
+		/// <summary>Shortest frame, in seconds (the player sleeps the rest).</summary>
+		public static float FrameSeconds = 0.01f;
+
+		internal static bool quitRequested;
+		internal static int pendingSceneLoad = -1;
+
+		static Action<int> mSceneBuilder;
+		static readonly Stopwatch mClock = new Stopwatch();
+		static double mLastFrameAt;
+		static TextWriter mOut = Console.Out;
+		static string mLastPrinted;
+		static string mWaitText;
+		static int mWaitFrames;
+		static readonly List<(string name, string label, Button button)> mButtons = new List<(string, string, Button)>();
+
+		/// <summary>What the screen shows after the last frame.</summary>
+		public static string Screen { get; private set; } = "";
+
+		public static bool QuitRequested => quitRequested;
+
+		/// <summary>Builds scene <paramref name="index"/> through the host's builder, then wakes its active objects.
+		/// The builder is kept for SceneManager.LoadScene.</summary>
+		public static void LoadScene(Action<int> sceneBuilder, int index = 0)
+		{
+			mSceneBuilder = sceneBuilder;
+			Scene.loading++;
+			try
+			{
+				sceneBuilder(index);
+			}
+			finally
+			{
+				Scene.loading--;
+			}
+			Lifecycle.AwakenScene();
+		}
+
+		/// <summary>A GameObject outside the scene, such as a prefab: it is never awake, only copied by Instantiate.</summary>
+		public static GameObject NewAsset(string name)
+		{
+			Scene.creatingAssets = true;
+			try
+			{
+				return new GameObject(name);
+			}
+			finally
+			{
+				Scene.creatingAssets = false;
+			}
+		}
+
+		/// <summary>Clears the scene and the player's state, for a fresh start.</summary>
+		public static void Reset()
+		{
+			foreach (var root in Scene.roots.ToArray()) root.DestroyTree();
+			Scene.roots.Clear();
+			Coroutines.Clear();
+			quitRequested = false;
+			pendingSceneLoad = -1;
+			mLastPrinted = null;
+			mWaitText = null;
+			Screen = "";
+			Time.mTime = 0;
+			Time.mFrameCount = 0;
+			mClock.Restart();
+			mLastFrameAt = 0;
+		}
+
+		/// <summary>Runs frames until quit, reading one console line per frame from <paramref name="input"/> and printing to <paramref name="output"/>.</summary>
+		public static void Run(TextReader input, TextWriter output)
+		{
+			mOut = output;
+			var lines = new BlockingCollection<string>();
+			var reader = new Thread(() =>
+			{
+				string line;
+				while ((line = input.ReadLine()) != null) lines.Add(line);
+				lines.Add(null);
+			}) { IsBackground = true };
+			reader.Start();
+
+			while (!quitRequested)
+			{
+				if (mWaitText == null && lines.TryTake(out var line))
+				{
+					if (line == null) quitRequested = true;
+					else Do(line);
+				}
+				if (quitRequested) break;
+				Frame();
+				var sleep = FrameSeconds - (mClock.Elapsed.TotalSeconds - mLastFrameAt);
+				if (sleep > 0) Thread.Sleep(TimeSpan.FromSeconds(sleep));
+			}
+		}
+
+		/// <summary>Runs frames until the screen shows <paramref name="text"/>; false after <paramref name="maxFrames"/>.</summary>
+		public static bool RunUntil(string text, int maxFrames = WaitFrameLimit)
+		{
+			for (int i = 0; i < maxFrames && !quitRequested; i++)
+			{
+				Frame();
+				if (Screen.Contains(text)) return true;
+				Thread.Sleep(TimeSpan.FromSeconds(FrameSeconds));
+			}
+			return false;
+		}
+
+		/// <summary>One frame: Start, Update, coroutines, LateUpdate, OnGUI, end-of-frame coroutines, then the screen.</summary>
+		public static void Frame()
+		{
+			if (!mClock.IsRunning) mClock.Start();
+			double now = mClock.Elapsed.TotalSeconds;
+			Time.mDeltaTime = (float)Math.Min(0.1, Math.Max(now - mLastFrameAt, 1e-4));
+			mLastFrameAt = now;
+			Time.mTime += Time.mDeltaTime;
+			Time.mFrameCount++;
+
+			foreach (var mb in Scene.ActiveBehaviours())
+			{
+				if (mb.started || !mb.awoken || !mb.isActiveAndEnabled) continue;
+				mb.started = true;
+				if (Lifecycle.Call(mb, "Start") is IEnumerator routine) mb.StartCoroutine(routine);
+			}
+			CallAll("Update");
+			Coroutines.Resume(false);
+			CallAll("LateUpdate");
+
+			Imgui.BeginFrame();
+			CallAll("OnGUI");
+			Event.current = new Event();
+			Imgui.EndFrame();
+			Coroutines.Resume(true);
+
+			Screen = Compose();
+			if (Screen != mLastPrinted)
+			{
+				mOut.WriteLine(Screen);
+				mOut.Flush();
+				mLastPrinted = Screen;
+			}
+			if (mWaitText != null)
+			{
+				if (Screen.Contains(mWaitText)) mWaitText = null;
+				else if (++mWaitFrames >= WaitFrameLimit)
+				{
+					mOut.WriteLine("! wait: \"" + mWaitText + "\" did not show in " + WaitFrameLimit + " frames");
+					mWaitText = null;
+				}
+			}
+
+			Input.keysDown.Clear();
+			if (pendingSceneLoad >= 0 && mSceneBuilder != null)
+			{
+				int index = pendingSceneLoad;
+				pendingSceneLoad = -1;
+				foreach (var root in Scene.roots.ToArray()) root.DestroyTree();
+				Coroutines.Clear();
+				LoadScene(mSceneBuilder, index);
+			}
+		}
+
+		static void CallAll(string message)
+		{
+			foreach (var mb in Scene.ActiveBehaviours())
+				if (mb.started && mb.isActiveAndEnabled && !mb.destroyed) Lifecycle.Call(mb, message);
+		}
+
+		/// <summary>Carries out one console line.</summary>
+		public static void Do(string line)
+		{
+			line = line.Trim();
+			if (line.Length == 0 || line.StartsWith("#")) return;
+			mOut.WriteLine("> " + line);
+			int space = line.IndexOf(' ');
+			string verb = space < 0 ? line : line.Substring(0, space);
+			string arg = space < 0 ? "" : line.Substring(space + 1).Trim();
+			try
+			{
+				Act(verb.ToLowerInvariant(), arg);
+			}
+			catch (Exception e)
+			{
+				// As in Unity, a failing event handler is logged and the game goes on.
+				Debug.LogException(e);
+			}
+		}
+
+		static void Act(string verb, string arg)
+		{
+			switch (verb)
+			{
+				case "click": Click(arg); break;
+				case "key":
+					if (Enum.TryParse(arg, true, out KeyCode key))
+					{
+						Input.keysDown.Add(key);
+						Event.current = new Event { type = EventType.KeyUp, keyCode = key };
+					}
+					else Fail("no key " + arg);
+					break;
+				case "type": TypeInto(arg); break;
+				case "select": Select(arg); break;
+				case "toggle": ToggleControl(arg); break;
+				case "wait":
+					mWaitText = arg;
+					mWaitFrames = 0;
+					break;
+				case "quit": quitRequested = true; break;
+				default: Fail("unknown command " + verb + " (click, key, type, select, toggle, wait, quit)"); break;
+			}
+		}
+
+		static void Fail(string message) => mOut.WriteLine("! " + message);
+
+		static bool Same(string a, string b) => string.Equals(a?.Trim(), b?.Trim(), StringComparison.OrdinalIgnoreCase);
+
+		static IEnumerable<T> Visible<T>() where T : Component =>
+			Scene.AllObjects().Where(go => go.activeInHierarchy).SelectMany(go => go.GetComponents<T>())
+				.Where(c => !(c is Behaviour b) || b.enabled);
+
+		/// <summary>The control's own text, else the first text beside it (a row's caption), as a person would read it.</summary>
+		static string LabelOf(Component c)
+		{
+			var own = FirstText(c.gameObject, true);
+			if (own != null || c.transform.parent == null) return own;
+			foreach (var sibling in c.transform.parent.children)
+			{
+				if (sibling == c.transform || sibling.GetComponent<Selectable>() != null) continue;
+				var text = FirstText(sibling.gameObject, false);
+				if (text != null) return text;
+			}
+			return null;
+		}
+
+		static string FirstText(GameObject go, bool intoControls)
+		{
+			if (!go.activeSelf) return null;
+			foreach (var c in go.components)
+			{
+				if (c is TMP_Text tmp && tmp.enabled && !(tmp is TextMeshPro)) return tmp.text;
+				if (c is Text text && text.enabled) return text.text;
+			}
+			foreach (var child in go.transform.children)
+			{
+				if (!intoControls && child.GetComponent<Selectable>() != null) continue;
+				var text = FirstText(child.gameObject, intoControls);
+				if (text != null) return text;
+			}
+			return null;
+		}
+
+		static T Pick<T>(IEnumerable<T> candidates, string arg, Func<T, string> label) where T : Component
+		{
+			var list = candidates.ToList();
+			return list.FirstOrDefault(c => Same(c.gameObject.name, arg) || Same(label(c), arg))
+			       ?? list.FirstOrDefault(c => (label(c) ?? "").IndexOf(arg, StringComparison.OrdinalIgnoreCase) >= 0);
+		}
+
+		static void Click(string arg)
+		{
+			var button = Pick(Visible<Button>(), arg, LabelOf);
+			if (button != null)
+			{
+				if (button.IsInteractable()) button.onClick.Invoke();
+				else Fail("button " + button.gameObject.name + " is disabled");
+				return;
+			}
+			var gui = Imgui.drawn.FirstOrDefault(c => c.kind == Imgui.Kind.Button && Same(c.text, arg))
+			          ?? Imgui.drawn.FirstOrDefault(c => c.kind == Imgui.Kind.Button && c.text.IndexOf(arg, StringComparison.OrdinalIgnoreCase) >= 0);
+			if (gui == null) Fail("no button " + arg);
+			else if (!gui.enabled) Fail("button " + gui.text + " is disabled");
+			else Imgui.pendingClick = gui.text;
+		}
+
+		static void TypeInto(string arg)
+		{
+			int space = arg.IndexOf(' ');
+			string field = space < 0 ? arg : arg.Substring(0, space);
+			string text = space < 0 ? "" : arg.Substring(space + 1);
+			var input = Visible<TMP_InputField>().FirstOrDefault(f => Same(f.gameObject.name, field));
+			if (input != null)
+			{
+				input.text = text;
+				input.onEndEdit.Invoke(text);
+				return;
+			}
+			var gui = Imgui.drawn.FirstOrDefault(c => c.kind == Imgui.Kind.Field && Same(c.name, field));
+			if (gui == null) Fail("no field " + field);
+			else
+			{
+				Imgui.pendingField = gui.name;
+				Imgui.pendingText = text;
+			}
+		}
+
+		static void Select(string arg)
+		{
+			int space = arg.LastIndexOf(' ');
+			string name = space < 0 ? arg : arg.Substring(0, space);
+			string choice = space < 0 ? "" : arg.Substring(space + 1);
+			var dropdown = Visible<TMP_Dropdown>().FirstOrDefault(d => Same(d.gameObject.name, name));
+			if (dropdown == null) { Fail("no dropdown " + name); return; }
+			if (!int.TryParse(choice, out int index) || index < 0 || index >= dropdown.options.Count)
+			{
+				Fail("no option " + choice + " in " + name);
+				return;
+			}
+			dropdown.value = index;
+		}
+
+		static void ToggleControl(string arg)
+		{
+			var toggle = Pick(Visible<Toggle>(), arg, LabelOf);
+			if (toggle != null)
+			{
+				if (toggle.IsInteractable()) toggle.isOn = !toggle.isOn;
+				else Fail("toggle " + toggle.gameObject.name + " is disabled");
+				return;
+			}
+			var gui = Imgui.drawn.FirstOrDefault(c => c.kind == Imgui.Kind.Toggle && Same(c.text, arg));
+			if (gui == null) Fail("no toggle " + arg);
+			else Imgui.pendingToggle = gui.text;
+		}
+
+		static string Quote(string s) => "\"" + (s ?? "").Replace("\n", "\\n") + "\"";
+
+		/// <summary>The visible uGUI controls in hierarchy order, then the IMGUI controls of this frame.</summary>
+		static string Compose()
+		{
+			var sb = new StringBuilder("==== screen ====\n");
+			foreach (var root in Scene.roots.ToArray()) ComposeUi(root, false, sb);
+			if (Imgui.drawn.Count > 0)
+			{
+				sb.Append("---- gui ----\n");
+				foreach (var c in Imgui.drawn)
+				{
+					switch (c.kind)
+					{
+						case Imgui.Kind.Label: sb.Append("[label] ").Append(Quote(c.text)); break;
+						case Imgui.Kind.Button: sb.Append("[button] ").Append(c.on ? "*" : "").Append(Quote(c.text)).Append(c.enabled ? "" : " (disabled)"); break;
+						case Imgui.Kind.Toggle: sb.Append("[toggle] ").Append(c.on ? "[x] " : "[ ] ").Append(Quote(c.text)); break;
+						case Imgui.Kind.Field: sb.Append("[field] ").Append(c.name).Append(" = ").Append(Quote(c.text)); break;
+					}
+					sb.Append('\n');
+				}
+			}
+			return sb.ToString().TrimEnd('\n');
+		}
+
+		/// <summary>A text is shown with its parent's name ("LocalStatPanel/CreditText"), since panels repeat names.</summary>
+		static string TextName(GameObject go) => go.transform.parent == null ? go.name : go.transform.parent.gameObject.name + "/" + go.name;
+
+		static void ComposeUi(GameObject go, bool insideControl, StringBuilder sb)
+		{
+			if (!go.activeSelf || go.destroyed) return;
+			string name = go.name;
+			bool control = false;
+			foreach (var c in go.components)
+			{
+				if (c is Behaviour b && !b.enabled) continue;
+				switch (c)
+				{
+					case Button button:
+						sb.Append("[button] ").Append(name).Append(' ').Append(Quote(LabelOf(button)))
+							.Append(button.interactable ? "" : " (disabled)").Append('\n');
+						control = true;
+						break;
+					case Toggle toggle:
+						sb.Append("[toggle] ").Append(name).Append(toggle.isOn ? " [x] " : " [ ] ").Append(Quote(LabelOf(toggle))).Append('\n');
+						control = true;
+						break;
+					case TMP_Dropdown dropdown:
+						sb.Append("[dropdown] ").Append(name).Append(" = ").Append(dropdown.value).Append(" of [")
+							.Append(string.Join(", ", dropdown.options.Select((o, i) => i + ":" + o.text))).Append("]\n");
+						control = true;
+						break;
+					case TMP_InputField input:
+						sb.Append("[input] ").Append(name).Append(" = ").Append(Quote(input.text)).Append('\n');
+						control = true;
+						break;
+					case TMP_Text tmp when !(tmp is TextMeshPro) && !insideControl && !string.IsNullOrEmpty(tmp.text):
+						sb.Append("[text] ").Append(TextName(go)).Append(": ").Append(Quote(tmp.text)).Append('\n');
+						break;
+					case Text text when !insideControl && !string.IsNullOrEmpty(text.text):
+						sb.Append("[text] ").Append(TextName(go)).Append(": ").Append(Quote(text.text)).Append('\n');
+						break;
+				}
+			}
+			foreach (var child in go.transform.children.ToArray()) ComposeUi(child.gameObject, insideControl || control, sb);
+		}
+	}
+}
