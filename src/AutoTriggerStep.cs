@@ -13,5 +13,9 @@ public enum AutoTriggerStep
 	RemoveCounters,
 	TakeTags,
 	RemoveTags,
-	Noninteractive
+	Noninteractive,
+	/// <summary>
+	/// Reported for an optional trigger, which is never resolved without asking.
+	/// </summary>
+	OptionalAbility
 }

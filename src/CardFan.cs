@@ -67,6 +67,8 @@ public class CardFan : MonoBehaviour
     {
         mImageCache = imageCache;
         var ids = new HashSet<int>(cards.Select(c => c.InstanceId));
+        // Free slots are counted by reference: a destroyed card also compares equal to null.
+        int reservedSlots = mSlots.Count(h => h is null);
         foreach (var handCard in mSlots.Where(h => h != null && !ids.Contains(h.CardInstance.InstanceId)))
         {
             Destroy(handCard.gameObject);
@@ -74,7 +76,6 @@ public class CardFan : MonoBehaviour
 
         var kept = mSlots.Where(h => h != null && ids.Contains(h.CardInstance.InstanceId))
             .ToDictionary(h => h.CardInstance.InstanceId);
-        int reservedSlots = mSlots.Count(h => h == null);
 
         mSlots = new List<HandCardObject>();
         foreach (var card in cards)
@@ -125,7 +126,7 @@ public class CardFan : MonoBehaviour
     /// </summary>
     public void FillReservedSlot(HandCardObject card)
     {
-        int index = mSlots.IndexOf(null);
+        int index = mSlots.FindIndex(h => h is null);
         if (index >= 0)
             mSlots[index] = card;
         else

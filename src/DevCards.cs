@@ -41,6 +41,7 @@ public static class DevCards
             Type = type,
             Side = side,
             Faction = faction,
+            LimitPerDeck = type == CardType.Identity ? 1 : 3,
             Text = "",
             RulesText = "",
             Set = "dev",

@@ -29,6 +29,7 @@ public static class SpoilerCards
             StrippedTitle = CardTitleUtils.GetStrippedTitle(title),
             Type = type,
             Faction = faction,
+            LimitPerDeck = 3,
             Cost = cost,
             Strength = strength,
             MemoryCost = memoryCost,

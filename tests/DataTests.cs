@@ -6,6 +6,10 @@ using Newtonsoft.Json.Linq;
 using QuickJSON;
 using Xunit;
 
+// QuickJSON parses through shared static state (JSONParser.sTokens), so two test classes building
+// a CardDatabase at once corrupt each other's parse; test classes run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>
 /// The card catalogue and deck files the program loads at start, read through CardDatabase,
 /// Deck.Parse and DeckRepository as EntryPoint and DeckManager use them.

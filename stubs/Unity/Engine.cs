@@ -13,12 +13,6 @@ namespace UnityEngine
 		internal bool started;
 
 		public Coroutine StartCoroutine(IEnumerator routine) => Coroutines.Start(this, routine);
-
-		public void StopCoroutine(Coroutine routine) => Coroutines.Stop(routine);
-
-		public void StopCoroutine(IEnumerator routine) => Coroutines.Stop(this, routine);
-
-		public void StopAllCoroutines() => Coroutines.StopAll(this);
 	}
 
 	public class YieldInstruction { }
@@ -26,7 +20,6 @@ namespace UnityEngine
 	public sealed class Coroutine : YieldInstruction
 	{
 		internal MonoBehaviour owner;
-		internal IEnumerator routine;
 		internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
 		internal object waitingOn;
 		internal float resumeAt;
@@ -39,8 +32,6 @@ namespace UnityEngine
 		internal readonly float seconds;
 		public WaitForSeconds(float seconds) { this.seconds = seconds; }
 	}
-
-	public sealed class WaitForEndOfFrame : YieldInstruction { }
 
 	public class AsyncOperation : YieldInstruction
 	{
@@ -55,21 +46,17 @@ namespace UnityEngine
 		[SerializeField] float m_OrthographicSize = 5f;
 		[SerializeField] Rect m_Rect = new Rect(0, 0, 1, 1);
 
-		/// <summary>The enabled camera tagged "MainCamera", else the first enabled camera.</summary>
+		/// <summary>The first enabled camera of the scene.</summary>
 		public static Camera main
 		{
 			get
 			{
-				Camera first = null;
 				foreach (var go in Scene.AllObjects())
 				{
-					if (!go.activeInHierarchy) continue;
-					var cam = go.GetComponent<Camera>();
-					if (cam == null || !cam.enabled) continue;
-					if (go.tag == "MainCamera") return cam;
-					first ??= cam;
+					var cam = go.activeInHierarchy ? go.GetComponent<Camera>() : null;
+					if (cam != null && cam.enabled) return cam;
 				}
-				return first;
+				return null;
 			}
 		}
 
@@ -130,7 +117,7 @@ namespace UnityEngine
 		public static void Log(object message) => Console.Error.WriteLine(message);
 		public static void LogWarning(object message) => Console.Error.WriteLine("Warning: " + message);
 		public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
-		public static void LogException(Exception exception) => Console.Error.WriteLine("Exception: " + exception);
+		internal static void LogException(Exception exception) => Console.Error.WriteLine("Exception: " + exception);
 	}
 
 	public static class Time
@@ -141,7 +128,6 @@ namespace UnityEngine
 
 		public static float time => mTime;
 		public static float deltaTime => mDeltaTime;
-		public static int frameCount => mFrameCount;
 	}
 
 	public enum KeyCode
@@ -157,20 +143,18 @@ namespace UnityEngine
 		Mouse0 = 323, Mouse1 = 324, Mouse2 = 325,
 	}
 
-	/// <summary>Keys pressed by the console hold for the frame they are pressed in.</summary>
+	/// <summary>Keys pressed by the console hold for the frame they are pressed in. The console has no
+	/// pointer: the mouse stays off the screen and its buttons are never pressed.</summary>
 	public static class Input
 	{
 		internal static readonly HashSet<KeyCode> keysDown = new HashSet<KeyCode>();
-		internal static readonly HashSet<int> mouseDown = new HashSet<int>();
-		internal static Vector3 mMousePosition = new Vector3(-1, -1, 0);
 
-		public static Vector3 mousePosition => mMousePosition;
+		public static Vector3 mousePosition => new Vector3(-1, -1, 0);
 		public static bool GetKey(KeyCode key) => keysDown.Contains(key);
 		public static bool GetKeyDown(KeyCode key) => keysDown.Contains(key);
 		public static bool GetKeyUp(KeyCode key) => keysDown.Contains(key);
-		public static bool GetMouseButton(int button) => mouseDown.Contains(button);
-		public static bool GetMouseButtonDown(int button) => mouseDown.Contains(button);
-		public static bool GetMouseButtonUp(int button) => mouseDown.Contains(button);
+		public static bool GetMouseButtonDown(int button) => false;
+		public static bool GetMouseButtonUp(int button) => false;
 	}
 
 	public static class Screen
@@ -250,7 +234,7 @@ namespace UnityEngine
 					{
 						var local = o + d * dist;
 						var point = t.TransformPoint(local + box.center);
-						hits.Add(new RaycastHit { mCollider = box, point = point, distance = (point - ray.origin).magnitude });
+						hits.Add(new RaycastHit { mCollider = box, distance = (point - ray.origin).magnitude });
 					}
 				}
 			}

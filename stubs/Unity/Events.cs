@@ -9,7 +9,6 @@ namespace UnityEngine.Events
 
 	public abstract class UnityEventBase
 	{
-		internal abstract int ListenerCount { get; }
 		public abstract void RemoveAllListeners();
 	}
 
@@ -17,9 +16,7 @@ namespace UnityEngine.Events
 	{
 		readonly List<UnityAction> mCalls = new List<UnityAction>();
 
-		internal override int ListenerCount => mCalls.Count;
 		public void AddListener(UnityAction call) => mCalls.Add(call);
-		public void RemoveListener(UnityAction call) => mCalls.Remove(call);
 		public override void RemoveAllListeners() => mCalls.Clear();
 
 		public void Invoke()
@@ -32,9 +29,7 @@ namespace UnityEngine.Events
 	{
 		readonly List<UnityAction<T0>> mCalls = new List<UnityAction<T0>>();
 
-		internal override int ListenerCount => mCalls.Count;
 		public void AddListener(UnityAction<T0> call) => mCalls.Add(call);
-		public void RemoveListener(UnityAction<T0> call) => mCalls.Remove(call);
 		public override void RemoveAllListeners() => mCalls.Clear();
 
 		public void Invoke(T0 arg0)

@@ -78,20 +78,29 @@ namespace UnityEngine
 
 		internal static bool Toggle(bool value, string text)
 		{
+			if (GUI.enabled && Matches(pendingToggle, text))
+			{
+				pendingToggle = null;
+				value = !value;
+			}
 			drawn.Add(new Control { kind = Kind.Toggle, text = text, on = value, enabled = GUI.enabled });
-			if (!GUI.enabled || !Matches(pendingToggle, text)) return value;
-			pendingToggle = null;
-			return !value;
+			return value;
 		}
 
 		internal static string TextField(string text)
 		{
-			var name = nextControlName ?? "field" + (++mFieldCount);
+			// Named by GUI.SetNextControlName, else by a one-word label just before it ("Name:"), else by its place.
+			mFieldCount++;
+			var before = drawn.Count > 0 && drawn[drawn.Count - 1].kind == Kind.Label ? drawn[drawn.Count - 1].text.Trim().TrimEnd(':') : "";
+			var name = nextControlName ?? (before.Length > 0 && !before.Contains(' ') ? before : "field" + mFieldCount);
 			nextControlName = null;
+			if (GUI.enabled && Matches(pendingField, name))
+			{
+				pendingField = null;
+				text = pendingText;
+			}
 			drawn.Add(new Control { kind = Kind.Field, text = text, name = name, enabled = GUI.enabled });
-			if (!GUI.enabled || !Matches(pendingField, name)) return text;
-			pendingField = null;
-			return pendingText;
+			return text;
 		}
 
 		internal static void Label(string text) => drawn.Add(new Control { kind = Kind.Label, text = text });

@@ -17,9 +17,9 @@ namespace UnityEngine.Networking
 		public override bool isDone => mRequest.isDone;
 	}
 
-	public class UnityWebRequest : IDisposable
+	public class UnityWebRequest
 	{
-		public enum Result { InProgress = 0, Success = 1, ConnectionError = 2, ProtocolError = 3, DataProcessingError = 4 }
+		public enum Result { InProgress = 0, Success = 1, ConnectionError = 2, ProtocolError = 3 }
 
 		static readonly HttpClient mClient = new HttpClient();
 
@@ -50,33 +50,23 @@ namespace UnityEngine.Networking
 		{
 			try
 			{
-				if (Uri.TryCreate(mUri, UriKind.Absolute, out var uri) && uri.IsFile || !mUri.Contains("://"))
-				{
-					downloadHandler.mText = await System.IO.File.ReadAllTextAsync(uri != null && uri.IsFile ? uri.LocalPath : mUri);
-					responseCode = 200;
-					result = Result.Success;
-				}
+				using var response = await mClient.GetAsync(mUri);
+				responseCode = (long)response.StatusCode;
+				downloadHandler.mText = await response.Content.ReadAsStringAsync();
+				if (response.IsSuccessStatusCode) result = Result.Success;
 				else
 				{
-					using var response = await mClient.GetAsync(mUri);
-					responseCode = (long)response.StatusCode;
-					downloadHandler.mText = await response.Content.ReadAsStringAsync();
-					if (response.IsSuccessStatusCode) result = Result.Success;
-					else
-					{
-						result = Result.ProtocolError;
-						error = "HTTP/1.1 " + responseCode + " " + response.ReasonPhrase;
-					}
+					result = Result.ProtocolError;
+					error = "HTTP/1.1 " + responseCode + " " + response.ReasonPhrase;
 				}
 			}
 			catch (Exception e)
 			{
-				result = e is System.IO.IOException ? Result.DataProcessingError : Result.ConnectionError;
+				result = Result.ConnectionError;
 				error = e.Message;
 			}
 			mDone = true;
 		}
 
-		public void Dispose() { }
 	}
 }

@@ -74,9 +74,6 @@ namespace UnityEngine
 		public Transform transform => mGameObject.transform;
 		public T GetComponent<T>() => mGameObject.GetComponent<T>();
 		public T GetComponentInChildren<T>() => mGameObject.GetComponentInChildren<T>();
-		public T GetComponentInChildren<T>(bool includeInactive) => mGameObject.GetComponentInChildren<T>(includeInactive);
-		public T[] GetComponentsInChildren<T>() => mGameObject.GetComponentsInChildren<T>();
-		public T[] GetComponentsInChildren<T>(bool includeInactive) => mGameObject.GetComponentsInChildren<T>(includeInactive);
 		public override string name { get => mGameObject.name; set => mGameObject.name = value; }
 	}
 
@@ -96,7 +93,7 @@ namespace UnityEngine
 			}
 		}
 
-		public bool isActiveAndEnabled => m_Enabled && gameObject.activeInHierarchy;
+		internal bool isActiveAndEnabled => m_Enabled && gameObject.activeInHierarchy;
 	}
 
 	public class GameObject : Object
@@ -105,8 +102,6 @@ namespace UnityEngine
 		internal bool inScene;
 		bool mActiveSelf = true;
 		Transform mTransform;
-
-		public GameObject() : this("New Game Object") { }
 
 		public GameObject(string name)
 		{
@@ -120,7 +115,6 @@ namespace UnityEngine
 
 		public Transform transform => mTransform;
 		public GameObject gameObject => this;
-		public string tag { get; set; } = "Untagged";
 		public bool activeSelf => mActiveSelf;
 
 		public bool activeInHierarchy
@@ -190,7 +184,7 @@ namespace UnityEngine
 			return default;
 		}
 
-		public T[] GetComponents<T>()
+		internal T[] GetComponents<T>()
 		{
 			var list = new List<T>();
 			foreach (var c in components)
@@ -198,41 +192,25 @@ namespace UnityEngine
 			return list.ToArray();
 		}
 
-		public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-
-		public T GetComponentInChildren<T>(bool includeInactive)
+		/// <summary>The first T on this object or an active child, depth first.</summary>
+		public T GetComponentInChildren<T>()
 		{
-			var all = GetComponentsInChildren<T>(includeInactive);
-			return all.Length > 0 ? all[0] : default;
+			if (!activeSelf) return default;
+			foreach (var c in components)
+				if (c is T t) return t;
+			foreach (var child in transform.children)
+			{
+				var found = child.gameObject.GetComponentInChildren<T>();
+				if (found != null) return found;
+			}
+			return default;
 		}
 
-		public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
-
-		public T[] GetComponentsInChildren<T>(bool includeInactive)
-		{
-			var list = new List<T>();
-			Collect(this, includeInactive, list);
-			return list.ToArray();
-		}
-
-		static void Collect<T>(GameObject go, bool includeInactive, List<T> list)
-		{
-			if (!includeInactive && !go.activeSelf) return;
-			foreach (var c in go.components)
-				if (c is T t) list.Add(t);
-			foreach (var child in go.transform.children) Collect(child.gameObject, includeInactive, list);
-		}
-
-		/// <summary>The active GameObject with this name (or path "A/B").</summary>
+		/// <summary>The first active GameObject with this name, in hierarchy order.</summary>
 		public static GameObject Find(string name)
 		{
 			foreach (var go in Scene.AllObjects())
-			{
-				if (!go.activeInHierarchy) continue;
-				if (go.name == name) return go;
-				if (name.Contains('/') && Scene.PathOf(go).EndsWith(name) &&
-				    (Scene.PathOf(go) == name || Scene.PathOf(go).EndsWith("/" + name))) return go;
-			}
+				if (go.activeInHierarchy && go.name == name) return go;
 			return null;
 		}
 	}
@@ -250,17 +228,6 @@ namespace UnityEngine
 		public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = value; }
 		public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
 
-		public Vector3 lossyScale
-		{
-			get
-			{
-				var s = m_LocalScale;
-				if (mParent == null) return s;
-				var p = mParent.lossyScale;
-				return new Vector3(s.x * p.x, s.y * p.y, s.z * p.z);
-			}
-		}
-
 		public Quaternion rotation
 		{
 			get => mParent == null ? m_LocalRotation : mParent.rotation * m_LocalRotation;
@@ -273,17 +240,11 @@ namespace UnityEngine
 			set => m_LocalPosition = mParent == null ? value : mParent.InverseTransformPoint(value);
 		}
 
-		public Vector3 eulerAngles
-		{
-			get => rotation.eulerAngles;
-			set => rotation = Quaternion.Euler(value);
-		}
+		internal Vector3 forward => rotation * Vector3.forward;
+		internal Vector3 up => rotation * Vector3.up;
+		internal Vector3 right => rotation * Vector3.right;
 
-		public Vector3 forward => rotation * Vector3.forward;
-		public Vector3 up => rotation * Vector3.up;
-		public Vector3 right => rotation * Vector3.right;
-
-		public Vector3 TransformPoint(Vector3 p)
+		internal Vector3 TransformPoint(Vector3 p)
 		{
 			var s = m_LocalScale;
 			var local = m_LocalRotation * new Vector3(p.x * s.x, p.y * s.y, p.z * s.z) + m_LocalPosition;
@@ -304,9 +265,6 @@ namespace UnityEngine
 			set => SetParent(value, true);
 		}
 
-		public Transform root => mParent == null ? this : mParent.root;
-		public int childCount => children.Count;
-		public Transform GetChild(int index) => children[index];
 
 		public void SetParent(Transform parent) => SetParent(parent, true);
 

@@ -35,12 +35,9 @@ namespace UnityEngine
 		static string mLastPrinted;
 		static string mWaitText;
 		static int mWaitFrames;
-		static readonly List<(string name, string label, Button button)> mButtons = new List<(string, string, Button)>();
 
 		/// <summary>What the screen shows after the last frame.</summary>
 		public static string Screen { get; private set; } = "";
-
-		public static bool QuitRequested => quitRequested;
 
 		/// <summary>Builds scene <paramref name="index"/> through the host's builder, then wakes its active objects.
 		/// The builder is kept for SceneManager.LoadScene.</summary>
@@ -105,15 +102,14 @@ namespace UnityEngine
 
 			while (!quitRequested)
 			{
+				Frame();
+				var sleep = FrameSeconds - (mClock.Elapsed.TotalSeconds - mLastFrameAt);
+				if (sleep > 0) Thread.Sleep(TimeSpan.FromSeconds(sleep));
 				if (mWaitText == null && lines.TryTake(out var line))
 				{
 					if (line == null) quitRequested = true;
 					else Do(line);
 				}
-				if (quitRequested) break;
-				Frame();
-				var sleep = FrameSeconds - (mClock.Elapsed.TotalSeconds - mLastFrameAt);
-				if (sleep > 0) Thread.Sleep(TimeSpan.FromSeconds(sleep));
 			}
 		}
 
@@ -129,7 +125,7 @@ namespace UnityEngine
 			return false;
 		}
 
-		/// <summary>One frame: Start, Update, coroutines, LateUpdate, OnGUI, end-of-frame coroutines, then the screen.</summary>
+		/// <summary>One frame: Start, Update, coroutines, OnGUI, then the screen.</summary>
 		public static void Frame()
 		{
 			if (!mClock.IsRunning) mClock.Start();
@@ -146,14 +142,12 @@ namespace UnityEngine
 				if (Lifecycle.Call(mb, "Start") is IEnumerator routine) mb.StartCoroutine(routine);
 			}
 			CallAll("Update");
-			Coroutines.Resume(false);
-			CallAll("LateUpdate");
+			Coroutines.Resume();
 
 			Imgui.BeginFrame();
 			CallAll("OnGUI");
 			Event.current = new Event();
 			Imgui.EndFrame();
-			Coroutines.Resume(true);
 
 			Screen = Compose();
 			if (Screen != mLastPrinted)
@@ -256,6 +250,19 @@ namespace UnityEngine
 			return null;
 		}
 
+		static IEnumerable<string> Texts(GameObject go)
+		{
+			if (!go.activeSelf) yield break;
+			foreach (var c in go.components)
+			{
+				if (c is TMP_Text tmp && tmp.enabled && !(tmp is TextMeshPro) && tmp.text.Length > 0) yield return tmp.text;
+				if (c is Text text && text.enabled && text.text.Length > 0) yield return text.text;
+			}
+			foreach (var child in go.transform.children)
+				foreach (var t in Texts(child.gameObject))
+					yield return t;
+		}
+
 		static string FirstText(GameObject go, bool intoControls)
 		{
 			if (!go.activeSelf) return null;
@@ -273,11 +280,13 @@ namespace UnityEngine
 			return null;
 		}
 
+		/// <summary>The control named or labelled <paramref name="arg"/> (else the one whose label contains it). uGUI draws
+		/// later controls over earlier ones, so of several matches the last, topmost one is taken, e.g. an open dialog's.</summary>
 		static T Pick<T>(IEnumerable<T> candidates, string arg, Func<T, string> label) where T : Component
 		{
 			var list = candidates.ToList();
-			return list.FirstOrDefault(c => Same(c.gameObject.name, arg) || Same(label(c), arg))
-			       ?? list.FirstOrDefault(c => (label(c) ?? "").IndexOf(arg, StringComparison.OrdinalIgnoreCase) >= 0);
+			return list.LastOrDefault(c => Same(c.gameObject.name, arg) || Same(label(c), arg))
+			       ?? list.LastOrDefault(c => (label(c) ?? "").IndexOf(arg, StringComparison.OrdinalIgnoreCase) >= 0);
 		}
 
 		static void Click(string arg)
@@ -305,7 +314,6 @@ namespace UnityEngine
 			if (input != null)
 			{
 				input.text = text;
-				input.onEndEdit.Invoke(text);
 				return;
 			}
 			var gui = Imgui.drawn.FirstOrDefault(c => c.kind == Imgui.Kind.Field && Same(c.name, field));
@@ -386,7 +394,10 @@ namespace UnityEngine
 				{
 					case Button button:
 						sb.Append("[button] ").Append(name).Append(' ').Append(Quote(LabelOf(button)))
-							.Append(button.interactable ? "" : " (disabled)").Append('\n');
+							.Append(button.interactable ? "" : " (disabled)");
+						// Further texts on the button, such as a mark over a tile.
+						foreach (var extra in Texts(go).Skip(1)) sb.Append(" [").Append(extra).Append(']');
+						sb.Append('\n');
 						control = true;
 						break;
 					case Toggle toggle:

@@ -16,26 +16,26 @@ namespace UnityEngine
 		/// <summary>While set, new GameObjects are assets (prefabs), outside the scene.</summary>
 		internal static bool creatingAssets;
 
-		internal static IEnumerable<GameObject> Walk(GameObject go)
-		{
-			yield return go;
-			foreach (var child in go.transform.children.ToArray())
-				foreach (var g in Walk(child.gameObject))
-					yield return g;
-		}
-
-		internal static List<GameObject> AllObjects()
+		/// <summary>The object and everything below it, depth first.</summary>
+		internal static List<GameObject> Walk(GameObject go)
 		{
 			var list = new List<GameObject>();
-			foreach (var root in roots.ToArray())
-				list.AddRange(Walk(root));
+			Add(go, list);
 			return list;
 		}
 
-		internal static string PathOf(GameObject go)
+		static void Add(GameObject go, List<GameObject> list)
 		{
-			var parent = go.transform.parent;
-			return parent == null ? go.name : PathOf(parent.gameObject) + "/" + go.name;
+			list.Add(go);
+			foreach (var child in go.transform.children) Add(child.gameObject, list);
+		}
+
+		/// <summary>Every object of the scene in hierarchy order.</summary>
+		internal static List<GameObject> AllObjects()
+		{
+			var list = new List<GameObject>();
+			foreach (var root in roots) Add(root, list);
+			return list;
 		}
 
 		/// <summary>Active, enabled MonoBehaviours in hierarchy order.</summary>
@@ -141,7 +141,7 @@ namespace UnityEngine
 
 		internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
 		{
-			var co = new Coroutine { owner = owner, routine = routine };
+			var co = new Coroutine { owner = owner };
 			co.stack.Push(routine);
 			mRunning.Add(co);
 			Step(co);
@@ -155,12 +155,6 @@ namespace UnityEngine
 			mRunning.Remove(co);
 		}
 
-		internal static void Stop(MonoBehaviour owner, IEnumerator routine)
-		{
-			foreach (var co in mRunning.ToArray())
-				if (co.owner == owner && co.routine == routine) Stop(co);
-		}
-
 		internal static void StopAll(MonoBehaviour owner)
 		{
 			if ((object)owner == null) return;
@@ -170,25 +164,19 @@ namespace UnityEngine
 
 		internal static void Clear() => mRunning.Clear();
 
-		/// <summary>Resumes the coroutines whose wait is over; endOfFrame resumes those waiting for WaitForEndOfFrame.</summary>
-		internal static void Resume(bool endOfFrame)
+		/// <summary>Resumes the coroutines whose wait is over.</summary>
+		internal static void Resume()
 		{
 			foreach (var co in mRunning.ToArray())
-			{
-				if (co.done) continue;
-				if (co.waitingOn is WaitForEndOfFrame != endOfFrame) continue;
-				if (!Ready(co)) continue;
-				Step(co);
-			}
+				if (!co.done && Ready(co)) Step(co);
 		}
 
 		static bool Ready(Coroutine co)
 		{
 			switch (co.waitingOn)
 			{
-				case null: return Time.frameCount > co.yieldedFrame;
+				case null: return Time.mFrameCount > co.yieldedFrame;
 				case WaitForSeconds _: return Time.time >= co.resumeAt;
-				case WaitForEndOfFrame _: return true;
 				case Coroutine other: return other.done;
 				case AsyncOperation op: return op.isDone;
 				default: return true;
@@ -224,7 +212,7 @@ namespace UnityEngine
 					continue;
 				}
 				co.waitingOn = y;
-				co.yieldedFrame = Time.frameCount;
+				co.yieldedFrame = Time.mFrameCount;
 				if (y is WaitForSeconds w) co.resumeAt = Time.time + w.seconds;
 				return;
 			}
@@ -264,7 +252,6 @@ namespace UnityEngine
 		static GameObject CloneTree(GameObject original, Dictionary<Object, Object> map)
 		{
 			var copy = new GameObject(original.name);
-			copy.tag = original.tag;
 			map[original] = copy;
 			foreach (var c in original.components)
 				map[c] = c is Transform ? copy.transform : copy.AddComponent(c.GetType());

@@ -30,7 +30,6 @@ namespace TMPro
 		{
 			[SerializeField] string m_Text;
 			public OptionData() { }
-			public OptionData(string text) { m_Text = text; }
 			public string text { get => m_Text; set => m_Text = value; }
 		}
 
@@ -59,26 +58,8 @@ namespace TMPro
 
 	public class TMP_InputField : Selectable
 	{
-		public class OnChangeEvent : UnityEvent<string> { }
-		public class SubmitEvent : UnityEvent<string> { }
-
 		[SerializeField] string m_Text = "";
-		OnChangeEvent m_OnValueChanged = new OnChangeEvent();
-		SubmitEvent m_OnEndEdit = new SubmitEvent();
 
-		public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-		public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
-
-		public string text
-		{
-			get => m_Text;
-			set
-			{
-				value ??= "";
-				if (m_Text == value) return;
-				m_Text = value;
-				m_OnValueChanged.Invoke(value);
-			}
-		}
+		public string text { get => m_Text; set => m_Text = value ?? ""; }
 	}
 }

@@ -16,17 +16,7 @@ namespace UnityEngine.UI
 
 	public abstract class MaskableGraphic : Graphic { }
 
-	public class Image : MaskableGraphic
-	{
-		[SerializeField] float m_FillAmount = 1;
-		public float fillAmount { get => m_FillAmount; set => m_FillAmount = Mathf.Clamp01(value); }
-	}
-
-	public class RawImage : MaskableGraphic
-	{
-		[SerializeField] Texture m_Texture;
-		public Texture texture { get => m_Texture; set => m_Texture = value; }
-	}
+	public class Image : MaskableGraphic { }
 
 	public class Text : MaskableGraphic
 	{
@@ -77,8 +67,6 @@ namespace UnityEngine.UI
 				onValueChanged.Invoke(value);
 			}
 		}
-
-		public void SetIsOnWithoutNotify(bool value) => m_IsOn = value;
 	}
 
 	public class ScrollRect : MonoBehaviour
@@ -87,7 +75,6 @@ namespace UnityEngine.UI
 
 		public Vector2 normalizedPosition { get => m_NormalizedPosition; set => m_NormalizedPosition = value; }
 		public float verticalNormalizedPosition { get => m_NormalizedPosition.y; set => m_NormalizedPosition.y = value; }
-		public float horizontalNormalizedPosition { get => m_NormalizedPosition.x; set => m_NormalizedPosition.x = value; }
 	}
 
 	public class Scrollbar : Selectable

@@ -39,6 +39,12 @@ namespace Netrunner.Ai
         }
 
 
+        /// <summary>
+        /// Upper bound on the iterations of every search, so a caller can trade play strength for
+        /// thinking time.
+        /// </summary>
+        public static int MaxIterationsLimit = int.MaxValue;
+
         private readonly PlayerSide mPlayer;
         private readonly int mMaxIterations;
         private readonly int mMaxDepth;
@@ -79,7 +85,7 @@ namespace Netrunner.Ai
 
             
             mPlayer = player;
-            mMaxIterations = maxIterations;
+            mMaxIterations = Math.Min(maxIterations, MaxIterationsLimit);
             mMaxDepth = maxDepth;
             mCardDatabase = db;
             mCardStrategyHints = strategyHints;

@@ -113,6 +113,8 @@ namespace Netrunner.Engine {
       // Trigger parameters may be null, for instance when the ability was activated rather than
       // triggered.
       ret.TriggerParameters = this.TriggerParameters?.Convert(context);
+      ret.ResolutionHistory = this.ResolutionHistory.Convert(context);
+      ret.mGenericResolutionData = this.mGenericResolutionData.ToDictionary(kvp => kvp.Key, kvp => context.GetStoredData(kvp.Value));
 			return ret;
 		}
 

@@ -13,7 +13,8 @@ namespace Netrunner.Engine
     public static class CardDefinitionUtilities
     {
         /// <summary>
-        /// Name under which the subroutines chosen for breaking are stored.
+        /// Names under which the subroutines chosen to break and the HQ cards chosen for a
+        /// sabotage are stored in the invocation data.
         /// </summary>
         public const string SubroutineChoiceName = "Subroutine";
         public const string SabotageChoiceName = "Sabotage";
@@ -207,6 +208,17 @@ namespace Netrunner.Engine
             return data =>
             {
                 CardInstance ice = data.GameState.EncounteredIce;
+                if (ice == null)
+                {
+                    // Asked outside an encounter (e.g. when legality checks look at the choice):
+                    // there is nothing to break.
+                    return new SelectSubroutinesRequest()
+                    {
+                        DecidingPlayer = PlayerSide.Runner,
+                        Cards = new List<int>(),
+                        OptionsPerCard = new List<List<int>>(),
+                    };
+                }
                 List<Ability> subroutines = ice.GetFinalSubroutines();
                 List<bool> broken = data.TimingEngine.GetBrokenSubroutines();
                 List<int> options = GetBreakableSubroutineIndices(data);

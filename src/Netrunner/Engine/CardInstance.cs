@@ -96,10 +96,9 @@ namespace Netrunner.Engine
             convert.VariableSubroutines = VariableSubroutines.ToList();
             convert.AddedSubroutines = AddedSubroutines.ToList();
 
-            // Stored cards are remapped to the copies; other data is kept as it is.
             convert.mLocalStorage = mLocalStorage.ToDictionary(kvp => kvp.Key, kvp => new LocalStorageEntry
             {
-                Data = kvp.Value.Data is CardInstance storedCard ? context.GetCardInstance(storedCard) : kvp.Value.Data,
+                Data = context.GetStoredData(kvp.Value.Data),
                 Duration = kvp.Value.Duration
             });
 

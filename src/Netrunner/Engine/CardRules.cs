@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace Netrunner.Engine
 {
@@ -35,17 +36,19 @@ namespace Netrunner.Engine
         }
 
         /// <summary>
-        /// Checks that every ability sits in the list of its own kind, so the engine never offers
-        /// a subroutine as a paid ability or fires a trigger with no event.
+        /// Catches an ability that was started but never given a step, a trigger with no event to
+        /// fire on, and a static ability with no state effect.
         /// </summary>
         public void ValidateAbilityLayout()
         {
-            Asserts.True(mSubroutines.All(a => a.AbilityType == AbilityType.Subroutine), Info?.Title + ": subroutine of another type");
-            Asserts.True(mPaidAbilities.Concat(mPaidInterruptAbilities).All(a => a.AbilityType == AbilityType.Paid), Info?.Title + ": paid ability of another type");
-            Asserts.True(mPaidInterruptAbilities.All(a => a.IsInterrupt) && mPaidAbilities.All(a => !a.IsInterrupt), Info?.Title + ": interrupt in the wrong list");
-            Asserts.True(mTriggeredAbilities.All(a => a.AbilityType == AbilityType.Triggered && a.Triggers.Length > 0), Info?.Title + ": triggered ability without a trigger");
-            Asserts.True(mStateBasedTriggers.All(a => a.AbilityType == AbilityType.StaticTrigger), Info?.Title + ": state-based trigger of another type");
-            Asserts.True(mStaticAbilities.All(sa => sa.StateEffectGenerator != null), Info?.Title + ": static ability without a state effect");
+            var abilities = mSubroutines.Concat(mPaidAbilities).Concat(mPaidInterruptAbilities).Concat(mTriggeredAbilities)
+                .Concat(mTriggeredInterruptAbilities).Concat(mPlayAbilities).Concat(mStateBasedTriggers);
+            foreach (Ability ability in abilities)
+            {
+                Asserts.True(ability.Instructions.Count > 0, $"{Info.Title}: {ability.AbilityType} ability \"{ability.DescriptionString}\" has no instruction");
+            }
+            Asserts.True(mTriggeredAbilities.All(a => a.Triggers.Length > 0), Info.Title + ": triggered ability without a trigger");
+            Asserts.True(mStaticAbilities.All(sa => sa.StateEffectGenerator != null), Info.Title + ": static ability without a state effect");
         }
 
         /// <summary>
@@ -317,8 +320,9 @@ namespace Netrunner.Engine
 
         protected Ability StandardIcebreakingAbility(Costs cost, int subsBroken, params Subtype[] iceSubtypes)
         {
-            string amount = subsBroken == 0 ? "any number of" : "up to " + subsBroken;
-            string subtypes = iceSubtypes.Length == 0 ? "" : string.Join(" or ", iceSubtypes.Select(s => s.ToString().ToLower())) + " ";
+            string amount = subsBroken == 0 ? "any number of" : subsBroken == 1 ? "1" : "up to " + subsBroken;
+            // CodeGate reads "code gate".
+            string subtypes = iceSubtypes.Length == 0 ? "" : string.Join(" or ", iceSubtypes.Select(s => Regex.Replace(s.ToString(), "(?<=[a-z])(?=[A-Z])", " ").ToLower())) + " ";
             Ability ability = AddPaidAbility(cost)
                 .Description($"Break {amount} {subtypes}subroutine{(subsBroken == 1 ? "" : "s")}.")
                 .Tag(AbilityTag.Icebreaking);

@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 
 namespace Netrunner.Engine
 {
@@ -132,6 +134,75 @@ namespace Netrunner.Engine
             if (mConverted.TryGetValue(source, out converted))
                 return (AbilityInvocationData)converted;
             return source.Convert(this);
+        }
+
+        /// <summary>
+        /// Data a card or an ability stored for later: cards and servers are remapped to their
+        /// copies, card lists are copied, anything else is kept as it is.
+        /// </summary>
+        public object GetStoredData(object data)
+        {
+            switch (data)
+            {
+                case CardInstance card:
+                    return GetCardInstance(card);
+                case List<CardInstance> cards:
+                    return GetCardInstanceList(cards);
+                case Server server:
+                    return GetServer(server);
+                default:
+                    return data;
+            }
+        }
+
+        private static Dictionary<Type, FieldInfo[]> sRecordFields = new Dictionary<Type, FieldInfo[]>();
+
+        /// <summary>
+        /// Remaps every reference a copied historical record holds into the converted state:
+        /// cards, card lists, servers, state machines, effects, activations and actions.
+        /// </summary>
+        public void Convert(HistoricalRecord record)
+        {
+            FieldInfo[] fields;
+            lock (sRecordFields)
+            {
+                if (!sRecordFields.TryGetValue(record.GetType(), out fields))
+                {
+                    fields = record.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance);
+                    sRecordFields[record.GetType()] = fields;
+                }
+            }
+
+            foreach (FieldInfo field in fields)
+            {
+                switch (field.GetValue(record))
+                {
+                    case CardInstance card:
+                        field.SetValue(record, GetCardInstance(card));
+                        break;
+                    case List<CardInstance> cards:
+                        field.SetValue(record, GetCardInstanceList(cards));
+                        break;
+                    case Server server:
+                        field.SetValue(record, GetServer(server));
+                        break;
+                    case RulesStateMachine stateMachine:
+                        field.SetValue(record, GetRulesStateMachine(stateMachine));
+                        break;
+                    case RulesEffect effect:
+                        field.SetValue(record, GetRulesEffect(effect));
+                        break;
+                    case List<RulesEffect> effects:
+                        field.SetValue(record, effects.Select(GetRulesEffect).ToList());
+                        break;
+                    case AbilityActivation activation:
+                        field.SetValue(record, GetAbilityActivation(activation));
+                        break;
+                    case AvailableAction action:
+                        field.SetValue(record, action.Convert(this));
+                        break;
+                }
+            }
         }
 
         public void AddRulesStateMachine(RulesStateMachine source, RulesStateMachine converted)

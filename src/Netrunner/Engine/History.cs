@@ -13,17 +13,16 @@ namespace Netrunner.Engine
         /// </summary>
         public HistoricalRecord Convert(ConversionContext context)
         {
-            // MemberwiseClone copies every field by reference, so card, server and effect
-            // references still point into the old game state until PostConvert replaces them.
+            // MemberwiseClone copies every field by reference; the context then remaps the card,
+            // server and effect references into the converted state.
             var converted = (HistoricalRecord) MemberwiseClone();
+            context.Convert(converted);
             PostConvert(converted, context);
             return converted;
         }
 
         /// <summary>
-        /// Subclasses override this to remap references into the converted state; the base does
-        /// nothing, so a record type without an override keeps its original references after
-        /// conversion.
+        /// Subclasses override this to remap references into the converted state.
         /// </summary>
         protected virtual void PostConvert(HistoricalRecord converted, ConversionContext context) {}
     }
@@ -42,14 +41,12 @@ namespace Netrunner.Engine
         }
 
         /// <summary>
-        /// Builds a new log bound to the same game state object and converts each record in order,
+        /// Builds a new log bound to the context's game state and converts each record in order,
         /// so record order and timestamps match the source log.
         /// </summary>
         public History Convert(ConversionContext context)
         {
-            // The replacement keeps this instance's game state rather than one taken from the
-            // context, so later records added to the copy draw timestamps from that game state.
-            var replacement = new History(mGameState);
+            var replacement = new History(context.GameState);
 
             foreach (var record in mRecords)
             {

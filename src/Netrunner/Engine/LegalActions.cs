@@ -950,7 +950,7 @@ namespace Netrunner.Engine
 			            Type = PlayerActionType.SelectTrigger,
 			            Card1 = trigger.Data.SourceCard,
 			            PendingTrigger = trigger,
-			            AutoTriggerStep = trigger.Ability.AutoTriggerStep
+			            AutoTriggerStep = trigger.Optional ? AutoTriggerStep.OptionalAbility : trigger.Ability.AutoTriggerStep
 		            };
 
 		            AddAvailableAction(availableAction);

@@ -100,7 +100,7 @@ namespace Netrunner.Protocol
         public override bool IsSatisfiedBy(DecisionResponse baseResponse, GameSession gameSession)
         {
             var response = baseResponse as JackOutOrContinueDecisionResponse;
-            var shouldBeTrue = response == null || response.Choice != JackOutDecision.JackOut || CanJackOut;
+            var shouldBeTrue = response != null && (response.Choice != JackOutDecision.JackOut || CanJackOut);
 
             return shouldBeTrue;
         }
