@@ -1,11 +1,9 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using Netrunner.Client;
-using Shapes;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -135,6 +133,11 @@ public class SceneBuilder
 		Caption(Get<GameObject>(actionPanel, "mDangerIcon"), "Danger");
 		Caption(Get<GameObject>(actionPanel, "mWarningIcon"), "Warning");
 		Caption(Get<GameObject>(actionPanel, "mDoneIcon"), "Only choice");
+		// Nothing is offered until the first request arrives.
+		foreach (var panel in new[] { "mBasicActionPanel", "mJackOutContinuePanel", "mPassPanel", "mActionListPanel" })
+			Get<RectTransform>(actionPanel, panel).gameObject.SetActive(false);
+		foreach (var icon in new[] { "mDangerIcon", "mWarningIcon", "mDoneIcon" })
+			Get<GameObject>(actionPanel, icon).SetActive(false);
 
 		Set(EntryPoint, "StartupMode", mMode);
 		Set(EntryPoint, "mCorpDeckName", mCorpDeckName);

@@ -386,6 +386,9 @@ namespace Netrunner.Ai
         /// </summary>
         public double HeuristicValueOfInstallRecurring;
         public int FreeMUs;
+        /// <summary>
+        /// Whether a rezzed Corp card of the Troll line is in play.
+        /// </summary>
         public bool TrollTimelineIsActive;
 
         public HintRunnerSummary(CGameState gameState)

@@ -148,19 +148,24 @@ namespace Netrunner.Engine
         }
 
         /// <summary>
-        /// The priority player's triggers, less the optional ones whose first step is a cost of
-        /// their own that the player cannot pay: choosing such a trigger means paying that cost.
+        /// The priority player's triggers, less the optional ones that cannot be used now: those
+        /// that would not change the game state, and those whose first step is a cost of their
+        /// own that the player cannot pay (choosing such a trigger means paying that cost).
         /// </summary>
         public List<AbilityActivation> GetActivatableInstancesForPriorityPlayer()
         {
             PlayerSide priorityPlayer = GetPriorityPlayer();
-            return mInstances.Where(instance => instance.Controller == priorityPlayer && CanPayOwnFirstCost(instance)).ToList();
+            return mInstances.Where(instance => instance.Controller == priorityPlayer && IsActivatable(instance)).ToList();
         }
 
-        private static bool CanPayOwnFirstCost(AbilityActivation instance)
+        private static bool IsActivatable(AbilityActivation instance)
         {
-            NestedCostNode firstCost = instance.Ability?.Instructions.FirstOrDefault()?.NestedCost;
-            if (!instance.Optional || firstCost == null || firstCost.IsMandatory)
+            if (!instance.Optional)
+                return true;
+            if (!instance.Ability.MeetsHalfAssedNCIGSConditions(instance.Data))
+                return false;
+            NestedCostNode firstCost = instance.Ability.Instructions.FirstOrDefault()?.NestedCost;
+            if (firstCost == null || firstCost.IsMandatory)
                 return true;
             NestedCost cost = firstCost.NestedCostGenerator(instance.Data);
             return cost.Side != instance.Controller ||
