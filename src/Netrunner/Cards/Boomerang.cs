@@ -20,7 +20,7 @@ namespace Netrunner.Cards
                     .Description(
                         "Break up to 2 subroutines. When this run ends, if it is successful, you may shuffle a copy of Boomerang from your heap into your stack.")
                     .AbilityCondition(
-                        data => data.GameState.EncounteredIce == data.SourceCard.RetrieveLocalData<CardInstance>("marked_ice"))
+                        data => data.SourceCard.HasLocalData("marked_ice") && data.GameState.EncounteredIce == data.SourceCard.RetrieveLocalData<CardInstance>("marked_ice"))
                     .Tag(AbilityTag.Icebreaking), 2).Instruction().RegisterDelayedTrigger(RulesScope.Run,
                 () => CreateDelayedTrigger(EventTrigger.OnRunEnded, TriggerPersistence.FireOnce)
                     .TriggerCondition(dtData => dtData.TriggerParameters.SubjectRun.SuccessState == RunSuccessState.Successful)

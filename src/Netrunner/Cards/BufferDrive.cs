@@ -49,8 +49,8 @@ namespace Netrunner.Cards
         {
             bool isFirstTime = data.GameState.TurnHistory.Any<TrashRecord>(tr => tr.TrashedCard.LastZone == CardInstanceZoneType.Grip || tr.TrashedCard.LastZone == CardInstanceZoneType.Stack) == false;
             
-            bool oneOrMoreFromStackOrGrip = data.TriggerParameters.OriginalCardList.Any(c => c.LastZone == CardInstanceZoneType.Grip)
-                           || data.TriggerParameters.OriginalCardList.Any(c => c.LastZone == CardInstanceZoneType.Stack);
+            bool oneOrMoreFromStackOrGrip = data.TriggerParameters.OriginalCardList.Any(c => c.Zone == CardInstanceZoneType.Grip)
+                           || data.TriggerParameters.OriginalCardList.Any(c => c.Zone == CardInstanceZoneType.Stack);
 
             return isFirstTime && oneOrMoreFromStackOrGrip;
         }

@@ -27,7 +27,7 @@ namespace Netrunner.Cards
                         ChoosingPlayer = PlayerSide.Runner,
                         Min = 3,
                         Max = 3,
-                        ValidTargets = data.Retrieve<List<CardInstance>>("set_aside_cards").FindAll(ci => ci.Zone == CardInstanceZoneType.SetAside),
+                        ValidTargets = data.Retrieve<List<CardInstance>>("set_aside_cards").ConvertAll(ci => ci.NewVersion ?? ci).FindAll(ci => ci.Zone == CardInstanceZoneType.SetAside),
                     };
                 })
                 .Effects(data =>
@@ -35,14 +35,14 @@ namespace Netrunner.Cards
                     return new RulesEffect[]
                     {
                         new ShuffleCardsIntoZoneEffect(data.GetTargetList(), CardInstanceZoneType.Stack),
-                        MoveCardsEffect.CreateRemoveFromGame(data.Retrieve<List<CardInstance>>("set_aside_cards").FindAll(ci => ci.Zone == CardInstanceZoneType.SetAside)),
+                        MoveCardsEffect.CreateRemoveFromGame(data.Retrieve<List<CardInstance>>("set_aside_cards").ConvertAll(ci => ci.NewVersion ?? ci).FindAll(ci => ci.Zone == CardInstanceZoneType.SetAside && !data.GetTargetList().Contains(ci))),
                     };
                 });
 
             AvailableAction[] GachaponRTA(AbilityInvocationData data)
             {
                 // PassPriority is always appended so the runner may install nothing.
-                return data.Retrieve<List<CardInstance>>("set_aside_cards").Where(ci => ci.IsProgram || ci.IsVirtualResource)
+                return data.Retrieve<List<CardInstance>>("set_aside_cards").ConvertAll(ci => ci.NewVersion ?? ci).Where(ci => ci.IsProgram || ci.IsVirtualResource)
                     .Select(ci => new AvailableAction() { Type = PlayerActionType.InstallRunner, Card1 = ci, CreditCostModifier = -2 })
                     .Append(new AvailableAction() { Type = PlayerActionType.PassPriority }).ToArray();
             }
