@@ -1,9 +1,11 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using Netrunner.Client;
+using Newtonsoft.Json;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -53,12 +55,17 @@ public class SceneBuilder
 	readonly string mRunnerDeckName = "";
 	readonly string mServerAddress;
 	readonly int mServerPort;
+	readonly string mReplayName = "";
+	readonly string mRecordName = "";
+	readonly TestGeneratorSettings mTestSettings = new TestGeneratorSettings();
 	bool mAssetsBuilt;
 	HandCardObject mHandCardPrefab;
 
 	public EntryPoint EntryPoint { get; private set; }
 
-	/// <summary>Reads --mode StartupMode, --corp deck name, --runner deck name, --server address, --port number.</summary>
+	/// <summary>Reads --mode StartupMode, --corp deck name, --runner deck name, --server address, --port number,
+	/// --replay file of a recorded game to play back, --record file the last game's recording is written to at quit, --test-mode true|false, --test-corp and --test-runner deck
+	/// text (one card name per line) for the test generator settings.</summary>
 	public SceneBuilder(params string[] args)
 	{
 		for (int i = 0; i + 1 < args.Length; i += 2)
@@ -71,9 +78,20 @@ public class SceneBuilder
 				case "--runner": mRunnerDeckName = value; break;
 				case "--server": mServerAddress = value; break;
 				case "--port": mServerPort = int.Parse(value); break;
-				default: throw new ArgumentException("Unknown argument " + args[i] + " (--mode, --corp, --runner, --server, --port)");
+				case "--replay": mReplayName = value; break;
+				case "--record": mRecordName = value; break;
+				case "--test-mode": mTestSettings.EnableTestMode = bool.Parse(value); break;
+				case "--test-corp": mTestSettings.CorpDeck = value; break;
+				case "--test-runner": mTestSettings.RunnerDeck = value; break;
+				default: throw new ArgumentException("Unknown argument " + args[i] + " (--mode, --corp, --runner, --server, --port, --replay, --record, --test-mode, --test-corp, --test-runner)");
 			}
 		}
+	}
+
+	/// <summary>Writes the recording of the scene's last game to the --record file, as --replay reads it.</summary>
+	public void SaveRecording()
+	{
+		if (mRecordName != "") File.WriteAllText(mRecordName, JsonConvert.SerializeObject(EntryPoint.ReplayBeingRecorded, Formatting.Indented));
 	}
 
 	/// <summary>Builds the game's only scene (index 0); Player.LoadScene calls it again on SceneManager.LoadScene.</summary>
@@ -122,6 +140,11 @@ public class SceneBuilder
 		}
 		Fill(EntryPoint, matchDisplay.transform);
 		Get<Button>(EntryPoint, "mLeaveGameButton").gameObject.SetActive(false);
+		// Shown only while a pass is offered (EntryPoint.HandlePendingRequest).
+		Get<Button>(EntryPoint, "mPassAndPauseButton").gameObject.SetActive(false);
+		var subroutineRow = Get<SubroutineRow>(Get<EncounterPanel>(EntryPoint, "mEncounterPanel"), "mSubroutineRowPrefab");
+		Caption(Get<Image>(subroutineRow, "mBrokenSubroutineIcon").gameObject, "Broken");
+		Caption(Get<Image>(subroutineRow, "mCurrentSubroutineIcon").gameObject, "Resolving");
 		Get<MatchEndPanel>(EntryPoint, "mMatchEndPanel").gameObject.SetActive(false);
 		var actionPanel = Add<ActionPanel>(Child("ActionPanel", matchDisplay.transform));
 		Group(actionPanel, "mBasicActionPanel", "mCreditButton", "mDrawButton", "mThirdBasicActionButton");
@@ -144,6 +167,10 @@ public class SceneBuilder
 		Set(EntryPoint, "mRunnerDeckName", mRunnerDeckName);
 		if (mServerAddress != null) Set(EntryPoint, "mServerAddress", mServerAddress);
 		if (mServerPort != 0) Set(EntryPoint, "mServerPort", mServerPort);
+		EntryPoint.TestGeneratorSettings = mTestSettings;
+		// The editor's part for a replay: the named recording is read into the field the game plays back.
+		EntryPoint.ReplayToPlayBackName = mReplayName;
+		if (mReplayName != "") EntryPoint.ReplayToPlayBack = JsonConvert.DeserializeObject<Replay>(File.ReadAllText(mReplayName));
 
 		BuildLayoutRoot(layoutCamera);
 

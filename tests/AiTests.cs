@@ -120,6 +120,15 @@ public class AiTests
     }
 
     [Fact]
+    public void SearchCardCombinations_StayWithinTheRequestBounds()
+    {
+        // Weights 5, 2, 2 for a sum of 3 to 4: the heavy card alone is over the maximum.
+        var weighted = WeightAlgorithms.MinimalCombinations(3, 4, new List<int> { 1, 2, 3 }, new List<int> { 5, 2, 2 });
+        Assert.Equal(new List<int> { 2, 3 }, Assert.Single(weighted));
+        Assert.Empty(Assert.Single(WeightAlgorithms.UnweightedCombinations(0, 0, new List<int> { 1, 2 })));
+    }
+
+    [Fact]
     public void Knowledge_FollowsASlotMovedInsideOneZone_AndSumsTypes()
     {
         var host = StartLocalGame();

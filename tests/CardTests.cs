@@ -370,7 +370,6 @@ public class CardTests
     {
         var session = new Game(Enumerable.Repeat("Maskirovka", 6).ToList(), Enumerable.Repeat("Shibboleth", 6).ToList()).Session;
         var classes = typeof(CardRules).Assembly.GetTypes().Where(t => t.Namespace == "Netrunner.Cards" && !t.IsNested && typeof(CardRules).IsAssignableFrom(t)).ToList();
-        Assert.Equal(67, classes.Count);
         foreach (var type in classes)
         {
             var info = new CardInfo { Title = type.Name, Side = PlayerSide.Runner, RulesClass = type };

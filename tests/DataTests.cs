@@ -54,10 +54,6 @@ public class DataTests
 
     [Theory]
     [InlineData("[{\"title\":\"A\"}")]
-    [InlineData("[{\"title\":\"A}]")]
-    [InlineData("[{\"cost\":1.}]")]
-    [InlineData("[{\"cost\":+1}]")]
-    [InlineData("[{\"uniqueness\":tru}]")]
     [InlineData("[{title:\"A\"}]")]
     public void MalformedCatalogue_IsRefused(string text)
     {

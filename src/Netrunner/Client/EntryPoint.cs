@@ -319,9 +319,16 @@ namespace Netrunner.Client
         private void StartGameWithInProcessEngine()
         {
             bool RunnerHasMulligan = false;
-            var runnerDecklist = mRunnerDeck.GetTitleList();
-            var corpDecklist = mCorpDeck.GetTitleList();
+            // A replay is played with the decks it recorded; test mode takes both decks from the
+            // test generator settings and writes the game as test code.
+            var runnerDecklist = ReplayToPlayBack?.RunnerDeck ?? (TestGeneratorSettings.EnableTestMode
+                ? TestGeneratorSettings.GetRunnerDeckCards(mCardDatabase).Select(c => c.Title).ToList()
+                : mRunnerDeck.GetTitleList());
+            var corpDecklist = ReplayToPlayBack?.CorpDeck ?? (TestGeneratorSettings.EnableTestMode
+                ? TestGeneratorSettings.GetCorpDeckCards(mCardDatabase).Select(c => c.Title).ToList()
+                : mCorpDeck.GetTitleList());
             var gameServer = new FakeHost(runnerDecklist, corpDecklist, mCardDatabase, RunnerHasMulligan);
+            gameServer.GetGameSession().EmitTestCode = TestGeneratorSettings.EnableTestMode;
             // The replay's seed overrides the session's seed before it is copied into the new
             // recording. A replayed game is therefore recorded with the same seed.
             if (ReplayToPlayBack != null)

@@ -53,12 +53,7 @@ namespace Netrunner.Engine
 
         public T GetServer<T>(T source) where T : Server
         {
-            if (source == null)
-                return null;
-            object converted;
-            if (mConverted.TryGetValue(source, out converted))
-                return (T)converted;
-            return (T)source.Convert(this);
+            return Memo(source, () => (T)source.Convert(this));
         }
 
         public List<T> GetServerList<T>(List<T> source) where T : Server
@@ -73,12 +68,7 @@ namespace Netrunner.Engine
 
         public StateEffect GetStateEffect(StateEffect source)
         {
-            if (source == null)
-                return null;
-            object converted;
-            if (mConverted.TryGetValue(source, out converted))
-                return (StateEffect)converted;
-            return source.Convert(this);
+            return Memo(source, () => source.Convert(this));
         }
 
         public List<StateEffect> GetStateEffectList(List<StateEffect> source)
@@ -93,12 +83,7 @@ namespace Netrunner.Engine
 
         public RulesEffect GetRulesEffect(RulesEffect source)
         {
-            if (source == null)
-                return null;
-            object converted;
-            if (mConverted.TryGetValue(source, out converted))
-                return (RulesEffect)converted;
-            return source.Convert(this);
+            return Memo(source, () => source.Convert(this));
         }
 
         public void AddAbilityActivation(AbilityActivation source, AbilityActivation converted)
@@ -108,12 +93,7 @@ namespace Netrunner.Engine
 
         public AbilityActivation GetAbilityActivation(AbilityActivation source)
         {
-            if (source == null)
-                return null;
-            object converted;
-            if (mConverted.TryGetValue(source, out converted))
-                return (AbilityActivation)converted;
-            return source.Convert(this);
+            return Memo(source, () => source.Convert(this));
         }
 
         public List<AbilityActivation> GetAbilityActivationList(List<AbilityActivation> source)
@@ -128,18 +108,23 @@ namespace Netrunner.Engine
 
         public AbilityInvocationData GetAbilityInvocationData(AbilityInvocationData source)
         {
-            if (source == null)
-                return null;
-            object converted;
-            if (mConverted.TryGetValue(source, out converted))
-                return (AbilityInvocationData)converted;
-            return source.Convert(this);
+            return Memo(source, () => source.Convert(this));
         }
 
         /// <summary>
         /// Data a card or an ability stored for later: cards and servers are remapped to their
         /// copies, card lists are copied, anything else is kept as it is.
         /// </summary>
+        private T Memo<T>(T source, Func<T> convert) where T : class
+        {
+            if (source == null)
+                return null;
+            object converted;
+            if (mConverted.TryGetValue(source, out converted))
+                return (T)converted;
+            return convert();
+        }
+
         public object GetStoredData(object data)
         {
             switch (data)
@@ -212,12 +197,7 @@ namespace Netrunner.Engine
 
         public T GetRulesStateMachine<T>(T source) where T : RulesStateMachine
         {
-            if (source == null)
-                return null;
-            object converted;
-            if (mConverted.TryGetValue(source, out converted))
-                return (T)converted;
-            return (T)source.Convert(this);
+            return Memo(source, () => (T)source.Convert(this));
         }
     }
 }

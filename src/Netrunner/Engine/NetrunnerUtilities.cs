@@ -40,20 +40,4 @@ namespace Netrunner.Engine
     public static class StateManipulation
     {
     }
-
-    /// <summary>
-    /// The logging helpers under the engine's name; they forward to the global Utilities.
-    /// </summary>
-    public static class Utilities
-    {
-        public static void Log(string message)
-        {
-            global::Utilities.Log(message);
-        }
-
-        public static void LogUnityError(string message)
-        {
-            global::Utilities.LogUnityError(message);
-        }
-    }
 }
