@@ -45,12 +45,6 @@ public class AiTests
         host.Send(JsonConvert.SerializeObject(message, Formatting.Indented, new JsonSerializerSettings { DefaultValueHandling = DefaultValueHandling.Ignore }));
     }
 
-    // The search class is internal to the game's assembly.
-    static void LimitSearchIterations(int iterations)
-    {
-        typeof(CorpStrategy).Assembly.GetType("Netrunner.Ai.MonteCarloSearchTree").GetField("MaxIterationsLimit").SetValue(null, iterations);
-    }
-
     [Fact]
     public void AiAgainstAi_PlaysToAWinner()
     {
@@ -58,21 +52,12 @@ public class AiTests
         var state = host.GetGameSession().GameState;
         var corp = new AsyncAi(new CorpStrategy(Db, state));
         var runner = new AsyncAi(new RunnerStrategy(Db, state));
-        // Short searches keep the game to seconds; the play gets weaker, not different in kind.
-        LimitSearchIterations(10);
-        try
+        for (var request = ReadRequest(host); request != null; request = ReadRequest(host))
         {
-            for (var request = ReadRequest(host); request != null; request = ReadRequest(host))
-            {
-                var ai = request.DecidingPlayer == PlayerSide.Corporation ? corp : runner;
-                ai.StartThinking(request);
-                while (!ai.IsDone()) Thread.Sleep(1);
-                Send(host, ai.CalculatedResponse);
-            }
-        }
-        finally
-        {
-            LimitSearchIterations(int.MaxValue);
+            var ai = request.DecidingPlayer == PlayerSide.Corporation ? corp : runner;
+            ai.StartThinking(request);
+            while (!ai.IsDone()) Thread.Sleep(1);
+            Send(host, ai.CalculatedResponse);
         }
 
         Assert.Equal(MatchState.Ended, state.MatchState);

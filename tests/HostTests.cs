@@ -1,4 +1,8 @@
+using System;
+using System.IO;
+using System.Linq;
 using System.Reflection;
+using Netrunner.Ai;
 using Netrunner.Client;
 using UnityEngine;
 using Xunit;
@@ -27,6 +31,147 @@ public class HostTests
         foreach (var deck in repository.CorpDecks)
             Assert.Contains("\"" + deck.Name + "\"", Player.Screen);
         Assert.DoesNotContain("\"" + repository.RunnerDecks[0].Name + "\"", Player.Screen);
+        Player.Reset();
+    }
+
+    static readonly string[] LocalGame = { "--mode", "HostServerInProcess", "--corp", "DevCorpIceWall", "--runner", "Dev Runner: Toolbox" };
+
+    static SceneBuilder Start(params string[] args)
+    {
+        Player.Reset();
+        var builder = new SceneBuilder(args);
+        Player.LoadScene(builder.Build);
+        return builder;
+    }
+
+    static void Do(string line, string thenShown)
+    {
+        Player.Do(line);
+        Assert.True(Player.RunUntil(thenShown), thenShown + " did not show after " + line);
+    }
+
+    static object FieldOf(object target, string field) =>
+        target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
+
+    /// <summary>
+    /// Job 7: a button of the action list answers the mulligan; BackQuote turns the view to the
+    /// Runner, whose prompt is the opponent's, and back.
+    /// </summary>
+    [Fact]
+    public void Decisions_ActionListAnswers_BackQuoteSwitchesView()
+    {
+        Start(LocalGame);
+        Assert.True(Player.RunUntil("Mulligan?"));
+        Do("click Keep Hand", "Take an action");
+        Do("key BackQuote", "Waiting for opponent to take an action");
+        Do("key BackQuote", "Take an action");
+        Player.Reset();
+    }
+
+    /// <summary>
+    /// Job 8: a settings dropdown writes the auto-pass settings; under full control the Corp stops
+    /// in the window after its action, which auto-pass passes otherwise, and Space passes it on to
+    /// the Runner.
+    /// </summary>
+    [Fact]
+    public void FullControl_StopsInWindowAutoPassPasses_SpacePasses()
+    {
+        var builder = Start(LocalGame);
+        Assert.True(Player.RunUntil("Mulligan?"));
+        Do("click Keep Hand", "Take an action");
+        Do("click Settings", "Concede");
+        Player.Do("select StopToRezBeforeAccess 0");
+        Assert.Equal(StopType.Never, builder.EntryPoint.AutoPassSettings.StopToRezBeforeAccess);
+        Player.Do("click Close");
+        Player.Do("click Full control");
+        Do("click Credit", "Activate paid abilities");
+        Do("key Space", "Waiting for opponent");
+        Player.Reset();
+    }
+
+    /// <summary>
+    /// Job 9: conceding from the settings panel ends the match for the deciding side's opponent,
+    /// and leaving the game returns to the front end.
+    /// </summary>
+    [Fact]
+    public void Concede_ShowsWinner_LeaveGameReturnsToFrontEnd()
+    {
+        Start();
+        Assert.True(Player.RunUntil("Choose Corp deck", 200));
+        foreach (var line in new[] { "click Choose Corp deck", "click Dev Corp: Ice Wall", "click Choose Runner deck", "click Dev Runner: Toolbox" })
+        {
+            Player.Do(line);
+            Player.Frame();
+        }
+        Do("click Local game", "Mulligan?");
+        Do("click Settings", "Concede");
+        Do("click Concede", "Runner wins");
+        Do("click Leave game", "Choose Corp deck");
+        Assert.DoesNotContain("Runner wins", Player.Screen);
+        Player.Reset();
+    }
+
+    /// <summary>
+    /// Job 11: the recording of a game, written by the host, plays back with the same seed and
+    /// decks to the same state.
+    /// </summary>
+    [Fact]
+    public void Replay_RecordedGamePlaysBackToTheSameState()
+    {
+        var file = Path.GetTempFileName();
+        var builder = Start(LocalGame.Concat(new[] { "--record", file }).ToArray());
+        Assert.True(Player.RunUntil("Mulligan?"));
+        Do("click Keep Hand", "Take an action");
+        Do("click Draw", "LocalStatPanel/DeckText: \"23\"");
+        var stack = FakeHost.Instance.GetGameSession().GameState.Stack.Select(c => c.Info.Title).ToList();
+        builder.SaveRecording();
+
+        Start("--mode", "HostServerInProcess", "--replay", file);
+        Assert.True(Player.RunUntil("LocalStatPanel/DeckText: \"23\""));
+        Assert.Equal(stack, FakeHost.Instance.GetGameSession().GameState.Stack.Select(c => c.Info.Title).ToList());
+        Player.Reset();
+        File.Delete(file);
+    }
+
+    /// <summary>
+    /// Job 11: in test mode the game is played with the test generator settings' decks and written
+    /// out as test code.
+    /// </summary>
+    [Fact]
+    public void TestMode_PlaysSettingsDecks_WritesTestCode()
+    {
+        var console = Console.Out;
+        var output = new StringWriter();
+        Console.SetOut(output);
+        try
+        {
+            Start("--mode", "HostServerInProcess", "--test-mode", "true",
+                "--test-corp", "Dev Corp: Baseline Systems\n" + string.Join("\n", Enumerable.Repeat("Echo", 30)),
+                "--test-runner", "Dev Runner: Baseline\n" + string.Join("\n", Enumerable.Repeat("Pennyshaver", 30)));
+            Assert.True(Player.RunUntil("Mulligan?"));
+            Do("click Keep Hand", "Take an action");
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+        Assert.Equal(30, FakeHost.Instance.GetGameSession().CorpDeckList.Count(t => t == "Echo"));
+        Assert.Contains("[Test] session.StartGame(true);", output.ToString());
+        Assert.Contains("[Test] session.SubmitResponse(JsonConvert.DeserializeObject<Netrunner.Protocol.SelectSimpleOptionResponse>", output.ToString());
+        Player.Reset();
+    }
+
+    /// <summary>
+    /// Job 12: the StartupMode and deck-name fields start a game with no clicks; a mode named
+    /// after the AI's side makes the human the other side.
+    /// </summary>
+    [Fact]
+    public void StartupMode_StartsGameAgainstNamedAiWithoutClicks()
+    {
+        var builder = Start("--mode", "HostServerWithRunnerAI", "--corp", "DevCorpIceWall", "--runner", "Dev Runner: Toolbox");
+        Assert.True(Player.RunUntil("Mulligan?"));
+        Assert.NotNull(FieldOf(builder.EntryPoint, "mRunnerAI"));
+        Assert.Null(FieldOf(builder.EntryPoint, "mCorpAI"));
         Player.Reset();
     }
 }

@@ -39,12 +39,6 @@ namespace Netrunner.Ai
         }
 
 
-        /// <summary>
-        /// Upper bound on the iterations of every search, so a caller can trade play strength for
-        /// thinking time.
-        /// </summary>
-        public static int MaxIterationsLimit = int.MaxValue;
-
         private readonly PlayerSide mPlayer;
         private readonly int mMaxIterations;
         private readonly int mMaxDepth;
@@ -85,7 +79,7 @@ namespace Netrunner.Ai
 
             
             mPlayer = player;
-            mMaxIterations = Math.Min(maxIterations, MaxIterationsLimit);
+            mMaxIterations = maxIterations;
             mMaxDepth = maxDepth;
             mCardDatabase = db;
             mCardStrategyHints = strategyHints;

@@ -45,7 +45,6 @@ namespace Netrunner.Client
         public Deck RunnerDeck { get; private set; }
 
         private DeckRepository mDeckRepository;
-        private CardDatabase mCardDatabase;
 
         private TempDeckEditor mDeckEditor;
         private Deck mDeckBeingEdited;
@@ -94,7 +93,6 @@ namespace Netrunner.Client
         public void Init(DeckRepository deckRepository, CardDatabase cardDatabase, ImageCache imageCache)
         {
             mDeckRepository = deckRepository;
-            mCardDatabase = cardDatabase;
             mDeckManager.Init(deckRepository, imageCache, cardDatabase);
             mDeckEditor = new TempDeckEditor(cardDatabase);
             mDeckEditor.DeckSaved += OnEditedDeckSaved;
