@@ -276,6 +276,8 @@ public class SceneBuilder
 
 		mHandCardPrefab = Add<HandCardObject>(Player.NewAsset("HandCardObject"));
 		Add<MeshRenderer>(mHandCardPrefab.gameObject);
+		// The card's quad, which the pointer reaches; CardFan picks by the same 1 by 1.2 face.
+		Add<BoxCollider>(mHandCardPrefab.gameObject).size = new Vector3(1f, 1.2f, 0.01f);
 		Fill(mHandCardPrefab);
 		mHandCardPrefab.HomeRotation = Quaternion.identity;
 		mHandCardPrefab.ReturnStartRot = Quaternion.identity;

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using Netrunner.Ai;
 using Netrunner.Client;
 using UnityEngine;
@@ -65,6 +66,28 @@ public class HostTests
         Do("click Keep Hand", "Take an action");
         Do("key BackQuote", "Waiting for opponent to take an action");
         Do("key BackQuote", "Take an action");
+        Player.Reset();
+    }
+
+    /// <summary>
+    /// Job 2: over the hand limit the Corp discards by clicking a hand card: the console moves the
+    /// mouse onto it and presses, the hand's own picking answers, and the turn passes on.
+    /// </summary>
+    [Fact]
+    public void HandLimit_CorpDiscardsByClickingHandCard()
+    {
+        Start(LocalGame);
+        Assert.True(Player.RunUntil("Mulligan?"));
+        Do("click Keep Hand", "Take an action");
+        foreach (var credits in new[] { "6", "7", "8" })
+        {
+            Do("click Credit", "LocalStatPanel/CreditText: \"" + credits + "\"");
+            Assert.True(Player.RunUntil(credits == "8" ? "Over hand limit. Discard" : "Take an action"));
+        }
+        var card = Regex.Match(Player.Screen, @"\[object\] (Hand: (?!CardBack).*)").Groups[1].Value;
+        Do("click " + card, "Corporation discards for end of turn");
+        Assert.True(Player.RunUntil("Waiting for opponent to take an action"));
+        Assert.DoesNotContain(card, Player.Screen);
         Player.Reset();
     }
 

@@ -66,7 +66,7 @@ namespace UnityEngine
 		public float orthographicSize { get => m_OrthographicSize; set => m_OrthographicSize = value; }
 		public Rect rect { get => m_Rect; set => m_Rect = value; }
 
-		Rect PixelRect => new Rect(m_Rect.x * Screen.width, m_Rect.y * Screen.height, m_Rect.width * Screen.width, m_Rect.height * Screen.height);
+		internal Rect PixelRect => new Rect(m_Rect.x * Screen.width, m_Rect.y * Screen.height, m_Rect.width * Screen.width, m_Rect.height * Screen.height);
 
 		// Half extents of the view at distance 1 (perspective) or at any distance (orthographic).
 		Vector2 HalfExtents(float distance)
@@ -143,18 +143,21 @@ namespace UnityEngine
 		Mouse0 = 323, Mouse1 = 324, Mouse2 = 325,
 	}
 
-	/// <summary>Keys pressed by the console hold for the frame they are pressed in. The console has no
-	/// pointer: the mouse stays off the screen and its buttons are never pressed.</summary>
+	/// <summary>Keys pressed by the console hold for the frame they are pressed in. The mouse stays off the
+	/// screen until the console clicks an object: it moves there, then the left button goes down and up.</summary>
 	public static class Input
 	{
 		internal static readonly HashSet<KeyCode> keysDown = new HashSet<KeyCode>();
 
-		public static Vector3 mousePosition => new Vector3(-1, -1, 0);
+		internal static Vector3 mouse = new Vector3(-1, -1, 0);
+		internal static bool mouseDown, mouseUp;
+
+		public static Vector3 mousePosition => mouse;
 		public static bool GetKey(KeyCode key) => keysDown.Contains(key);
 		public static bool GetKeyDown(KeyCode key) => keysDown.Contains(key);
 		public static bool GetKeyUp(KeyCode key) => keysDown.Contains(key);
-		public static bool GetMouseButtonDown(int button) => false;
-		public static bool GetMouseButtonUp(int button) => false;
+		public static bool GetMouseButtonDown(int button) => button == 0 && mouseDown;
+		public static bool GetMouseButtonUp(int button) => button == 0 && mouseUp;
 	}
 
 	public static class Screen
@@ -220,22 +223,27 @@ namespace UnityEngine
 		/// <summary>Ray against every active BoxCollider, in the collider's own space.</summary>
 		public static RaycastHit[] RaycastAll(Ray ray)
 		{
-			var hits = new List<RaycastHit>();
+			var boxes = new List<BoxCollider>();
 			foreach (var go in Scene.AllObjects())
+				if (go.activeInHierarchy) boxes.AddRange(go.GetComponents<BoxCollider>());
+			return RaycastAll(ray, boxes);
+		}
+
+		/// <summary>Ray against the given colliders (the enabled ones).</summary>
+		internal static RaycastHit[] RaycastAll(Ray ray, IEnumerable<BoxCollider> boxes)
+		{
+			var hits = new List<RaycastHit>();
+			foreach (var box in boxes)
 			{
-				if (!go.activeInHierarchy) continue;
-				foreach (var box in go.GetComponents<BoxCollider>())
+				if (!box.enabled) continue;
+				var t = box.transform;
+				var o = t.InverseTransformPoint(ray.origin) - box.center;
+				var d = t.InverseTransformPoint(ray.origin + ray.direction) - box.center - o;
+				if (HitBox(o, d, box.size * 0.5f, out float dist))
 				{
-					if (!box.enabled) continue;
-					var t = box.transform;
-					var o = t.InverseTransformPoint(ray.origin) - box.center;
-					var d = t.InverseTransformPoint(ray.origin + ray.direction) - box.center - o;
-					if (HitBox(o, d, box.size * 0.5f, out float dist))
-					{
-						var local = o + d * dist;
-						var point = t.TransformPoint(local + box.center);
-						hits.Add(new RaycastHit { mCollider = box, distance = (point - ray.origin).magnitude });
-					}
+					var local = o + d * dist;
+					var point = t.TransformPoint(local + box.center);
+					hits.Add(new RaycastHit { mCollider = box, distance = (point - ray.origin).magnitude });
 				}
 			}
 			return hits.ToArray();

@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine's event system (no rendering). There is no pointer over the
-// screen here, so UI raycasts find nothing; the text console presses controls directly.
+// Stand-in for the Unity engine's event system (no rendering). The pointer only ever rests on 3D
+// objects here, so UI raycasts find nothing; the text console presses controls directly.
 using System.Collections.Generic;
 
 namespace UnityEngine.EventSystems

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine (no rendering): the player that runs the scene's MonoBehaviours
 // frame by frame, and the text console that stands in for the screen, keyboard and mouse.
-// Each frame it prints the visible controls when they changed, and takes one typed action:
+// Each frame it prints the visible controls and the objects the pointer can reach when they changed,
+// and takes one typed action (a name may be Parent/Child; clicking an object moves the mouse onto it):
 //   click <name or label>   key <KeyCode>   type <field> <text>   select <dropdown> <index>
 //   toggle <name>           wait <text>     quit
 using System;
@@ -35,6 +36,7 @@ namespace UnityEngine
 		static string mLastPrinted;
 		static string mWaitText;
 		static int mWaitFrames;
+		static int mClickFrames;
 
 		/// <summary>What the screen shows after the last frame.</summary>
 		public static string Screen { get; private set; } = "";
@@ -80,6 +82,9 @@ namespace UnityEngine
 			pendingSceneLoad = -1;
 			mLastPrinted = null;
 			mWaitText = null;
+			mClickFrames = 0;
+			Input.mouse = new Vector3(-1, -1, 0);
+			Input.mouseDown = Input.mouseUp = false;
 			Screen = "";
 			Time.mTime = 0;
 			Time.mFrameCount = 0;
@@ -105,7 +110,7 @@ namespace UnityEngine
 				Frame();
 				var sleep = FrameSeconds - (mClock.Elapsed.TotalSeconds - mLastFrameAt);
 				if (sleep > 0) Thread.Sleep(TimeSpan.FromSeconds(sleep));
-				if (mWaitText == null && lines.TryTake(out var line))
+				if (mWaitText == null && mClickFrames == 0 && lines.TryTake(out var line))
 				{
 					if (line == null) quitRequested = true;
 					else Do(line);
@@ -167,6 +172,10 @@ namespace UnityEngine
 			}
 
 			Input.keysDown.Clear();
+			// A click on an object: the mouse moved there before this frame; it presses in the next and releases in the one after.
+			if (mClickFrames > 0) mClickFrames--;
+			Input.mouseDown = mClickFrames == 2;
+			Input.mouseUp = mClickFrames == 1;
 			if (pendingSceneLoad >= 0 && mSceneBuilder != null)
 			{
 				int index = pendingSceneLoad;
@@ -285,7 +294,7 @@ namespace UnityEngine
 		static T Pick<T>(IEnumerable<T> candidates, string arg, Func<T, string> label) where T : Component
 		{
 			var list = candidates.ToList();
-			return list.LastOrDefault(c => Same(c.gameObject.name, arg) || Same(label(c), arg))
+			return list.LastOrDefault(c => Same(c.gameObject.name, arg) || Same(TextName(c.gameObject), arg) || Same(label(c), arg))
 			       ?? list.LastOrDefault(c => (label(c) ?? "").IndexOf(arg, StringComparison.OrdinalIgnoreCase) >= 0);
 		}
 
@@ -300,7 +309,13 @@ namespace UnityEngine
 			}
 			var gui = Imgui.drawn.FirstOrDefault(c => c.kind == Imgui.Kind.Button && Same(c.text, arg))
 			          ?? Imgui.drawn.FirstOrDefault(c => c.kind == Imgui.Kind.Button && c.text.IndexOf(arg, StringComparison.OrdinalIgnoreCase) >= 0);
-			if (gui == null) Fail("no button " + arg);
+			var target = gui == null ? PointerTargets().LastOrDefault(t => Same(t.name, arg)) : default;
+			if (target.name != null)
+			{
+				Input.mouse = target.point;
+				mClickFrames = 3;
+			}
+			else if (gui == null) Fail("no button " + arg);
 			else if (!gui.enabled) Fail("button " + gui.text + " is disabled");
 			else Imgui.pendingClick = gui.text;
 		}
@@ -354,6 +369,25 @@ namespace UnityEngine
 			else Imgui.pendingToggle = gui.text;
 		}
 
+		/// <summary>What the pointer can reach in the main camera's view: each active box collider, named after its
+		/// object (or the object's parent, when the collider is a part without a script), with a screen point where
+		/// it is the nearest hit, tried from its middle outwards (its sides, then above and below).</summary>
+		static IEnumerable<(string name, Vector3 point)> PointerTargets()
+		{
+			var camera = Camera.main;
+			if (camera == null) yield break;
+			var boxes = Visible<BoxCollider>().Where(b => b.enabled).ToList();
+			foreach (var box in boxes)
+			{
+				var owner = box.GetComponent<MonoBehaviour>() != null || box.transform.parent == null ? box.gameObject : box.transform.parent.gameObject;
+				var point = new[] { 0f, -0.2f, 0.2f }.SelectMany(y => new[] { 0f, -0.4f, 0.4f }.Select(x => camera.WorldToScreenPoint(box.transform.TransformPoint(box.center + new Vector3(x * box.size.x, y * box.size.y, 0)))))
+					.Where(p => p.z > 0 && camera.PixelRect.Contains(p))
+					.Select(p => (Vector3?)new Vector3(p.x, p.y, 0))
+					.FirstOrDefault(p => Physics.RaycastAll(camera.ScreenPointToRay(p.Value), boxes).OrderBy(h => h.distance).FirstOrDefault().collider == box);
+				if (point != null) yield return (owner.name, point.Value);
+			}
+		}
+
 		static string Quote(string s) => "\"" + (s ?? "").Replace("\n", "\\n") + "\"";
 
 		/// <summary>The visible uGUI controls in hierarchy order, then the IMGUI controls of this frame.</summary>
@@ -361,6 +395,8 @@ namespace UnityEngine
 		{
 			var sb = new StringBuilder("==== screen ====\n");
 			foreach (var root in Scene.roots.ToArray()) ComposeUi(root, false, sb);
+			var targets = PointerTargets().Select(t => t.name).ToList();
+			if (targets.Count > 0) sb.Append("---- objects ----\n").Append(string.Join("\n", targets.Select(t => "[object] " + t))).Append('\n');
 			if (Imgui.drawn.Count > 0)
 			{
 				sb.Append("---- gui ----\n");

@@ -666,7 +666,8 @@ namespace Netrunner.Client
                 PopulateViews(mLastGameStateReceived, mCurrentRequest);
             }
 
-            if (Input.GetKeyDown(KeyCode.Space))
+            // While an acting AI decides on the current request, its answer is the one awaited.
+            if (Input.GetKeyDown(KeyCode.Space) && !(mWaitingForCorpAi && !mCorpAI.ObserveOnly) && !(mWaitingForRunnerAi && !mRunnerAI.ObserveOnly))
             {
                 var availableActionsRequest = mCurrentRequest as AvailableActionsRequest;
                 // Space passes only in a timing window, and only if a pass action is offered.
