@@ -146,18 +146,12 @@ namespace Netrunner.Client
         void OnDeckSelected(Deck deck)
         {
             // A deck with cards the engine has no rules for cannot be played, so it is not taken.
-            if (!deck.IsSupported)
-            {
-                mStatusText.text = "\"" + deck.Name + "\" has unsupported cards";
-                return;
-            }
-
-            if (deck.Identity.Side == PlayerSide.Corporation)
+            mStatusText.text = deck.IsSupported ? "" : "\"" + deck.Name + "\" has unsupported cards";
+            if (deck.IsSupported && deck.Identity.Side == PlayerSide.Corporation)
                 CorpDeck = deck;
-            else
+            else if (deck.IsSupported)
                 RunnerDeck = deck;
 
-            mStatusText.text = "";
             ShowMainMenu();
         }
 
