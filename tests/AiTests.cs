@@ -12,13 +12,11 @@ using Xunit;
 
 public class AiTests
 {
-    static readonly string Assets = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
-    static readonly CardDatabase Db = new CardDatabase(File.ReadAllText(Path.Combine(Assets, "cards.json")));
+    static readonly CardDatabase Db = Shipped.Db;
 
     static FakeHost StartLocalGame()
     {
-        var decks = new DeckRepository(Db);
-        decks.ScanForDecksInPaths(new[] { Path.Combine(Assets, "Decks", "Runner"), Path.Combine(Assets, "Decks", "Corp") });
+        var decks = Shipped.Decks();
         var host = new FakeHost(decks.RunnerDecks.First().GetTitleList(), decks.CorpDecks.First().GetTitleList(), Db, true);
         host.Start();
         return host;

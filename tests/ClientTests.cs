@@ -13,8 +13,7 @@ using Xunit;
 
 public class ClientTests
 {
-    static readonly string Assets = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
-    static readonly CardDatabase Db = new CardDatabase(File.ReadAllText(Path.Combine(Assets, "cards.json")));
+    static readonly CardDatabase Db = Shipped.Db;
 
     // Formatted as EntryPoint sends it: indented, defaults left out.
     static string ResponseJson(DecisionResponse response)
@@ -30,8 +29,7 @@ public class ClientTests
     [Fact]
     public void FakeHost_SendsRequestAsJson_TakesResponse_SendsNextState()
     {
-        var decks = new DeckRepository(Db);
-        decks.ScanForDecksInPaths(new[] { Path.Combine(Assets, "Decks", "Runner"), Path.Combine(Assets, "Decks", "Corp") });
+        var decks = Shipped.Decks();
         var runnerDeck = decks.RunnerDecks.Single(d => d.Filename == "DevRunnerToolbox");
         var corpDeck = decks.CorpDecks.Single(d => d.Filename == "DevCorpIceWall");
         var host = new FakeHost(runnerDeck.GetTitleList(), corpDeck.GetTitleList(), Db, false);

@@ -16,8 +16,7 @@ using Xunit;
 /// </summary>
 public class DataTests
 {
-    static readonly string Assets = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
-    static readonly CardDatabase Db = new CardDatabase(File.ReadAllText(Path.Combine(Assets, "cards.json")));
+    static readonly CardDatabase Db = Shipped.Db;
 
     static string SourceFolder([CallerFilePath] string file = "") => Path.GetDirectoryName(file);
 
@@ -75,8 +74,7 @@ public class DataTests
     [Fact]
     public void ShippedDecks_LoadSupportedAndPlayable()
     {
-        var repository = new DeckRepository(Db);
-        repository.ScanForDecksInPaths(new[] { Path.Combine(Assets, "Decks", "Runner"), Path.Combine(Assets, "Decks", "Corp") });
+        var repository = Shipped.Decks();
 
         var corp = Assert.Single(repository.CorpDecks);
         var runner = Assert.Single(repository.RunnerDecks);

@@ -8,14 +8,12 @@ using Xunit;
 
 public class EngineTests
 {
-    static readonly string Assets = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
-    static readonly CardDatabase Db = new CardDatabase(File.ReadAllText(Path.Combine(Assets, "cards.json")));
+    static readonly CardDatabase Db = Shipped.Db;
 
     // The shipped decks, with a fixed seed so the shuffles are the same on every run.
     static GameSession StartGame()
     {
-        var decks = new DeckRepository(Db);
-        decks.ScanForDecksInPaths(new[] { Path.Combine(Assets, "Decks", "Runner"), Path.Combine(Assets, "Decks", "Corp") });
+        var decks = Shipped.Decks();
         var session = new GameSession(decks.RunnerDecks.First().GetTitleList(), decks.CorpDecks.First().GetTitleList(), Db);
         session.RandomSeed = 7;
         session.GameState.RandomSeed = 7;
