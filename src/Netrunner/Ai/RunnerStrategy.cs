@@ -1335,9 +1335,10 @@ namespace Netrunner.Ai
 					for (int i = depth; i < cachedPath.Count; i++)
 					{
 						DecisionRequest sessionCopyCurrentReq = sessionCopy.GetCurrentRequest();
-						// A step whose deciding player differs from the request now pending means
-						// the game has left this path, so the suffix is rejected.
-						if (sessionCopyCurrentReq.DecidingPlayer != cachedPath[i].DecidingPlayer)
+						// A step whose deciding player differs from the request now pending, or a
+						// game already over, means the game has left this path, so the suffix is
+						// rejected.
+						if (sessionCopyCurrentReq == null || sessionCopyCurrentReq.DecidingPlayer != cachedPath[i].DecidingPlayer)
 						{
 							success = false;
 							break;
