@@ -5,7 +5,6 @@ using System.IO;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using Netrunner.Client;
-using Newtonsoft.Json;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -14,7 +13,7 @@ using UnityEngine.UI;
 /// <summary>
 /// Does the Unity editor's part: creates the game's scene and prefabs in code, wires the
 /// serialized fields, and gives the inspector values their working numbers. The command-line
-/// arguments set EntryPoint's inspector fields only.
+/// arguments set inspector fields of EntryPoint and the deck import.
 /// </summary>
 public class SceneBuilder
 {
@@ -56,7 +55,7 @@ public class SceneBuilder
 	readonly string mServerAddress;
 	readonly int mServerPort;
 	readonly string mReplayName = "";
-	readonly string mRecordName = "";
+	readonly string mDecklistApi;
 	readonly TestGeneratorSettings mTestSettings = new TestGeneratorSettings();
 	bool mAssetsBuilt;
 	HandCardObject mHandCardPrefab;
@@ -64,7 +63,7 @@ public class SceneBuilder
 	public EntryPoint EntryPoint { get; private set; }
 
 	/// <summary>Reads --mode StartupMode, --corp deck name, --runner deck name, --server address, --port number,
-	/// --replay file of a recorded game to play back, --record file the last game's recording is written to at quit, --test-mode true|false, --test-corp and --test-runner deck
+	/// --replay name of a saved replay to play back, --decklist-api address of the decklist web API, --test-mode true|false, --test-corp and --test-runner deck
 	/// text (one card name per line) for the test generator settings.</summary>
 	public SceneBuilder(params string[] args)
 	{
@@ -79,19 +78,13 @@ public class SceneBuilder
 				case "--server": mServerAddress = value; break;
 				case "--port": mServerPort = int.Parse(value); break;
 				case "--replay": mReplayName = value; break;
-				case "--record": mRecordName = value; break;
+				case "--decklist-api": mDecklistApi = value; break;
 				case "--test-mode": mTestSettings.EnableTestMode = bool.Parse(value); break;
 				case "--test-corp": mTestSettings.CorpDeck = value; break;
 				case "--test-runner": mTestSettings.RunnerDeck = value; break;
-				default: throw new ArgumentException("Unknown argument " + args[i] + " (--mode, --corp, --runner, --server, --port, --replay, --record, --test-mode, --test-corp, --test-runner)");
+				default: throw new ArgumentException("Unknown argument " + args[i] + " (--mode, --corp, --runner, --server, --port, --replay, --decklist-api, --test-mode, --test-corp, --test-runner)");
 			}
 		}
-	}
-
-	/// <summary>Writes the recording of the scene's last game to the --record file, as --replay reads it.</summary>
-	public void SaveRecording()
-	{
-		if (mRecordName != "") File.WriteAllText(mRecordName, JsonConvert.SerializeObject(EntryPoint.ReplayBeingRecorded, Formatting.Indented));
 	}
 
 	/// <summary>Builds the game's only scene (index 0); Player.LoadScene calls it again on SceneManager.LoadScene.</summary>
@@ -168,9 +161,7 @@ public class SceneBuilder
 		if (mServerAddress != null) Set(EntryPoint, "mServerAddress", mServerAddress);
 		if (mServerPort != 0) Set(EntryPoint, "mServerPort", mServerPort);
 		EntryPoint.TestGeneratorSettings = mTestSettings;
-		// The editor's part for a replay: the named recording is read into the field the game plays back.
 		EntryPoint.ReplayToPlayBackName = mReplayName;
-		if (mReplayName != "") EntryPoint.ReplayToPlayBack = JsonConvert.DeserializeObject<Replay>(File.ReadAllText(mReplayName));
 
 		BuildLayoutRoot(layoutCamera);
 
@@ -205,6 +196,7 @@ public class SceneBuilder
 		Group(import, "mDeckListScrollView", "mDeckList");
 		Fill(import);
 		Caption(Get<GameObject>(import, "mUrlErrorMessage"), "Not a decklist URL");
+		if (mDecklistApi != null) Set(import, "mDecklistApiBase", mDecklistApi);
 		import.gameObject.SetActive(false);
 
 		Fill(frontEnd, mainMenu.transform);

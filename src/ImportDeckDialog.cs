@@ -31,10 +31,10 @@ public class ImportDeckDialog : MonoBehaviour
     private TMPro.TextMeshProUGUI mDeckList;
     [SerializeField]
     private GameObject mDeckListScrollView;
-    // Where decklists are fetched, with {0} for the deck's GUID; the local stand-in in
-    // stubs/DeckApi answers here.
+    // The decklist web API's address; a run may point it at another server, such as the local
+    // stand-in in stubs/DeckApi.
     [SerializeField]
-    private string mDecklistUrlFormat = "http://127.0.0.1:5380/api/2.0/public/decklist/{0}";
+    private string mDecklistApiBase = "https://netrunnerdb.com";
 
     private UnityWebRequest mRequest;
     private Deck mImportedDeck;
@@ -171,7 +171,7 @@ public class ImportDeckDialog : MonoBehaviour
 
     private void StartImport(Guid deckGuid)
     {
-        mRequest = UnityWebRequest.Get(string.Format(mDecklistUrlFormat, deckGuid));
+        mRequest = UnityWebRequest.Get(string.Format(mDecklistApiBase + "/api/2.0/public/decklist/{0}", deckGuid));
         mRequest.SendWebRequest();
         mImportedDeck = null;
         HideError();

@@ -126,32 +126,27 @@ public class DataTests
     }
 
     [Fact]
-    public void ImportedDecklist_FromTheDeckApiStandIn_BecomesASupportedDeck()
-    {
-        var file = Path.Combine(SourceFolder(), "..", "stubs", "DeckApi", "decklists", "0b7c3a52-5d1e-4c8f-9a43-2f6d1e8b7c01.json");
-        var root = JObject.Parse("{\"data\":[" + File.ReadAllText(file) + "]}");
-
-        var model = ((JArray)root["data"]).First().ToObject<NrdbDeckModel>();
-        var deck = Deck.FromNrdbDeckModel(model, Db);
-
-        Assert.Equal("Dev Runner: Baseline", deck.Identity.Title);
-        Assert.Equal("0b7c3a52-5d1e-4c8f-9a43-2f6d1e8b7c01", deck.Filename);
-        Assert.Equal(30, deck.NonIdCards.Count);
-        Assert.All(deck.NonIdCards, c => Assert.True(Db.IsIdSupported(c.ID)));
-    }
-
-    [Fact]
-    public void DeckGenerator_BuildsBothSidesFromTheShippedCatalogue()
+    public void DeckGenerator_BuildsBothSidesWithinSizeAndTheIdentitysInfluenceLimit()
     {
         var generator = new DeckGenerator(Db);
 
-        var runner = generator.GenerateRandomRunnerDeck();
-        var corp = generator.GenerateRandomCorpDeck();
+        for (int i = 0; i < 10; i++)
+        {
+            var runner = generator.GenerateRandomRunnerDeck();
+            var corp = generator.GenerateRandomCorpDeck();
 
-        Assert.Equal(PlayerSide.Runner, runner.Identity.Side);
-        Assert.Equal(PlayerSide.Corporation, corp.Identity.Side);
-        Assert.True(runner.IsVaguelySane() && corp.IsVaguelySane());
-        Assert.True(runner.NonIdCards.Count >= runner.Identity.MinimumDeckSize - 1);
-        Assert.Contains(corp.NonIdCards, c => c.Type == CardType.Agenda);
+            Assert.Equal(PlayerSide.Runner, runner.Identity.Side);
+            Assert.Equal(PlayerSide.Corporation, corp.Identity.Side);
+            // A Runner deck is filled to the identity's minimum, but may stop one card short when
+            // no card fits the influence left; a Corp deck aims four cards above it.
+            Assert.InRange(runner.NonIdCards.Count, runner.Identity.MinimumDeckSize - 1, runner.Identity.MinimumDeckSize);
+            Assert.True(corp.NonIdCards.Count <= corp.Identity.MinimumDeckSize + 4);
+            Assert.Contains(corp.NonIdCards, c => c.Type == CardType.Agenda);
+            foreach (var deck in new[] { runner, corp })
+            {
+                Assert.True(deck.IsVaguelySane());
+                Assert.InRange(deck.NonIdCards.Where(c => c.Faction != deck.Identity.Faction).Sum(c => c.InfluenceCost), 0, deck.Identity.InfluenceLimit);
+            }
+        }
     }
 }

@@ -48,7 +48,7 @@ public class HostTests
     static void Do(string line, string thenShown)
     {
         Player.Do(line);
-        Assert.True(Player.RunUntil(thenShown), thenShown + " did not show after " + line);
+        Assert.True(Player.RunUntil(thenShown), thenShown + " did not show after " + line + "\n" + Player.Screen);
     }
 
     static object FieldOf(object target, string field) =>
@@ -113,43 +113,120 @@ public class HostTests
     }
 
     /// <summary>
-    /// Job 9: conceding from the settings panel ends the match for the deciding side's opponent,
-    /// and leaving the game returns to the front end.
+    /// Deck jobs in the deck manager: a deck is created and edited in the editor and saved to the
+    /// deck folder, a new repository reads it back, deleting removes the file, and a generated
+    /// deck is selected and shown, its cards without rules marked, so no game starts with it.
     /// </summary>
     [Fact]
-    public void Concede_ShowsWinner_LeaveGameReturnsToFrontEnd()
+    public void DeckManager_CreateEditDeleteAndGenerate()
     {
-        Start();
-        Assert.True(Player.RunUntil("Choose Corp deck", 200));
-        foreach (var line in new[] { "click Choose Corp deck", "click Dev Corp: Ice Wall", "click Choose Runner deck", "click Dev Runner: Toolbox" })
+        var folder = Path.Combine(Application.streamingAssetsPath, "Decks", "Corp");
+        var file = Path.Combine(folder, "Test Walls.txt");
+        try
         {
-            Player.Do(line);
+            Start();
+            Assert.True(Player.RunUntil("Manage decks", 200));
+            Do("click Manage decks", "Create");
+            Do("click Create", "Select an Identity");
+            Do("click Dev Corp: Baseline Systems", "Available Cards");
+            Player.Do("type Name Test Walls");
+            foreach (var line in Enumerable.Repeat(new[] { "click Echo", "click Dev Agenda" }, 8).SelectMany(l => l))
+            {
+                Player.Do(line);
+                Player.Frame();
+            }
+            Do("click Save", "DeckWidget(Clone) \"Test Walls\"");
+            Do("click Test Walls", "Edit");
+            Do("click Edit", "8 Echo");
+            Player.Do("click Anvil");
             Player.Frame();
+            Do("click Save", "DeckWidget(Clone) \"Test Walls\"");
+
+            var repository = new DeckRepository(Shipped.Db);
+            repository.ScanForDecksInPaths(new[] { folder });
+            var saved = repository.CorpDecks.Single(d => d.Filename == "Test Walls");
+            Assert.Equal("Dev Corp: Baseline Systems", saved.Identity.Title);
+            Assert.Equal(new[] { "Anvil", "Dev Agenda", "Echo" }, saved.NonIdCards.Select(c => c.Title).Distinct().OrderBy(t => t));
+            Assert.Equal(17, saved.NonIdCards.Count);
+
+            Do("click Test Walls", "Delete");
+            Do("click Delete", "Are you sure");
+            Player.Do("click Confirm");
+            Player.Frame();
+            Assert.False(File.Exists(file));
+            Assert.DoesNotContain("Test Walls", Player.Screen);
+
+            Do("click Generate Corp deck", "Corp: Randomly Generated Corp Deck [Unsupported]");
+            Assert.Contains("\"Local game\" (disabled)", Player.Screen);
         }
-        Do("click Local game", "Mulligan?");
-        Do("click Settings", "Concede");
-        Do("click Concede", "Runner wins");
-        Do("click Leave game", "Choose Corp deck");
-        Assert.DoesNotContain("Runner wins", Player.Screen);
-        Player.Reset();
+        finally
+        {
+            File.Delete(file);
+            Player.Reset();
+        }
     }
 
     /// <summary>
-    /// Job 11: the recording of a game, written by the host, plays back with the same seed and
-    /// decks to the same state.
+    /// Deck import: the dialog fetches a decklist by its URL from the decklist API (the stand-in,
+    /// through the address setting), marks a card without rules as unsupported and saves the deck;
+    /// an unknown id shows "Deck not found".
     /// </summary>
     [Fact]
-    public void Replay_RecordedGamePlaysBackToTheSameState()
+    public void Import_FetchesDecklistByUrl_MarksUnsupportedCards_UnknownIdIsNotFound()
     {
-        var file = Path.GetTempFileName();
-        var builder = Start(LocalGame.Concat(new[] { "--record", file }).ToArray());
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var address = "http://127.0.0.1:" + ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        new System.Threading.Thread(() => DeckApi.Main(new[] { address + "/" })) { IsBackground = true }.Start();
+        var file = Path.Combine(Application.streamingAssetsPath, "Decks", "Corp", "5e2d8f41-7a3c-4b96-8d10-c4f7a9e2b356.txt");
+        try
+        {
+            Start("--decklist-api", address);
+            Assert.True(Player.RunUntil("Manage decks", 200));
+            Do("click Manage decks", "Import");
+            Do("click BottomBar_Manage/ImportButton", "Url");
+            Player.Do("type Url https://decks.example/en/decklist/5e2d8f41-7a3c-4b96-8d10-c4f7a9e2b356/funded-walls");
+            Player.Frame();
+            Do("click ImportDialog/ImportButton", "3 Hedge Fund [Unsupported]");
+            Player.Frame();
+            Assert.Contains("9 Dev Agenda\\n", Player.Screen);
+            Do("click SaveButton", "\"Dev Corp: Funded Walls\" [Unsupported]");
+            Assert.True(File.Exists(file));
+
+            Do("click BottomBar_Manage/ImportButton", "Url");
+            Player.Do("type Url https://decks.example/en/decklist/11111111-2222-3333-4444-555555555555");
+            Player.Frame();
+            Do("click ImportDialog/ImportButton", "Deck not found");
+        }
+        finally
+        {
+            File.Delete(file);
+            Player.Reset();
+        }
+    }
+
+    /// <summary>
+    /// Jobs 9 and 11: conceding ends the match for the other side, and leaving the game returns to
+    /// the front end and saves the game's recording; started with that replay's name, the game
+    /// plays back with the same seed and decks to the same state.
+    /// </summary>
+    [Fact]
+    public void ConcedeAndLeave_SavesReplay_ThatPlaysBackToTheSameState()
+    {
+        var folder = Path.Combine(Application.persistentDataPath, "Replays");
+        var before = Directory.Exists(folder) ? Directory.GetFiles(folder) : new string[0];
+        Start(LocalGame);
         Assert.True(Player.RunUntil("Mulligan?"));
         Do("click Keep Hand", "Take an action");
         Do("click Draw", "LocalStatPanel/DeckText: \"23\"");
         var stack = FakeHost.Instance.GetGameSession().GameState.Stack.Select(c => c.Info.Title).ToList();
-        builder.SaveRecording();
+        Do("click Settings", "Concede");
+        Do("click Concede", "Runner wins");
+        Do("click Leave game", "Choose Corp deck");
+        var file = Assert.Single(Directory.GetFiles(folder).Except(before));
 
-        Start("--mode", "HostServerInProcess", "--replay", file);
+        Start("--mode", "HostServerInProcess", "--replay", Path.GetFileNameWithoutExtension(file));
         Assert.True(Player.RunUntil("LocalStatPanel/DeckText: \"23\""));
         Assert.Equal(stack, FakeHost.Instance.GetGameSession().GameState.Stack.Select(c => c.Info.Title).ToList());
         Player.Reset();

@@ -169,7 +169,7 @@ namespace Netrunner.Client
 
             mSettingsButton.onClick.AddListener(() => { ToggleSettingsPanel(); });
 
-            mLeaveGameButton.onClick.AddListener(() => { SceneManager.LoadScene(0); });
+            mLeaveGameButton.onClick.AddListener(() => { SaveReplay(); SceneManager.LoadScene(0); });
 
             mPauseOnceButton.onClick.AddListener(() =>
             {
@@ -316,9 +316,27 @@ namespace Netrunner.Client
             }
         }
 
+        private static string ReplayFolder => Path.Combine(Application.persistentDataPath, "Replays");
+
+        /// <summary>
+        /// Writes the recording of an in-process game to the replay folder, named by the time it
+        /// is saved; ReplayToPlayBackName takes that name to play it back.
+        /// </summary>
+        private void SaveReplay()
+        {
+            if (ReplayBeingRecorded.CorpDeck == null)
+                return;
+            var name = DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss");
+            Directory.CreateDirectory(ReplayFolder);
+            File.WriteAllText(Path.Combine(ReplayFolder, name + ".json"), JsonConvert.SerializeObject(ReplayBeingRecorded, Formatting.Indented));
+            Utilities.Log("Replay saved as " + name);
+        }
+
         private void StartGameWithInProcessEngine()
         {
             bool RunnerHasMulligan = false;
+            if (ReplayToPlayBackName != "")
+                ReplayToPlayBack = JsonConvert.DeserializeObject<Replay>(File.ReadAllText(Path.Combine(ReplayFolder, ReplayToPlayBackName + ".json")));
             // A replay is played with the decks it recorded; test mode takes both decks from the
             // test generator settings and writes the game as test code.
             var runnerDecklist = ReplayToPlayBack?.RunnerDeck ?? (TestGeneratorSettings.EnableTestMode

@@ -145,11 +145,10 @@ namespace Netrunner.Client
 
         void OnDeckSelected(Deck deck)
         {
-            // A deck with cards the engine has no rules for cannot be played, so it is not taken.
-            mStatusText.text = deck.IsSupported ? "" : "\"" + deck.Name + "\" has unsupported cards";
-            if (deck.IsSupported && deck.Identity.Side == PlayerSide.Corporation)
+            mStatusText.text = "";
+            if (deck.Identity.Side == PlayerSide.Corporation)
                 CorpDeck = deck;
-            else if (deck.IsSupported)
+            else
                 RunnerDeck = deck;
 
             ShowMainMenu();
@@ -179,10 +178,11 @@ namespace Netrunner.Client
 
         void RefreshDeckChoice()
         {
-            mCorpDeckText.text = "Corp: " + (CorpDeck != null ? CorpDeck.Name : "(pick a deck)");
-            mRunnerDeckText.text = "Runner: " + (RunnerDeck != null ? RunnerDeck.Name : "(pick a deck)");
+            mCorpDeckText.text = "Corp: " + DeckLabel(CorpDeck);
+            mRunnerDeckText.text = "Runner: " + DeckLabel(RunnerDeck);
 
-            bool canStart = CorpDeck != null && RunnerDeck != null && !mBusy;
+            // Cards without rules have no images either, so a deck holding any cannot be played.
+            bool canStart = CorpDeck != null && CorpDeck.IsSupported && RunnerDeck != null && RunnerDeck.IsSupported && !mBusy;
             mInProcessEngineButton.interactable = canStart;
             mPlayAsCorpButton.interactable = canStart;
             mPlayAsRunnerButton.interactable = canStart;
@@ -190,6 +190,11 @@ namespace Netrunner.Client
             mConnectButton.interactable = canStart;
             mHostFriendGameButton.interactable = canStart;
             mJoinFriendGameButton.interactable = canStart;
+        }
+
+        static string DeckLabel(Deck deck)
+        {
+            return deck == null ? "(pick a deck)" : deck.Name + (deck.IsSupported ? "" : " [Unsupported]");
         }
 
         void SetBusy(bool busy, string status)
