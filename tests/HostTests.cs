@@ -113,8 +113,9 @@ public class HostTests
     }
 
     /// <summary>
-    /// Deck jobs in the deck manager: a deck is created and edited in the editor and saved to the
-    /// deck folder, a new repository reads it back, deleting removes the file, and a generated
+    /// Deck jobs in the deck manager: a deck is created, chosen and edited in the editor and saved
+    /// to the deck folder, a new repository reads it back and the choice is the edited deck;
+    /// deleting removes the file and the choice, and a generated
     /// deck is selected and shown, its cards without rules marked, so no game starts with it.
     /// </summary>
     [Fact]
@@ -124,7 +125,7 @@ public class HostTests
         var file = Path.Combine(folder, "Test Walls.txt");
         try
         {
-            Start();
+            var builder = Start();
             Assert.True(Player.RunUntil("Manage decks", 200));
             Do("click Manage decks", "Create");
             Do("click Create", "Select an Identity");
@@ -136,6 +137,10 @@ public class HostTests
                 Player.Frame();
             }
             Do("click Save", "DeckWidget(Clone) \"Test Walls\"");
+            Do("click Back", "Choose Corp deck");
+            Do("click Choose Corp deck", "Test Walls");
+            Do("click Test Walls", "Corp: Test Walls");
+            Do("click Manage decks", "Create");
             Do("click Test Walls", "Edit");
             Do("click Edit", "8 Echo");
             Player.Do("click Anvil");
@@ -148,13 +153,20 @@ public class HostTests
             Assert.Equal("Dev Corp: Baseline Systems", saved.Identity.Title);
             Assert.Equal(new[] { "Anvil", "Dev Agenda", "Echo" }, saved.NonIdCards.Select(c => c.Title).Distinct().OrderBy(t => t));
             Assert.Equal(17, saved.NonIdCards.Count);
+            Do("click Back", "Corp: Test Walls");
+            Assert.Contains("Anvil", ((FrontEndController)FieldOf(builder.EntryPoint, "mFrontEndUI")).CorpDeck.NonIdCards.Select(c => c.Title));
 
+            Do("click Manage decks", "Create");
             Do("click Test Walls", "Delete");
             Do("click Delete", "Are you sure");
             Player.Do("click Confirm");
             Player.Frame();
             Assert.False(File.Exists(file));
             Assert.DoesNotContain("Test Walls", Player.Screen);
+            Do("click Back", "Corp: (pick a deck)");
+            Assert.Contains("\"Local game\" (disabled)", Player.Screen);
+
+            Do("click Manage decks", "Create");
 
             Do("click Generate Corp deck", "Corp: Randomly Generated Corp Deck [Unsupported]");
             Assert.Contains("\"Local game\" (disabled)", Player.Screen);

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -48,6 +50,12 @@ namespace Netrunner.Client
 
         private TempDeckEditor mDeckEditor;
         private Deck mDeckBeingEdited;
+
+        /// <summary>
+        /// The decks the repository held when the deck manager opened: a chosen one that is gone on
+        /// return was deleted there. A generated deck is chosen without ever being held.
+        /// </summary>
+        private List<Deck> mDecksHeld = new List<Deck>();
 
         /// <summary>
         /// Set while a connection is being made or a match is awaited; the start buttons stay
@@ -129,6 +137,10 @@ namespace Netrunner.Client
 
         void ShowMainMenu()
         {
+            if (mDecksHeld.Contains(CorpDeck) && !mDeckRepository.CorpDecks.Contains(CorpDeck))
+                CorpDeck = null;
+            if (mDecksHeld.Contains(RunnerDeck) && !mDeckRepository.RunnerDecks.Contains(RunnerDeck))
+                RunnerDeck = null;
             mDeckManager.gameObject.SetActive(false);
             mMainMenu.SetActive(true);
             RefreshDeckChoice();
@@ -136,6 +148,7 @@ namespace Netrunner.Client
 
         void ShowDeckManager(DeckManager.DeckManagerMode mode, PlayerSide side)
         {
+            mDecksHeld = mDeckRepository.CorpDecks.Concat(mDeckRepository.RunnerDecks).ToList();
             mMainMenu.SetActive(false);
             mDeckManager.gameObject.SetActive(true);
             mDeckManager.SetMode(mode);
@@ -166,8 +179,13 @@ namespace Netrunner.Client
 
         void OnEditedDeckSaved(Deck editedCopy)
         {
-            // The copy keeps the file name, so saving replaces the deck it was made from.
+            // The copy keeps the file name, so saving replaces the deck it was made from, and the
+            // choice of that deck.
             DeckSaving.AddAndSaveDeck(editedCopy, mDeckRepository);
+            if (CorpDeck == mDeckBeingEdited)
+                CorpDeck = editedCopy;
+            if (RunnerDeck == mDeckBeingEdited)
+                RunnerDeck = editedCopy;
         }
 
         void OnDeckEditorClosed()
