@@ -52,11 +52,11 @@ public class DataTests
     }
 
     [Theory]
-    [InlineData("[{\"title\":\"A\"}")]
-    [InlineData("[{title:\"A\"}]")]
-    public void MalformedCatalogue_IsRefused(string text)
+    [InlineData("[{\"title\":\"A\"}", typeof(InvalidOperationException))] // the tokens run out before ']'
+    [InlineData("[{title:\"A\"}]", typeof(Exception))] // the tokenizer's bare refusal of a word
+    public void MalformedCatalogue_IsRefused(string text, Type refusal)
     {
-        Assert.ThrowsAny<Exception>(() => new CardDatabase(text));
+        Assert.Throws(refusal, () => new CardDatabase(text));
     }
 
     [Fact]

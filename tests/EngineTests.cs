@@ -97,7 +97,12 @@ public class EngineTests
         Assert.Equal(runnerCredits + 1, state.RunnerCredits);
         Assert.Equal(6, state.Grip.Count);
 
-        Assert.NotNull(RunHq(session));
+        var steps = new List<RunState>();
+        Assert.NotNull(RunHq(session, steps));
+        Assert.Equal(new[] { RunState.Movement_PaidAbility1, RunState.Movement_JackOut, RunState.Movement_PaidAbility2, RunState.Success_Breach },
+            steps.Distinct().ToArray());
+        Assert.Equal(RunSuccessState.Successful, state.TurnHistory.Where<RunEndRecord>(r => true).Single().SuccessState);
+        Assert.Equal(1, state.GetRemainingClicks(PlayerSide.Runner));
         Click(session, PlayerSide.Runner, PlayerActionType.ClickForCredit);
         PassToClick(session, PlayerSide.Corporation);
         Assert.Equal(3, state.TurnNumber);
@@ -129,26 +134,6 @@ public class EngineTests
         }
         Assert.Equal(RunState.None, session.TimingEngine.GetRunState());
         return accessed;
-    }
-
-    [Fact]
-    public void Run_OnAServerWithoutIce_GoesThroughMovementAndSuccessToAccess()
-    {
-        var session = StartGame();
-        Keep(session);
-        Keep(session);
-        for (int i = 0; i < 3; i++)
-            Click(session, PlayerSide.Corporation, PlayerActionType.ClickForCredit);
-        PassToClick(session, PlayerSide.Runner);
-
-        var steps = new List<RunState>();
-        var accessed = RunHq(session, steps);
-
-        Assert.Equal(new[] { RunState.Movement_PaidAbility1, RunState.Movement_JackOut, RunState.Movement_PaidAbility2, RunState.Success_Breach },
-            steps.Distinct().ToArray());
-        Assert.NotNull(accessed);
-        Assert.Equal(RunSuccessState.Successful, session.GameState.TurnHistory.Where<RunEndRecord>(r => true).Single().SuccessState);
-        Assert.Equal(3, session.GameState.GetRemainingClicks(PlayerSide.Runner));
     }
 
     [Fact]

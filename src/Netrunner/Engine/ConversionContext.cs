@@ -111,10 +111,6 @@ namespace Netrunner.Engine
             return Memo(source, () => source.Convert(this));
         }
 
-        /// <summary>
-        /// Data a card or an ability stored for later: cards and servers are remapped to their
-        /// copies, card lists are copied, anything else is kept as it is.
-        /// </summary>
         private T Memo<T>(T source, Func<T> convert) where T : class
         {
             if (source == null)
@@ -125,6 +121,10 @@ namespace Netrunner.Engine
             return convert();
         }
 
+        /// <summary>
+        /// Data a card or an ability stored for later: cards and servers are remapped to their
+        /// copies, card lists are copied, anything else is kept as it is.
+        /// </summary>
         public object GetStoredData(object data)
         {
             switch (data)
