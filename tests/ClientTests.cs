@@ -203,14 +203,18 @@ public class ClientTests
         var closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
 
-        var client = new NetworkClient();
-        var failed = new ManualResetEventSlim();
-        var connected = false;
-        client.ConnectFailed += failed.Set;
-        client.Connected += () => connected = true;
-        client.DirectConnectNonBlocking("127.0.0.1", closedPort);
+        // A refused port, and an empty address that cannot even be tried.
+        foreach (var host in new[] { "127.0.0.1", "" })
+        {
+            var client = new NetworkClient();
+            var failed = new ManualResetEventSlim();
+            var connected = false;
+            client.ConnectFailed += failed.Set;
+            client.Connected += () => connected = true;
+            client.DirectConnectNonBlocking(host, closedPort);
 
-        Assert.True(failed.Wait(5000));
-        Assert.False(connected);
+            Assert.True(failed.Wait(5000));
+            Assert.False(connected);
+        }
     }
 }

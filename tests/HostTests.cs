@@ -1,10 +1,14 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using Netrunner.Ai;
 using Netrunner.Client;
+using Netrunner.Protocol;
+using Newtonsoft.Json;
 using UnityEngine;
 using Xunit;
 
@@ -285,5 +289,134 @@ public class HostTests
         Assert.NotNull(FieldOf(builder.EntryPoint, "mRunnerAI"));
         Assert.Null(FieldOf(builder.EntryPoint, "mCorpAI"));
         Player.Reset();
+    }
+
+    /// <summary>
+    /// Starts the stand-in server on a free localhost port; the caller kills it.
+    /// </summary>
+    static Process StartServer(out int port)
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var server = Process.Start(new ProcessStartInfo("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "GameServer.dll"), "127.0.0.1", port.ToString() })
+        {
+            RedirectStandardOutput = true
+        });
+        AwaitLog(server, "Listening");
+        return server;
+    }
+
+    static void AwaitLog(Process server, string text)
+    {
+        string line;
+        do
+            line = server.StandardOutput.ReadLine();
+        while (line != null && !line.Contains(text));
+        Assert.NotNull(line);
+    }
+
+    /// <summary>
+    /// The other player: a NetworkClient that sends one matchmaking message once the server has
+    /// greeted it, and keeps every message it receives.
+    /// </summary>
+    class Peer
+    {
+        readonly NetworkClient mClient = new NetworkClient();
+        readonly List<ServerToClientMessage> mReceived = new List<ServerToClientMessage>();
+
+        public Peer(int port, ClientToServerMessage request)
+        {
+            mClient.DirectConnectNonBlocking("127.0.0.1", port);
+            Assert.Equal("0.4", Await(m => m.ConnectionInfoMsg).ServerVersion);
+            Send(request);
+        }
+
+        public void Send(ClientToServerMessage message) => mClient.Send(JsonConvert.SerializeObject(message, Formatting.Indented));
+
+        public T Await<T>(Func<ServerToClientMessage, T> pick) where T : class
+        {
+            for (int i = 0; i < 1000; i++)
+            {
+                mReceived.AddRange(mClient.RetrieveMessages().Select(JsonConvert.DeserializeObject<ServerToClientMessage>));
+                var found = mReceived.Select(pick).FirstOrDefault(x => x != null);
+                if (found != null)
+                    return found;
+                Player.Frame();
+                System.Threading.Thread.Sleep(10);
+            }
+            throw new TimeoutException();
+        }
+    }
+
+    static string[] Titles(string deckName) =>
+        Shipped.Decks().CorpDecks.Concat(Shipped.Decks().RunnerDecks).Single(d => d.Name == deckName).GetTitleList().ToArray();
+
+    /// <summary>
+    /// Job 5: the game connects to the server and waits; a second client's request pairs them, the
+    /// first as the Corp. The game's Corp gets the mulligan, and keeping it hands the Runner its own.
+    /// </summary>
+    [Fact]
+    public void RemoteMatch_PairsTwoClientsAsCorpAndRunner_EachGetsItsFirstDecision()
+    {
+        using var server = StartServer(out int port);
+        try
+        {
+            Start("--mode", "ConnectToLocalServer", "--port", port.ToString(), "--corp", "DevCorpIceWall", "--runner", "Dev Runner: Toolbox");
+            Assert.True(Player.RunUntil("Waiting for a match"));
+            AwaitLog(server, "waits for a match");
+            var runner = new Peer(port, new ClientToServerMessage
+            {
+                RequestMatchMsg = new RequestMatchMessage { CorpDeckList = Titles("Dev Corp: Ice Wall"), RunnerDeckList = Titles("Dev Runner: Toolbox") }
+            });
+            Assert.Equal(PlayerSide.Runner, runner.Await(m => m.MatchCreatedMsg).AssignedSide);
+            Assert.True(Player.RunUntil("Mulligan?"));
+            Player.Do("click Keep Hand");
+            Assert.Equal(PlayerSide.Runner, runner.Await(m => m.Request).Side);
+        }
+        finally
+        {
+            server.Kill();
+            Player.Reset();
+        }
+    }
+
+    /// <summary>
+    /// Job 6: a client hosts a friend match and gets its code; the game joining with a wrong code
+    /// shows the server's error, and with the code it is matched as the Runner, while the host
+    /// gets the Corp's first decision.
+    /// </summary>
+    [Fact]
+    public void FriendMatch_JoinedWithTheHostsCode_AWrongCodeShowsTheServersError()
+    {
+        using var server = StartServer(out int port);
+        try
+        {
+            var host = new Peer(port, new ClientToServerMessage
+            {
+                RequestFriendMatchMsg = new RequestFriendMatchMessage { CorpDeckList = Titles("Dev Corp: Ice Wall"), RunnerDeckList = Titles("Dev Runner: Toolbox") }
+            });
+            var code = host.Await(m => m.FriendMatchWaitingMessage).FriendMatchCode;
+            Start();
+            Assert.True(Player.RunUntil("Choose Corp deck", 200));
+            foreach (var line in new[] { "click Choose Corp deck", "click Dev Corp: Ice Wall", "click Choose Runner deck", "click Dev Runner: Toolbox", "type Port " + port, "type FriendCode WRONG" })
+            {
+                Player.Do(line);
+                Player.Frame();
+            }
+            Do("click Join friend game", "Error: No friend match with code 'WRONG'");
+            Assert.Contains("\"Join friend game\"\n", Player.Screen + "\n"); // enabled again
+            Player.Do("type FriendCode " + code);
+            Player.Frame();
+            Player.Do("click Join friend game");
+            Assert.Equal(PlayerSide.Corporation, host.Await(m => m.Request).Side);
+            Assert.True(Player.RunUntil("Waiting for opponent to mulligan"), Player.Screen);
+        }
+        finally
+        {
+            server.Kill();
+            Player.Reset();
+        }
     }
 }

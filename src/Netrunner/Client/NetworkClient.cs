@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace Netrunner.Client
 {
@@ -27,7 +28,9 @@ namespace Netrunner.Client
         public void DirectConnectNonBlocking(string host, int port)
         {
             mClient = new TcpClient();
-            mClient.ConnectAsync(host, port).ContinueWith(task =>
+            // Run wraps the start of the connection too, so a host that cannot even be tried (an
+            // empty one throws at once) fails the task like a refused connection.
+            Task.Run(() => mClient.ConnectAsync(host, port)).ContinueWith(task =>
             {
                 if (task.IsFaulted)
                 {
