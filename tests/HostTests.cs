@@ -223,31 +223,53 @@ public class HostTests
     }
 
     /// <summary>
-    /// Jobs 9 and 11: conceding ends the match for the other side, and leaving the game returns to
-    /// the front end and saves the game's recording; started with that replay's name, the game
-    /// plays back with the same seed and decks to the same state.
+    /// Jobs 9 and 11: in a game the AIs play, conceding ends the match for the other side, and
+    /// leaving the game returns to the front end and saves the game's recording; started with that
+    /// replay's name, the game plays back with the same seed and decks to the same state. The
+    /// Corp's ice adds subroutines at run time, as it does in the AIs' copies of the game.
     /// </summary>
     [Fact]
-    public void ConcedeAndLeave_SavesReplay_ThatPlaysBackToTheSameState()
+    public void ConcedeAndLeave_SavesReplayOfAnAiGame_ThatPlaysBackToTheSameState()
     {
         var folder = Path.Combine(Application.persistentDataPath, "Replays");
         var before = Directory.Exists(folder) ? Directory.GetFiles(folder) : new string[0];
-        Start(LocalGame);
-        Assert.True(Player.RunUntil("Mulligan?"));
-        Do("click Keep Hand", "Take an action");
-        Do("click Draw", "LocalStatPanel/DeckText: \"23\"");
-        var stack = FakeHost.Instance.GetGameSession().GameState.Stack.Select(c => c.Info.Title).ToList();
-        Do("click Settings", "Concede");
-        Do("click Concede", "Runner wins");
-        Do("click Leave game", "Choose Corp deck");
-        var file = Assert.Single(Directory.GetFiles(folder).Except(before));
+        var deck = Path.Combine(Application.streamingAssetsPath, "Decks", "Corp", "Test Envelopments.txt");
+        File.WriteAllText(deck, "$Test Envelopments\nDev Corp: Baseline Systems\n18 Envelopment\n6 Dev Agenda\n");
+        string file = null;
+        try
+        {
+            Start("--mode", "HeadToHeadAis", "--corp", "Test Envelopments", "--runner", "Dev Runner: Toolbox");
+            Assert.True(Player.RunUntil("LocalStatPanel"));
+            var state = FakeHost.Instance.GetGameSession().GameState;
+            for (int i = 0; i < 6000 && state.TurnNumber < 4; i++)
+                Player.RunUntil("\u0000", 1);
+            Do("click Settings", "Concede");
+            Do("click Concede", " wins\"");
+            var left = Fingerprint(state);
+            Do("click Leave game", "Choose Corp deck");
+            file = Assert.Single(Directory.GetFiles(folder).Except(before));
 
-        Start("--mode", "HostServerInProcess", "--replay", Path.GetFileNameWithoutExtension(file));
-        Assert.True(Player.RunUntil("LocalStatPanel/DeckText: \"23\""));
-        Assert.Equal(stack, FakeHost.Instance.GetGameSession().GameState.Stack.Select(c => c.Info.Title).ToList());
-        Player.Reset();
-        File.Delete(file);
+            var builder = Start("--mode", "HostServerInProcess", "--replay", Path.GetFileNameWithoutExtension(file));
+            for (int i = 0; i < 6000 && builder.EntryPoint.ReplayToPlayBack?.ResponseStrings.Any() != false; i++)
+                Player.Frame();
+            Assert.Equal(left, Fingerprint(FakeHost.Instance.GetGameSession().GameState));
+
+            Start("--mode", "HostServerInProcess", "--replay", "no-such-name");
+            Assert.True(Player.RunUntil("Error: No replay named \"no-such-name\"", 200));
+        }
+        finally
+        {
+            File.Delete(deck);
+            if (file != null)
+                File.Delete(file);
+            Player.Reset();
+        }
     }
+
+    // Every card's id and zone, and the stack's order: a game played on with other ids differs.
+    static string Fingerprint(Netrunner.Engine.CGameState state) =>
+        state.TurnNumber + " " + string.Join(",", state.AllCardInstances.Select(c => c.InstanceID + ":" + c.Zone)) + " " +
+        string.Join(",", state.Stack.Select(c => c.Info.Title));
 
     /// <summary>
     /// Job 11: in test mode the game is played with the test generator settings' decks and written

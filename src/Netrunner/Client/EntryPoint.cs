@@ -296,7 +296,8 @@ namespace Netrunner.Client
             // With both sides under AI control, the view starts from the Corporation side.
             mViewSide = side == PlayerSide.Both ? PlayerSide.Corporation : side;
 
-            StartGameWithInProcessEngine();
+            if (!StartGameWithInProcessEngine())
+                return;
             
             // The side passed in is the human's side, and the AI is created for the opposite side.
             // Both creates two AIs, and the view defaults to Corporation.
@@ -332,11 +333,22 @@ namespace Netrunner.Client
             Utilities.Log("Replay saved as " + name);
         }
 
-        private void StartGameWithInProcessEngine()
+        /// <summary>
+        /// False, with the error on the front end, when the named replay is not in the folder; the
+        /// name is then dropped, so the next start plays a new game.
+        /// </summary>
+        private bool StartGameWithInProcessEngine()
         {
             bool RunnerHasMulligan = false;
+            var replayFile = Path.Combine(ReplayFolder, ReplayToPlayBackName + ".json");
+            if (ReplayToPlayBackName != "" && !File.Exists(replayFile))
+            {
+                mFrontEndUI.ShowError("No replay named \"" + ReplayToPlayBackName + "\"");
+                ReplayToPlayBackName = "";
+                return false;
+            }
             if (ReplayToPlayBackName != "")
-                ReplayToPlayBack = JsonConvert.DeserializeObject<Replay>(File.ReadAllText(Path.Combine(ReplayFolder, ReplayToPlayBackName + ".json")));
+                ReplayToPlayBack = JsonConvert.DeserializeObject<Replay>(File.ReadAllText(replayFile));
             // A replay is played with the decks it recorded; test mode takes both decks from the
             // test generator settings and writes the game as test code.
             var runnerDecklist = ReplayToPlayBack?.RunnerDeck ?? (TestGeneratorSettings.EnableTestMode
@@ -368,6 +380,7 @@ namespace Netrunner.Client
 
 
             mMatchmakingState = MatchmakingState.InMatch;
+            return true;
         }
 
         #endregion

@@ -13,6 +13,13 @@ namespace Netrunner.Engine
     public class CardRules
     {
         public IdGenerator IdGenerator;
+
+        /// <summary>
+        /// Copies of a game share its CardRules. While a game makes abilities at run time, this
+        /// thread's setting points at that game's generator, so a copy's ids come from the copy
+        /// and the game the rules were made for draws only on its own moves.
+        /// </summary>
+        [ThreadStatic] public static IdGenerator IdGeneratorOfGameAtWork;
         public CardInfo Info;
         public CardRules FlipSideRules;
         public bool RequiresHost;
@@ -214,7 +221,7 @@ namespace Netrunner.Engine
         {
             return new Ability(this)
             {
-                AbilityId = IdGenerator.GetNextId(),
+                AbilityId = (IdGeneratorOfGameAtWork ?? IdGenerator).GetNextId(),
                 Controller = Info.Side,
                 AbilityType = type
             };

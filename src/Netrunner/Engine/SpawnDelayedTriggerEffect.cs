@@ -21,7 +21,9 @@ namespace Netrunner.Engine
 
     public override void OnActivate()
     {
+      CardRules.IdGeneratorOfGameAtWork = mGameSession.GameState.IdGenerator;
       var delayedTrigger = mDelayedTriggerGenerator();
+      CardRules.IdGeneratorOfGameAtWork = null;
       delayedTrigger.DelayedTriggerCreationData = mCreationData;
       delayedTrigger.DelayedTriggerDuration = mDuration;
       mGameSession.GameState.DelayedTriggers.Add(delayedTrigger);

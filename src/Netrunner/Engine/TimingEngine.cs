@@ -2488,10 +2488,12 @@ namespace Netrunner.Engine
             PrintIndented("chk");
 
             var activeInstances = mGameState.AllCardInstances.Where(c => c.IsActive);
+            CardRules.IdGeneratorOfGameAtWork = mGameState.IdGenerator;
             foreach (var ai in activeInstances)
             {
                 ai.CardRules.DoHackySubroutineModification(ai);
             }
+            CardRules.IdGeneratorOfGameAtWork = null;
             foreach (var ai in activeInstances)
             {
                 ai.CardRules.SpawnStateBasedTriggers(ai);
