@@ -250,6 +250,11 @@ public class SceneBuilder
 		var iceCollider = Child("Collider_Ice", card.transform);
 		iceCollider.AddComponent<BoxCollider>().size = new Vector3(1.2f, 1f, 0.01f);
 		Set(card, "mCollider_Ice", iceCollider);
+		// Each name label holds its text, so a hidden label hides the title.
+		Group(card, "mTopName", "mTopNameText");
+		Group(card, "mLeftName", "mLeftNameText");
+		Group(card, "mRightName", "mRightNameText");
+		Group(card, "mName_Ice", "mNameText_Ice");
 		foreach (var image in new[] { "mFrontImage", "mBackImage", "mFrontImage_Ice", "mBackImage_Ice" })
 			Set(card, image, Add<MeshRenderer>(Child(image.Substring(1), card.transform)).transform);
 		var encounterFrame = Add<EncounterFrame>(Player.NewAsset("EncounterFrame"));

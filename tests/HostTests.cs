@@ -60,7 +60,8 @@ public class HostTests
 
     /// <summary>
     /// Job 7: a button of the action list answers the mulligan; BackQuote turns the view to the
-    /// Runner, whose prompt is the opponent's, and back.
+    /// Runner, whose prompt is the opponent's, and back. The Corp's unrezzed ice shows the Corp its
+    /// name and the Runner only its back.
     /// </summary>
     [Fact]
     public void Decisions_ActionListAnswers_BackQuoteSwitchesView()
@@ -68,7 +69,13 @@ public class HostTests
         Start(LocalGame);
         Assert.True(Player.RunUntil("Mulligan?"));
         Do("click Keep Hand", "Take an action");
+        Do("toggle Show all options", "to HQ");
+        var install = Regex.Match(Player.Screen, "\"(Install (.+) \\((\\d+)\\) to HQ)\"");
+        var ice = install.Groups[2].Value + "(" + install.Groups[3].Value + ")";
+        Do("click " + install.Groups[1].Value, "[object] Card: " + ice);
         Do("key BackQuote", "Waiting for opponent to take an action");
+        Assert.Contains("[object] Card: CardBack(" + install.Groups[3].Value + ")", Player.Screen);
+        Assert.DoesNotContain(ice, Player.Screen);
         Do("key BackQuote", "Take an action");
         Player.Reset();
     }

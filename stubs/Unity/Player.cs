@@ -96,6 +96,9 @@ namespace UnityEngine
 		public static void Run(TextReader input, TextWriter output)
 		{
 			mOut = output;
+			// What the program itself writes to the console goes to the log (standard error), as in Unity, and not
+			// onto the screen.
+			Console.SetOut(Console.Error);
 			var lines = new BlockingCollection<string>();
 			var reader = new Thread(() =>
 			{
@@ -384,8 +387,26 @@ namespace UnityEngine
 					.Where(p => p.z > 0 && camera.PixelRect.Contains(p))
 					.Select(p => (Vector3?)new Vector3(p.x, p.y, 0))
 					.FirstOrDefault(p => Physics.RaycastAll(camera.ScreenPointToRay(p.Value), boxes).OrderBy(h => h.distance).FirstOrDefault().collider == box);
-				if (point != null) yield return (owner.name, point.Value);
+				if (point != null) yield return (Seen(owner, camera), point.Value);
 			}
+		}
+
+		static IEnumerable<GameObject> ActiveTree(Transform t) =>
+			t.gameObject.activeSelf ? t.children.SelectMany(ActiveTree).Prepend(t.gameObject) : Enumerable.Empty<GameObject>();
+
+		/// <summary>A card named "Kind: Title(id)" as the camera shows it: by that name while the face turned to the camera
+		/// is the card's own, or a label on it reads the title; where it sees only a card back, the title is left out
+		/// ("Kind: CardBack(id)").</summary>
+		static string Seen(GameObject owner, Camera camera)
+		{
+			var card = System.Text.RegularExpressions.Regex.Match(owner.name, @"^(\w+: )(.+)(\(\d+\))$");
+			if (!card.Success) return owner.name;
+			var parts = ActiveTree(owner.transform).ToList();
+			var face = parts.Select(p => p.GetComponent<MeshRenderer>())
+				.FirstOrDefault(r => r != null && r.material.mainTexture != null && Vector3.Dot(r.transform.forward, camera.transform.forward) > 0);
+			bool back = face != null && face.material.mainTexture.name.Contains("Back");
+			bool labelled = parts.Any(p => p.GetComponent<TextMeshPro>()?.text == card.Groups[2].Value);
+			return back && !labelled ? card.Groups[1].Value + "CardBack" + card.Groups[3].Value : owner.name;
 		}
 
 		static string Quote(string s) => "\"" + (s ?? "").Replace("\n", "\\n") + "\"";
