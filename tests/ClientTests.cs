@@ -58,7 +58,7 @@ public class ClientTests
     }
 
     [Fact]
-    public void Conversion_LinksRunServerEncounterAndHosts_DropsSupersededIds()
+    public void Conversion_LinksRunServerEncounterAndHosts_ListsSupersededIdsAsTheirCard()
     {
         var model = new GameStateModel
         {
@@ -77,6 +77,7 @@ public class ClientTests
             RemoteIce = new List<List<int>> { new List<int> { 3 } },
             RemoteInstalled = new List<List<int>> { new List<int>() },
             RunServer = 13, BreachedServer = -1, EncounteredCardId = 3,
+            AllAccessedCardIds = new List<int> { 9 },
             RunState = RunState.RunnerEncountersIce, EncounterState = EncounterState.EncounteredIcePaidAbility,
         };
 
@@ -92,7 +93,7 @@ public class ClientTests
         Assert.Null(state.BreachServer);
         Assert.Equal(4, state.Servers.Count);
         Assert.Empty(state.Heap);
-        Assert.Empty(state.AllAccessedCards);
+        Assert.Same(state.GetCardInstanceById(4), state.AllAccessedCards.Single());
     }
 
     static ClientGameState RunnerWindow(params ClientCardInstance[] cards)

@@ -96,9 +96,9 @@ namespace UnityEngine
 		public static void Run(TextReader input, TextWriter output)
 		{
 			mOut = output;
-			// What the program itself writes to the console goes to the log (standard error), as in Unity, and not
-			// onto the screen.
-			Console.SetOut(Console.Error);
+			// What the program itself writes to the console is not shown, as in Unity; its log (Debug) goes to
+			// standard error.
+			Console.SetOut(TextWriter.Null);
 			var lines = new BlockingCollection<string>();
 			var reader = new Thread(() =>
 			{

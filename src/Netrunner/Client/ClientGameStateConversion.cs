@@ -55,8 +55,9 @@ public static class ClientGameStateConversion {
             }
         }
 
+        // A list may still name a card that has since moved by its old id.
         List<ClientCardInstance> Cards(List<int> ids) {
-            return (ids ?? new List<int>()).Select(id => s.ClientCardMap[id]).ToList();
+            return (ids ?? new List<int>()).Select(id => s.ClientCardMap[s.GetFinalCardInstanceId(id)]).ToList();
         }
         ClientCardInstance Card(int id) {
             return s.GetCardInstanceById(id);
