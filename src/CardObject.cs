@@ -160,7 +160,7 @@ public class CardObject : MonoBehaviour
         mCollider_Ice.SetActive(isIce);
 
         // Empty Card
-        if (CardInstance == null && CardInfo == null)
+        if (CardInstance == null || CardInfo == null)
         {
             mSentry.gameObject.SetActive(false);
             mBarrier.gameObject.SetActive(false);
