@@ -202,6 +202,13 @@ public class DeckGenerator
 
                 copiesOfEachTitleInDeck[ci.Title]++;
                 destinationDeck.NonIdCards.Add(ci);
+            } else if (exactInfluence && !cardIds.Any(c => {
+                var cc = mCardDatabase.GetCardInfoFromId(c);
+                return copiesOfEachTitleInDeck[cc.Title] < cc.LimitPerDeck &&
+                    IsLegalCardForDeckBuild(c, destinationDeck, maxLength, maxInfluence, minLength, exactInfluence, highestInfInPool, totalInfluence);
+            })) {
+                // no card left in the pool fits the remaining budget, so treat the budget as spent
+                maxInfluence = totalInfluence;
             }
         }
 

@@ -137,9 +137,9 @@ public class DataTests
 
             Assert.Equal(PlayerSide.Runner, runner.Identity.Side);
             Assert.Equal(PlayerSide.Corporation, corp.Identity.Side);
-            // A Runner deck is filled to the identity's minimum, but may stop one card short when
-            // no card fits the influence left; a Corp deck aims four cards above it.
-            Assert.InRange(runner.NonIdCards.Count, runner.Identity.MinimumDeckSize - 1, runner.Identity.MinimumDeckSize);
+            // A Runner deck is filled to the identity's minimum, also when no card fits the
+            // influence left; a Corp deck aims four cards above it.
+            Assert.Equal(runner.Identity.MinimumDeckSize, runner.NonIdCards.Count);
             Assert.True(corp.NonIdCards.Count <= corp.Identity.MinimumDeckSize + 4);
             Assert.Contains(corp.NonIdCards, c => c.Type == CardType.Agenda);
             foreach (var deck in new[] { runner, corp })
