@@ -81,7 +81,7 @@ public class ImportDeckDialog : MonoBehaviour
         mImportButton.interactable = deckGuid != Guid.Empty;
 
         mImportButton.gameObject.SetActive(!busy);
-        mSaveButton.gameObject.SetActive(!busy);
+        mSaveButton.gameObject.SetActive(!busy && mImportedDeck != null);
         mCancelButton.gameObject.SetActive(mImportButton != null);
 
         mUrl.interactable = !busy;

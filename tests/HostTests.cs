@@ -209,6 +209,8 @@ public class HostTests
             Assert.True(Player.RunUntil("Manage decks", 200));
             Do("click Manage decks", "Import");
             Do("click BottomBar_Manage/ImportButton", "Url");
+            // Save shows only once a deck has been imported.
+            Assert.DoesNotContain("SaveButton", Player.Screen);
             Player.Do("type Url https://decks.example/en/decklist/5e2d8f41-7a3c-4b96-8d10-c4f7a9e2b356/funded-walls");
             Player.Frame();
             Do("click ImportDialog/ImportButton", "3 Hedge Fund [Unsupported]");
