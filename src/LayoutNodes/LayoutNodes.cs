@@ -455,7 +455,7 @@ namespace LayoutNodes
                 height = maxProgramHeight;
             }
             
-            mSize = new Vector3(xOffset, height, 0f);
+            mSize = new Vector3(totalWidth, height, 0f);
         }
         public void ExtractPositions(Vector3 parentPos, Dictionary<int, Vector3> dictionary)
         {
