@@ -785,7 +785,7 @@ namespace Netrunner.Ai
                 {
                     // A rival wins if its server holds more high-value targets, or if the values
                     // are equal and it offers more protection.
-                    if (value > serverValue || (value == serverValue && GetCardProtectionValue(gameState, card, iceServer) > iceProtectionValue))
+                    if (value > serverValue || (value == serverValue && GetCardProtectionValue(gameState, card, server) > iceProtectionValue))
                     {
                         logFunc?.Invoke($"Rez cost not worth it, need to save it for {card.Info.Title} in {server}");
                         rezIt = false;
