@@ -181,9 +181,9 @@ namespace Netrunner.Ai
                     }
                     else if (otherSubtypeCount == 1 && breakerSubtypes.Contains(Subtype.Trojan))
                     {
-                        // A killer-trojan only counts when the ice is a barrier and the breaker is
+                        // A killer-trojan only counts when the ice is a sentry and the breaker is
                         // hosted on this same ice.
-                        if (iceSubtypes.Contains(Subtype.Barrier) == false || breakerCard.HostParent != iceCard)
+                        if (iceSubtypes.Contains(Subtype.Sentry) == false || breakerCard.HostParent != iceCard)
                         {
                             return false;
                         }
