@@ -154,29 +154,29 @@ namespace Netrunner.Ai
                 return false;
             }
 
-            // When the install would exceed memory, it is accepted here before the duplicate
+            // When the install would exceed memory, it is rejected here before the duplicate
             // breaker and exclusion checks run.
             if (IsMemoryExceededByInstall(gameState, cardToInstall))
             {
-                return true;
+                return false;
             }
 
             List<Subtype> subtypes = cardToInstall.GetFinalSubtypes();
 
-            // A duplicate breaker type returns true, not false, so it passes the check and also
-            // bypasses the exclusion test below.
+            // A duplicate breaker type returns false, so it fails the check before the exclusion
+            // test below.
             if (subtypes.Contains(Subtype.Fracter))
             {
                 if (IsCardInstalledWithSubType(gameState, Subtype.Fracter))
                 {
-                    return true;
+                    return false;
                 }
             }
             if (subtypes.Contains(Subtype.Decoder))
             {
                 if (IsCardInstalledWithSubType(gameState, Subtype.Decoder))
                 {
-                    return true;
+                    return false;
                 }
             }
 
@@ -184,7 +184,7 @@ namespace Netrunner.Ai
             {
                 if (IsCardInstalledWithSubType(gameState, Subtype.Killer))
                 {
-                    return true;
+                    return false;
                 }
             }
 
