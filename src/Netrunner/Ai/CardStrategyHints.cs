@@ -183,7 +183,7 @@ namespace Netrunner.Ai
                 .AvoidInstallLastClick()
                 .ProvidesAdditionalRunPotential((csshd) => csshd.Probabilities.CreditExpectation, CardStrategyHints.Timing.Passive)
                 .ProvidesAdditionalRunPotential((csshd) => Math.Max(csshd.Probabilities.IceStrengthsNotPresent.Count, csshd.Probabilities.IceStrengthAverage), CardStrategyHints.Timing.ClickAbility)
-                .SelectTriggerIf((casahd) => casahd.CorpHints.NumberOfServersWithAgendasInJeopardy > casahd.CorpHints.NumberOfServersWithAgendas);
+                .SelectTriggerIf((casahd) => casahd.CorpHints.NumberOfServersWithAgendasInJeopardy < casahd.CorpHints.NumberOfServersWithAgendas);
 
             AddCardStrategyHint("Echelon")
                 .OnlyInstallOneCopy()
