@@ -625,7 +625,7 @@ namespace Netrunner.Ai
                                  ccq.MaxToChoose,
                                  ccq.OptionIds))
                     {
-                        if (ValidCards(session.GameState, combination, ccq.Reason))
+                        if (!requireValidActions || ValidCards(session.GameState, combination, ccq.Reason))
                         {
                             retval.Add(new ChooseCardsResponse()
                             {
@@ -641,7 +641,7 @@ namespace Netrunner.Ai
                                  ccq.Constraints[0].MaximumSum,
                                  ccq.OptionIds, ccq.Constraints[0].Weights))
                     {
-                        if (ValidCards(session.GameState, combination, ccq.Reason))
+                        if (!requireValidActions || ValidCards(session.GameState, combination, ccq.Reason))
                         {
                             retval.Add(new ChooseCardsResponse()
                             {
