@@ -8,8 +8,8 @@ namespace Netrunner.Cards
     {
         public override void OnInstantiate()
         {
-            // Jacking out requires an active run; every ability here is blocked while the
-            // Corporation is active.
+            // Jacking out requires an active run; the jack-out and tag abilities are blocked
+            // while the Corporation is active.
             AddPaidAbility(Costs.TRASH)
                 .Description("Jack out.")
                 .AbilityCondition(data => data.GameState.GetActivePlayer() != PlayerSide.Corporation)
@@ -28,7 +28,7 @@ namespace Netrunner.Cards
             // resolution.
             AddPaidInterruptAbility(Costs.TRASH)
                 .Description("Reduce the base trace strength of a trace to 0.")
-                .AbilityCondition(data => data.GameState.GetActivePlayer() != PlayerSide.Corporation)
+                .AbilityCondition(data => data.GameState.GetActivePlayer() == PlayerSide.Corporation)
                 .RelevanceCondition((data, effects) => effects.Any(e => e is TraceEffect))
                 .Instruction()
                 .Effects(data => new ReduceTraceStrengthTo0Effect());
