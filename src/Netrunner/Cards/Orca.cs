@@ -18,7 +18,7 @@ namespace Netrunner.Cards
 
 
             // Breaks two sentry subroutines for 2 credits; pump gives +3 per 2 credits.
-            StandardIcebreakingAbility(2, 0, Subtype.Sentry);
+            StandardIcebreakingAbility(2, 2, Subtype.Sentry);
             StandardPumpAbility(2, 3, RulesScope.Encounter);
         }
     }
