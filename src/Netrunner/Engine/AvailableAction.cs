@@ -46,9 +46,10 @@ namespace Netrunner.Engine {
     }
 
     public AvailableAction Convert(ConversionContext context) {
-      // Value fields, including the cost flags, are copied as they are; ProhibitedServers keeps
-      // the same list, holding servers from the source state.
+      // Value fields, including the cost flags, are copied as they are; ProhibitedServers gets
+      // a new list holding the matching servers of the target state.
       AvailableAction ret = (AvailableAction)this.MemberwiseClone();
+      ret.ProhibitedServers = this.ProhibitedServers?.ConvertAll(s => context.GetServer(s));
       ret.Card1 = context.GetCardInstance(this.Card1);
       ret.Card2 = context.GetCardInstance(this.Card2);
       ret.Server = context.GetServer(this.Server);
