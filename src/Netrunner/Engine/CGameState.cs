@@ -403,7 +403,7 @@ namespace Netrunner.Engine
 
         public CardInstance GetUnaccessedHQCard()
         {
-            var potentialCards = new List<CardInstance>(HQ.Hand);
+            var potentialCards = HQ.Hand.Where(card => card.CanAccess() && !AccessedCards.Contains(card)).ToList();
             foreach (var stateEffect in GetStateEffects())
             {
                 // Only the first effect that supplies an override list is used. Even if its list
@@ -414,8 +414,8 @@ namespace Netrunner.Engine
                     var accessList = stateEffect.GetAccessibleHQCardsOverride();
                     foreach (var card in accessList)
                     {
-                        // The filters apply only to the override list. The plain HQ.Hand fallback
-                        // is not checked for CanAccess or for cards already accessed.
+                        // The override list is filtered the same way as the plain HQ.Hand fallback,
+                        // checking CanAccess and cards already accessed.
                         if (card.CanAccess() && !AccessedCards.Contains(card))
                         {
                             potentialCards.Add(card);
@@ -1330,7 +1330,7 @@ namespace Netrunner.Engine
             // Every program that matches a subtype is charged against that subtype's pool and then
             // dropped from the general tally. Only an overdraft spills into freeMU. For example, a
             // subtype pool of 2 holding programs that cost 3 takes 1 from freeMU.
-            foreach (var kvp in freeSubtypes)
+            foreach (var kvp in freeSubtypes.ToList())
             {
                 var programsOfType = existingPrograms.FindAll(a => a.GetFinalSubtypes().Contains(kvp.Key));
                 foreach (var program in programsOfType)
