@@ -20,6 +20,7 @@ namespace Netrunner.Engine
 
         public override void OnActivate()
         {
+            bool anyExposed = false;
             foreach (CardInstance card in mTargets)
             {
                 if (card.CardState == CardState.Unrezzed)
@@ -28,12 +29,16 @@ namespace Netrunner.Engine
                     mGameSession.EnqueueGameLogEvent($"Runner exposes {card.Info.Title}");
 
                     mGameSession.TimingEngine.FireTrigger(EventTrigger.OnExposed, card);
-                    // Fires once for each unrezzed card, each time listing every target, not only
-                    // this card.
-                    mGameSession.TimingEngine.FireTrigger(new TriggerParameters() { TriggerType = EventTrigger.OnCardsRevealed, SubjectCardList = new List<CardInstance>(mTargets), EffectSource = this });
+                    anyExposed = true;
 
                     card.RunnerVisibilityOverride = true;
                 }
+            }
+
+            // Fires once for the whole effect, listing every target.
+            if (anyExposed)
+            {
+                mGameSession.TimingEngine.FireTrigger(new TriggerParameters() { TriggerType = EventTrigger.OnCardsRevealed, SubjectCardList = new List<CardInstance>(mTargets), EffectSource = this });
             }
 
             // The records take the full target list, even cards that were not exposed.
