@@ -128,6 +128,7 @@ namespace Netrunner.Engine
                 newDest.Reverse();
             }
 
+            int destIndex = 0;
             for (int ii = 0; ii < newOrigin.Count; ii++)
             {
                 CardInstance origin = newOrigin[ii];
@@ -140,9 +141,8 @@ namespace Netrunner.Engine
                 }
                 else
                 {
-                    // This index only lines up while no card stays in its zone; CardsInNewZone
-                    // skips those cards, so later cards would read the wrong slot.
-                    copiedDestination = newDest[ii];
+                    // CardsInNewZone skips cards staying in their zone, so it has its own index.
+                    copiedDestination = newDest[destIndex++];
                 }
 
                 mGameSession.RulesInterface.MoveCardWithSideEffects(origin, copiedDestination, TargetZone, MoveType, DestinationServer, 0, null, mMoveToFront, this, false);
