@@ -3331,7 +3331,7 @@ namespace Netrunner.Engine
                         {
                             mGameState.TotalNumberOfAccesses -= maybeBreach.Server.Root.Count;
                         }
-                        mGameState.TurnHistory.AddBreachRecord(GetRunServer());
+                        mGameState.TurnHistory.AddBreachRecord(maybeBreach.Server);
 
                         // Breaching Archives turns every discarded card face up before any access
                         // choice.
