@@ -13,7 +13,7 @@ namespace Netrunner.Engine
 
     public override void OnActivate()
     {
-      mGameSession.TimingEngine.EndGame(PlayerSide.Corporation, MatchEndReason.CorpWinViaCardEffect);
+      mGameSession.TimingEngine.EndGame(mPlayer, mPlayer == PlayerSide.Runner ? MatchEndReason.RunnerWinViaCardEffect : MatchEndReason.CorpWinViaCardEffect);
     }
   }
 }
