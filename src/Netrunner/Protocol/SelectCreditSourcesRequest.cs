@@ -22,6 +22,7 @@ public class SelectCreditSourcesRequest : DecisionRequest
 		{
 			return false;
 		}
+		Dictionary<CreditSource, int> used = new Dictionary<CreditSource, int>();
 		foreach (CreditSource src in response.ChosenSources)
 		{
 			CreditSource candidate;
@@ -39,12 +40,14 @@ public class SelectCreditSourcesRequest : DecisionRequest
 			{
 				return false;
 			}
-			// A single chosen source may not give less than zero or more than that legal source
-			// offers.
-			if (src.Amount < 0 || src.Amount > candidate.Amount)
+			// A single chosen source may not give less than zero, and the chosen sources drawing on
+			// one legal source may not together give more than that legal source offers.
+			used.TryGetValue(candidate, out int already);
+			if (src.Amount < 0 || src.Amount > candidate.Amount - already)
 			{
 				return false;
 			}
+			used[candidate] = already + src.Amount;
 		}
 		return true;
 	}
