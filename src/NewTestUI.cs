@@ -442,7 +442,7 @@ public class NewTestUI : MonoBehaviour
                             return;
                         }
                     }
-                    else if (cardsReq.MaxToChoose > 1)
+                    else if (max > 1)
                     {
                         var used = 0;
                         for (int cardIndex = 0; cardIndex < cardsList.Count; cardIndex++)
