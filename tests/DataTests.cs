@@ -6,8 +6,8 @@ using Newtonsoft.Json.Linq;
 using QuickJSON;
 using Xunit;
 
-// QuickJSON parses through shared static state (JSONParser.sTokens), so two test classes building
-// a CardDatabase at once corrupt each other's parse; test classes run one at a time.
+// The Unity stand-in's player and its scene are static, so two test classes driving scenes at once
+// would share them; test classes run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>

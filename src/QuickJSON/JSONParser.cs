@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 
 namespace QuickJSON
@@ -455,9 +456,10 @@ namespace QuickJSON
       }
 
       /// <summary>
-      /// Shared static parse state: concurrent ParseJSON calls on different threads would overwrite
-      /// each other's queue.
+      /// Per-thread parse state, so concurrent ParseJSON calls on different threads keep their own
+      /// queue.
       /// </summary>
+      [ThreadStatic]
       private static Queue<Token> sTokens;
 
       /// <summary>
@@ -597,6 +599,14 @@ namespace QuickJSON
                   case 't':
                      builder.Append('\t');
                      break;
+                  case 'u':
+                     int code;
+                     if (i + 4 < length && int.TryParse(s.Substring(i + 1, 4), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out code))
+                     {
+                        builder.Append((char)code);
+                        i += 4;
+                     }
+                     break;
                }
             }
             else
@@ -634,11 +644,12 @@ namespace QuickJSON
          return builder.ToString();
       }
 
+      [ThreadStatic]
       private static StringBuilder sJSONTextBuilder;
 
       /// <summary>
       /// An indent of -1 means compact output; 0 starts pretty printing with two spaces per level.
-      /// The shared static builder makes this not reentrant across threads.
+      /// The builder is per thread, so calls on different threads do not interfere.
       /// </summary>
       public static string GetJSONText(JSONValue v, bool formatted = false)
       {
@@ -659,15 +670,14 @@ namespace QuickJSON
                ++indent;
             }
 
-            // Keys are written without EscapeString, so a key holding a quote or backslash
-            // produces text that TokenizeJSON cannot read back.
+            // Keys are escaped like string values so TokenizeJSON can read them back.
             var elements = jsonObject.Elements;
 
             if (elements.Count > 0)
             {
                if (indent != -1) sJSONTextBuilder.Append(' ', indent * 2);
                sJSONTextBuilder.Append("\"");
-               sJSONTextBuilder.Append(elements[0].Key);
+               sJSONTextBuilder.Append(EscapeString(elements[0].Key));
                sJSONTextBuilder.Append("\":");
                // In formatted mode a nested object or array starts on its own line, indented at
                // the key's level.
@@ -687,7 +697,7 @@ namespace QuickJSON
                   sJSONTextBuilder.Append(' ', indent * 2);
                }
                sJSONTextBuilder.Append("\"");
-               sJSONTextBuilder.Append(elements[i].Key);
+               sJSONTextBuilder.Append(EscapeString(elements[i].Key));
                sJSONTextBuilder.Append("\":");
                if (indent != -1 && (elements[i].Value is JSONObject || elements[i].Value is JSONArray))
                {
@@ -767,9 +777,8 @@ namespace QuickJSON
          var jsonNumber = v as JSONNumber;
          if (jsonNumber != null)
          {
-            // Appends the double with the current culture, so a comma decimal separator would make
-            // output that the tokenizer rejects.
-            sJSONTextBuilder.Append(jsonNumber.Double);
+            // Appends the double with the invariant culture so the decimal separator is always '.'.
+            sJSONTextBuilder.Append(jsonNumber.Double.ToString(CultureInfo.InvariantCulture));
             return;
          }
       }
