@@ -165,7 +165,7 @@ public class TestGeneratorSettings
 
         // If necessary, fill up the deck with other cards. These will be shuffled later, so don't worry about the order.
         int j = 0;
-        while (stack.Count < identity.MinimumDeckSize)
+        while (stack.Count - 1 < identity.MinimumDeckSize)
         {
             // A filler name missing from the database adds a null entry.
             stack.Add(db.GetCardInfoFromName(fillerCards[j]));
