@@ -16,7 +16,7 @@ using Xunit;
 public class HostTests
 {
     /// <summary>
-    /// Job 1, the start: the host's scene runs EntryPoint, which loads the catalogue and the deck
+    /// The start: the host's scene runs EntryPoint, which loads the catalogue and the deck
     /// folders, and the front end's deck chooser lists every Corp deck found.
     /// </summary>
     [Fact]
@@ -59,7 +59,7 @@ public class HostTests
         target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
 
     /// <summary>
-    /// Job 7: a button of the action list answers the mulligan; BackQuote turns the view to the
+    /// A button of the action list answers the mulligan; BackQuote turns the view to the
     /// Runner, whose prompt is the opponent's, and back. The Corp's unrezzed ice shows the Corp its
     /// name and the Runner only its back.
     /// </summary>
@@ -81,7 +81,7 @@ public class HostTests
     }
 
     /// <summary>
-    /// Job 2: over the hand limit the Corp discards by clicking a hand card: the console moves the
+    /// Over the hand limit the Corp discards by clicking a hand card: the console moves the
     /// mouse onto it and presses, the hand's own picking answers, and the turn passes on.
     /// </summary>
     [Fact]
@@ -103,7 +103,7 @@ public class HostTests
     }
 
     /// <summary>
-    /// Job 8: a settings dropdown writes the auto-pass settings; under full control the Corp stops
+    /// A settings dropdown writes the auto-pass settings; under full control the Corp stops
     /// in the window after its action, which auto-pass passes otherwise, and Space passes it on to
     /// the Runner.
     /// </summary>
@@ -232,7 +232,7 @@ public class HostTests
     }
 
     /// <summary>
-    /// Jobs 9 and 11: in a game the AIs play, conceding ends the match for the other side, and
+    /// In a game the AIs play, conceding ends the match for the other side, and
     /// leaving the game returns to the front end and saves the game's recording; started with that
     /// replay's name, the game plays back with the same seed and decks to the same state. The
     /// Corp's ice adds subroutines at run time, as it does in the AIs' copies of the game.
@@ -281,7 +281,7 @@ public class HostTests
         string.Join(",", state.Stack.Select(c => c.Info.Title));
 
     /// <summary>
-    /// Job 11: in test mode the game is played with the test generator settings' decks and written
+    /// In test mode the game is played with the test generator settings' decks and written
     /// out as test code.
     /// </summary>
     [Fact]
@@ -309,7 +309,7 @@ public class HostTests
     }
 
     /// <summary>
-    /// Job 12: the StartupMode and deck-name fields start a game with no clicks; a mode named
+    /// The StartupMode and deck-name fields start a game with no clicks; a mode named
     /// after the AI's side makes the human the other side.
     /// </summary>
     [Fact]
@@ -385,7 +385,7 @@ public class HostTests
         Shipped.Decks().CorpDecks.Concat(Shipped.Decks().RunnerDecks).Single(d => d.Name == deckName).GetTitleList().ToArray();
 
     /// <summary>
-    /// Job 5: the game connects to the server and waits; a second client's request pairs them, the
+    /// The game connects to the server and waits; a second client's request pairs them, the
     /// first as the Corp. The game's Corp gets the mulligan, and keeping it hands the Runner its own.
     /// </summary>
     [Fact]
@@ -414,7 +414,7 @@ public class HostTests
     }
 
     /// <summary>
-    /// Job 6: a client hosts a friend match and gets its code; the game joining with a wrong code
+    /// A client hosts a friend match and gets its code; the game joining with a wrong code
     /// shows the server's error, and with the code it is matched as the Runner, while the host
     /// gets the Corp's first decision.
     /// </summary>
