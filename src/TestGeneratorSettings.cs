@@ -159,8 +159,8 @@ public class TestGeneratorSettings
             }
             stack.Add(info);
         }
-        // The identity is always kept at index 0, and it does not count as a deck card only
-        // because it is added after the loop.
+        // The identity is always kept at index 0, and the fill below does not count it as a deck
+        // card.
         stack.Insert(0, identity);
 
         // If necessary, fill up the deck with other cards. These will be shuffled later, so don't worry about the order.
