@@ -81,11 +81,12 @@ public class CapriceStrategy : IStrategy
                 };
                 while (currentSum < min)
                 {
+                    // Every option drawn and none left: take one of the selections that do fit.
+                    if (availableIndices.Count == 0) return new ChooseCardsResponse { ChosenCards = WeightAlgorithms.MinimalCombinations(min, max, ccr.OptionIds, ccr.Constraints[0].Weights).RandomEntry() };
                     int index = availableIndices.RandomEntry();
                     availableIndices.Remove(index);
                     int weight = ccr.Constraints[0].Weights[index];
-                    // An option whose weight would pass the maximum is dropped, not retried; if
-                    // every option runs out before the minimum, the draw throws.
+                    // An option whose weight would pass the maximum is dropped, not retried.
                     if (currentSum + weight <= max)
                     {
                         currentSum += weight;

@@ -87,6 +87,22 @@ public class AiTests
     }
 
     [Fact]
+    public void RandomWeightedChoice_FindsTheFittingSelectionWhenTheDrawSkipsPastIt()
+    {
+        var host = StartLocalGame();
+        var state = host.GetGameSession().GameState;
+        // A sum of exactly 4 from weights 3, 2, 2: once the 3 is drawn, both 2s would pass 4.
+        var request = new ChooseCardsRequest { OptionIds = new List<int> { 1, 2, 3 }, MaxToChoose = 3, Constraints = new List<WeightedConstraint> { new WeightedConstraint { Category = "Test", MinimumSum = 4, MaximumSum = 4, Weights = new List<int> { 3, 2, 2 } } } };
+        for (int i = 0; i < 30; i++)
+        {
+            request.DecidingPlayer = PlayerSide.Corporation;
+            Assert.Equal(new List<int> { 2, 3 }, ((ChooseCardsResponse)new CorpStrategy(Db, state).GetResponse(request)).ChosenCards.OrderBy(id => id));
+            request.DecidingPlayer = PlayerSide.Runner;
+            Assert.Equal(new List<int> { 2, 3 }, ((ChooseCardsResponse)new RunnerStrategy(Db, state).GetResponse(request)).ChosenCards.OrderBy(id => id));
+        }
+    }
+
+    [Fact]
     public void RunnerServerChoice_StaysInsideTheOfferedServers()
     {
         var host = StartLocalGame();

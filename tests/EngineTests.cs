@@ -82,6 +82,9 @@ public class EngineTests
 
         PassToClick(session, PlayerSide.Corporation);
         Assert.Equal(6, state.HQ.Hand.Count); // mandatory draw
+        // The Runner, who cannot see HQ, is shown a card's place there instead of its title.
+        Assert.Equal("HQ card 1", state.HQ.Hand[0].GetDisplayedNameForPlayer(PlayerSide.Runner));
+        Assert.Equal(state.HQ.Hand[0].Info.Title, state.HQ.Hand[0].GetDisplayedNameForPlayer(PlayerSide.Corporation));
         int corpCredits = state.CorpCredits;
         Click(session, PlayerSide.Corporation, PlayerActionType.ClickForCredit);
         Click(session, PlayerSide.Corporation, PlayerActionType.ClickForCredit);

@@ -747,6 +747,8 @@ namespace Netrunner.Ai
 				// give 5, so the 3 is skipped, and the next 2 brings the total to 4.
 				while (valueGathered < minimumConstraintValue)
 				{
+					// Every weight drawn and none left: take one of the selections that do fit.
+					if (valueOptions.Count == 0) { return new ChooseCardsResponse() { ChosenCards = WeightAlgorithms.MinimalCombinations(minimumConstraintValue, maximumConstraintValue, cardRequest.OptionIds, cardRequest.Constraints[0].Weights).RandomEntry() }; }
 					int indexOption = valueOptions.RandomEntry();
 					valueOptions.Remove(indexOption);
 					int addValue = cardRequest.Constraints[0].Weights[indexOption];

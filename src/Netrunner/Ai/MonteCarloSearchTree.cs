@@ -666,6 +666,8 @@ namespace Netrunner.Ai
                     // and the loop ends once minSum is reached.
                     while (curSum < minSum)
                     {
+                        // Every weight drawn and none left: take one of the selections that do fit.
+                        if (availableWeights.Count == 0) { uniformWeightedResponse.ChosenCards = WeightAlgorithms.MinimalCombinations(minSum, maxSum, ccq.OptionIds, ccq.Constraints[0].Weights).RandomEntry(); break; }
                         var randIndex = availableWeights.RandomEntry();
                         availableWeights.Remove(randIndex);
                         var tryWeight = ccq.Constraints[0].Weights[randIndex];

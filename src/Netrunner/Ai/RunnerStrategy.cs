@@ -983,6 +983,8 @@ namespace Netrunner.Ai
 					ChooseCardsResponse resp = new ChooseCardsResponse() { ChosenCards = new List<int>() };
 					while (sum < sumMin)
 					{
+						// Every weight drawn and none left: take one of the selections that do fit.
+						if (randomCardIndices.Count == 0) { return new ChooseCardsResponse() { ChosenCards = WeightAlgorithms.MinimalCombinations(sumMin, sumMax, cardReq.OptionIds, cardReq.Constraints[0].Weights).RandomEntry() }; }
 						int randomIdx = randomCardIndices.RandomEntry();
 						randomCardIndices.Remove(randomIdx);
 						int weight = cardReq.Constraints[0].Weights[randomIdx];

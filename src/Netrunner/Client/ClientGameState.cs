@@ -143,7 +143,7 @@ public class ClientGameState {
     // and determine if approaching means you're in RunState.ApproachIce_Trigger_ApproachIce or
     // RunState.ApproachIce_Window_RezIce
     // However, if you know you are in one of those run states, you can assume that
-    // LastGameStateRecieved.IceRemainingInRun is the index of the approached ICE in
+    // LastGameStateRecieved.IceRemainingInRun - 1 is the index of the approached ICE in
     // LastGameStateRecieved.RunServer.Ice.
     // CAVEAT: It is legal to have the ICE move in RunState.Movement_Trigger_IceLeavingPosition.
     // So you can't safely reference LastGameStateRecieved.RunServer.Ice after that state until

@@ -105,6 +105,7 @@ namespace Netrunner.Engine {
 						c => context.GetCardInstance(c)).ToList()).ToList()).ToList();
 			ret.SearchedCards = context.GetCardInstanceList(this.SearchedCards);
 			ret.PrechosenTarget = context.GetCardInstance(this.PrechosenTarget);
+			ret.LoopCard = context.GetCardInstance(this.LoopCard);
 			ret.X = this.X;
 			// Decision responses are copied into a fresh dictionary but the response objects
 			// themselves are shared between both copies.

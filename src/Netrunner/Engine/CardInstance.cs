@@ -70,8 +70,7 @@ namespace Netrunner.Engine
             convert.Info = Info;
             convert.CardRules = CardRules;
             convert.FlipSideRules = FlipSideRules;
-            // This adds the source instance, not the copy, to the target state's card list.
-            context.GameState.AllCardInstances.Add(this);
+            context.GameState.AllCardInstances.Add(convert);
 
             context.AddCardInstance(convert);
 
@@ -951,7 +950,7 @@ namespace Netrunner.Engine
             {
                 return Info.Title;
             }
-            return GetAnonymizedName();
+            return Zone == CardInstanceZoneType.CorpInstalled ? GetAnonymizedName() : Zone + " card " + (GetIndexInZone() + 1);
         }
 
         /// <summary>
