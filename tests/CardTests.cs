@@ -28,7 +28,8 @@ public class CardTests
         CardJson(7, "Slap Vandal", "runner", "program", ",\"cost\":0,\"memory_cost\":1,\"keywords\":\"Trojan\""),
         CardJson(8, "Poison Vial", "runner", "hardware", ",\"cost\":1"),
         CardJson(9, "Sneakdoor Beta", "runner", "program", ",\"cost\":1,\"memory_cost\":2"),
-        CardJson(10, "Hoshiko Shiro: Untold Protagonist", "runner", "identity", ",\"minimum_deck_size\":30,\"influence_limit\":15")) + "]");
+        CardJson(10, "Hoshiko Shiro: Untold Protagonist", "runner", "identity", ",\"minimum_deck_size\":30,\"influence_limit\":15"),
+        CardJson(11, "Gachapon", "runner", "hardware", ",\"cost\":1")) + "]");
 
     class Game
     {
@@ -363,6 +364,26 @@ public class CardTests
         game.PassUntil(() => game.State.GetActivePlayer() == PlayerSide.Corporation);
         Assert.False(id.Flipped);
         Assert.Same(front, id.CardRules);
+    }
+
+    [Fact]
+    public void SetAsideCards_WithOnlyThreeLeftAfterTheInstall_AllGoBackToTheStack()
+    {
+        // Gachapon and four programs in hand; four programs in the stack.
+        var runnerCards = new List<string> { "Gachapon" }.Concat(Enumerable.Repeat("Shibboleth", 8)).ToList();
+        var game = new Game(Enumerable.Repeat("Maskirovka", 6).ToList(), runnerCards);
+        game.ToRunnerTurn();
+        var gachapon = game.InHand(PlayerSide.Runner, "Gachapon");
+        game.Do(a => a.Type == PlayerActionType.InstallRunner && a.Card1Id == gachapon.InstanceID);
+        gachapon = game.State.Rig.Single();
+        game.Activate(gachapon, gachapon.CardRules.GetPrintedPaidAbilities().Single());
+        game.Act(a => a.Type == PlayerActionType.InstallRunner);
+        var targets = Assert.IsType<ChooseCardsRequest>(game.Request);
+        // With one of the four installed, the three left all go back: none is removed.
+        game.Submit(new ChooseCardsResponse { ChosenCards = targets.OptionIds.Take(3).ToList() });
+
+        Assert.Equal(3, game.State.Stack.Count);
+        Assert.Equal("Shibboleth", game.State.Rig.Single().Info.Title);
     }
 
     [Fact]

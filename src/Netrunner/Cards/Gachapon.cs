@@ -36,7 +36,7 @@ namespace Netrunner.Cards
                     {
                         new ShuffleCardsIntoZoneEffect(data.GetTargetList(), CardInstanceZoneType.Stack),
                         MoveCardsEffect.CreateRemoveFromGame(data.Retrieve<List<CardInstance>>("set_aside_cards").ConvertAll(ci => ci.NewVersion ?? ci).FindAll(ci => ci.Zone == CardInstanceZoneType.SetAside && !data.GetTargetList().Contains(ci))),
-                    };
+                    }.Where(effect => effect != null).ToArray();
                 });
 
             AvailableAction[] GachaponRTA(AbilityInvocationData data)
